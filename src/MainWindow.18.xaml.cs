@@ -1,0 +1,150 @@
+/*
+ * Holds the main window's shared state and builds its save timer. The fields are read and changed
+ * by the handlers of this partial class and hold the note list, folders, drag state, theme
+ * palettes, user settings, image-tool targets and the saved window bounds. The constructor builds
+ * the XAML tree first, then creates a 600 ms timer whose single tick saves the open note and
+ * refreshes the sidebar, then waits for the Loaded event.
+ */
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using Microsoft.Win32;
+
+namespace CysaTra
+{
+    public partial class MainWindow : Window
+    {
+        // ======================================================================
+        // FIELDS
+        // ======================================================================
+
+        private ObservableCollection<Note> _notes = new();
+        private ObservableCollection<Folder> _folders = new();
+        private Note? _currentNote = null;
+        private bool _isLoadingNote = false;
+        private readonly DispatcherTimer _typingTimer;
+
+        // Folder management
+        private string? _currentFolderId = null;
+        private readonly List<string> _sortableIds = new();
+        private readonly Dictionary<string, FrameworkElement> _sortableElements = new();
+        /// <summary>
+        /// Starts at -1, which is outside every valid list index.
+        /// </summary>
+        private int _dragInsertIndex = -1;
+        private Point _dragStartPoint;
+        private FrameworkElement? _draggingElement;
+        private Folder? _draggingFolder;
+
+        // Note dragging
+        private Note? _draggingNote;
+        private Window? _dragGhost;
+        private Point _dragGrabOffset;
+        private Point _dragStartPos;          // window-relative position at drag start
+        private bool  _dragPending    = false; // button down but threshold not yet exceeded
+        private string _dragOriginFolderId = "";
+        private readonly List<Window> _dragTrailGhosts = new();
+
+        // Themes
+        private string _currentTheme = "normal";
+        /// <summary>
+        /// Every name in this order also has a row in _themeAccents.
+        /// </summary>
+        private readonly List<string> _themeOrder =
+            new() { "normal", "comic", "ocean", "sunset", "sky", "cooper", "papaya", "groovy", "moss", "velvet", "nebula", "custom" };
+
+        /// <summary>
+        /// Each row holds, in order, the accent, soft, mid, hover and glow colours. In every row
+        /// the mid and glow values are the same, and the "custom" row starts with the same values
+        /// as "normal".
+        /// </summary>
+        private readonly Dictionary<string, (string accent, string accentSoft, string accentMid,
+                                               string accentHover, string accentGlow)> _themeAccents = new()
+        {
+            { "normal",  ("#A8BBA4", "#E6ECE4", "#C2CFBD", "#93A88F", "#C2CFBD") },
+            { "comic",   ("#E05A2B", "#FFF2EC", "#F5C5AE", "#C04C24", "#F5C5AE") },
+            { "ocean",   ("#4A8FAF", "#E2F0F6", "#AED4E3", "#396E8C", "#AED4E3") },
+            { "sunset",  ("#C4622A", "#FDECD8", "#F0AA7B", "#A85022", "#F0AA7B") },
+            { "sky",     ("#5B8EC9", "#E5EFF7", "#B8D3E8", "#3D70AB", "#B8D3E8") },
+            { "cooper",  ("#8A3428", "#F2E6E4", "#CFADAA", "#6E2A21", "#CFADAA") },
+            { "papaya",  ("#5A8470", "#E4EDEA", "#ADC6BB", "#42644F", "#ADC6BB") },
+            { "groovy",  ("#7A3E8D", "#EEE6F5", "#C4ADD7", "#5D2E6C", "#C4ADD7") },
+            { "moss",    ("#3C6E49", "#E7EFE9", "#A8C5B0", "#2D5238", "#A8C5B0") },
+            { "velvet",  ("#A052B8", "#F2E6F9", "#D5B8E3", "#7D3D95", "#D5B8E3") },
+            { "nebula",  ("#4668B4", "#E4E9F5", "#ABB9DC", "#33528E", "#ABB9DC") },
+            { "custom",  ("#A8BBA4", "#E6ECE4", "#C2CFBD", "#93A88F", "#C2CFBD") }
+        };
+
+        // Settings
+        private string _createdDate   = "";
+        private int    _fontSize       = 13;
+        private int    _uiScalePercent = 100;
+        private int    _noteAppearanceMode = 0; // 0 = light, 1 = dark
+        private string _selectedFont  = "Lato";
+        private string _fontSearch    = "";
+        private List<string> _customThemes       = new();
+        private List<string> _customFolderTemplates = new();
+        private List<string> _customBlockBgColors  = new();
+        private List<string> _customColors         = new();
+        /// <summary>
+        /// Starts with the same RGB bytes as the "normal" accent, #A8BBA4.
+        /// </summary>
+        private Color _customThemeColor = Color.FromRgb(0xA8, 0xBB, 0xA4);
+        private Popup? _customColorPopup = null;
+
+
+
+        // Image tools
+        private Border? _imageToolsTarget = null;
+        private Popup?  _imageToolsPopup  = null;
+        private bool _imageTablePopupHover = false;
+        private string _imageToolsTargetNoteId = "";
+        private string _imageToolsTargetImgUri = ""; // captured at open time — never look up Source from target
+
+        // Also save window position
+        private double _savedLeft   = double.NaN;
+        /// <summary>
+        /// NaN means no position has been saved yet. The default width and height match the 1050 by
+        /// 680 size set in the XAML.
+        /// </summary>
+        private double _savedTop    = double.NaN;
+        private double _savedWidth  = 1050;
+        private double _savedHeight = 680;
+
+        // ======================================================================
+        // CONSTRUCTOR
+        // ======================================================================
+
+        public MainWindow()
+        {
+            // InitializeComponent must run first because it creates the named elements, such as
+            // SearchBox, that the tick handler reads.
+            InitializeComponent();
+            // The timer has to be created here because the field is readonly.
+            _typingTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
+            _typingTimer.Tick += (_, _) =>
+            {
+                // A DispatcherTimer keeps ticking until it is stopped, so stopping it first makes
+                // each Start lead to exactly one save instead of one every 600 ms.
+                _typingTimer.Stop();
+                SaveCurrentNote();
+                // The refresh runs after the save and keeps the filter that is currently typed in
+                // the search box.
+                RefreshSidebar(SearchBox.Text);
+            };
+            // The Loaded handler is attached only after the timer exists, so work done on load can
+            // already rely on _typingTimer.
+            Loaded += OnLoaded;
+        }
+    }
+}
