@@ -21,6 +21,7 @@ namespace CysaTra
             AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandledException;
 
             base.OnStartup(e);
+            new MainWindow().Show();
         }
 
         private void OnDispatcherUnhandledException(object sender,
