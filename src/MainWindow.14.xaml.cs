@@ -126,10 +126,10 @@ public partial class MainWindow : Window
             RemoveHandler(PreviewKeyDownEvent, undoHandler!);
             if (_currentNote != null)
             {
-                // The flag is raised around LoadRtf so that reloading the snapshot is treated
+                // The flag is raised around SetRtf so that reloading the snapshot is treated
                 // apart from user edits.
                 _ignoreTextChange = true;
-                LoadRtf(NoteContentBox, undoSnapshot);
+                SetRtf(NoteContentBox, undoSnapshot);
                 _currentNote.Content  = undoSnapshot;
                 _currentNote.Modified = DateTime.Now;
                 _ignoreTextChange = false;

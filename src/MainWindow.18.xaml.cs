@@ -1,9 +1,8 @@
 /*
- * Holds the main window's shared state and builds its save timer. The fields are read and changed
- * by the handlers of this partial class and hold the note list, folders, drag state, theme
- * palettes, user settings, image-tool targets and the saved window bounds. The constructor builds
- * the XAML tree first, then creates a 600 ms timer whose single tick saves the open note and
- * refreshes the sidebar, then waits for the Loaded event.
+ * Holds more of the main window's shared state. The fields are read and changed by the handlers of
+ * this partial class and hold the open note, drag state, theme palettes, user settings, image-tool
+ * targets and the saved window bounds. The note list, folders, custom colours and theme live in
+ * MainWindow.xaml.cs, whose constructor also creates the save timer declared here.
  */
 using System;
 using System.Collections.Generic;
@@ -28,11 +27,9 @@ namespace CysaTra
         // FIELDS
         // ======================================================================
 
-        private ObservableCollection<Note> _notes = new();
-        private ObservableCollection<Folder> _folders = new();
         private Note? _currentNote = null;
-        private bool _isLoadingNote = false;
-        private readonly DispatcherTimer _typingTimer;
+        private bool _ignoreTextChange = false;
+        private readonly DispatcherTimer _saveTimer;
 
         // Folder management
         private string? _currentFolderId = null;
@@ -41,7 +38,7 @@ namespace CysaTra
         /// <summary>
         /// Starts at -1, which is outside every valid list index.
         /// </summary>
-        private int _dragInsertIndex = -1;
+        private int _dragInsertIdx = -1;
         private Point _dragStartPoint;
         private FrameworkElement? _draggingElement;
         private Folder? _draggingFolder;
@@ -50,13 +47,11 @@ namespace CysaTra
         private Note? _draggingNote;
         private Window? _dragGhost;
         private Point _dragGrabOffset;
-        private Point _dragStartPos;          // window-relative position at drag start
+        private Point _dragStart;          // window-relative position at drag start
         private bool  _dragPending    = false; // button down but threshold not yet exceeded
         private string _dragOriginFolderId = "";
-        private readonly List<Window> _dragTrailGhosts = new();
 
         // Themes
-        private string _currentTheme = "normal";
         /// <summary>
         /// Every name in this order also has a row in _themeAccents.
         /// </summary>
@@ -95,17 +90,12 @@ namespace CysaTra
         private List<string> _customThemes       = new();
         private List<string> _customFolderTemplates = new();
         private List<string> _customBlockBgColors  = new();
-        private List<string> _customColors         = new();
-        /// <summary>
-        /// Starts with the same RGB bytes as the "normal" accent, #A8BBA4.
-        /// </summary>
-        private Color _customThemeColor = Color.FromRgb(0xA8, 0xBB, 0xA4);
         private Popup? _customColorPopup = null;
 
 
 
         // Image tools
-        private Border? _imageToolsTarget = null;
+        private Image? _imageToolsTarget = null;
         private Popup?  _imageToolsPopup  = null;
         private bool _imageTablePopupHover = false;
         private string _imageToolsTargetNoteId = "";
@@ -120,31 +110,5 @@ namespace CysaTra
         private double _savedTop    = double.NaN;
         private double _savedWidth  = 1050;
         private double _savedHeight = 680;
-
-        // ======================================================================
-        // CONSTRUCTOR
-        // ======================================================================
-
-        public MainWindow()
-        {
-            // InitializeComponent must run first because it creates the named elements, such as
-            // SearchBox, that the tick handler reads.
-            InitializeComponent();
-            // The timer has to be created here because the field is readonly.
-            _typingTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
-            _typingTimer.Tick += (_, _) =>
-            {
-                // A DispatcherTimer keeps ticking until it is stopped, so stopping it first makes
-                // each Start lead to exactly one save instead of one every 600 ms.
-                _typingTimer.Stop();
-                SaveCurrentNote();
-                // The refresh runs after the save and keeps the filter that is currently typed in
-                // the search box.
-                RefreshSidebar(SearchBox.Text);
-            };
-            // The Loaded handler is attached only after the timer exists, so work done on load can
-            // already rely on _typingTimer.
-            Loaded += OnLoaded;
-        }
     }
 }

@@ -7,7 +7,6 @@
  * outside both the popup and its picker button, using IsDescendantOf to walk visual and logical
  * parents, while buttons and swatches share AnimateScale-driven scale feedback.
  */
-using CysaTra.Services;
 using System;
 using System.Windows;
 using System.Windows.Controls;

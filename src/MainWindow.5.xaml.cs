@@ -20,7 +20,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using CysaTra.Services;
 using Path   = System.IO.Path;
 using MWPoint = System.Windows.Point;   // disambiguate from System.Drawing.Point
 using Point  = System.Windows.Point;

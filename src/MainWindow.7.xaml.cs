@@ -8,8 +8,11 @@
  * telvator: hyperlinks get click navigation and hover popups. The image and hyperlink walkers share
  * the same recursion over paragraphs, sections, lists and tables.
  */
+using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;

@@ -6,7 +6,7 @@ namespace CysaTra {
     /// <summary>
     /// MainWindow
     /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class MainWindow : System.Windows.Window {
         private void ShowDragGhost(MainWindow.Note note, System.Windows.Point grabOffset)
         {
             HideDragGhost();

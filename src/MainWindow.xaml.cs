@@ -60,7 +60,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Positions for the ghost windows in _trailGhosts.
     /// </summary>
-    private readonly List<(double x, double y)> _trailPos = new();
+    private readonly List<(double L, double T)> _trailPos = new();
 
     /// <summary>
     /// Keyed by string; each key holds its own list of snapshots. _lastSnapshotContent keeps the
@@ -657,5 +657,42 @@ public partial class MainWindow : Window
 
         // Rebuild icon visuals for current style
         RebuildStoplightIcons();
+    }
+
+    /// <summary>
+    /// The notes file: data.json in the custom folder when one is set, else in the default folder.
+    /// Recomputed on each read, so a change of folder takes effect at once.
+    /// </summary>
+    private string StoragePath => System.IO.Path.Combine(
+        string.IsNullOrWhiteSpace(_customStoragePath) ? DefaultStorageDir : _customStoragePath, "data.json");
+
+    /// <summary>The whole document as RTF.</summary>
+    private static string GetRtf(RichTextBox rtb)
+    {
+        var range = new TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd);
+        using var ms = new MemoryStream();
+        range.Save(ms, DataFormats.Rtf);
+        return Encoding.UTF8.GetString(ms.ToArray());
+    }
+
+    /// <summary>Replaces the document with the RTF that GetRtf wrote; an empty string leaves it empty.</summary>
+    private static void SetRtf(RichTextBox rtb, string rtf)
+    {
+        rtb.Document.Blocks.Clear();
+        if (string.IsNullOrEmpty(rtf)) return;
+        var range = new TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd);
+        using var ms = new MemoryStream(Encoding.UTF8.GetBytes(rtf));
+        range.Load(ms, DataFormats.Rtf);
+    }
+
+    /// <summary>The text of an RTF string; text that is not RTF comes back as it is.</summary>
+    private static string PlainText(string rtf)
+    {
+        if (!rtf.TrimStart().StartsWith(@"{\rtf", StringComparison.Ordinal)) return rtf;
+        var doc = new FlowDocument();
+        var range = new TextRange(doc.ContentStart, doc.ContentEnd);
+        using var ms = new MemoryStream(Encoding.UTF8.GetBytes(rtf));
+        range.Load(ms, DataFormats.Rtf);
+        return range.Text;
     }
 }
