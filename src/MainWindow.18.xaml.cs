@@ -94,6 +94,23 @@ namespace CysaTra
 
 
 
+        // Shared by several parts of the window
+        private bool _selectMode = false;
+        private bool _shiftWasSoleKey = false;
+        private bool _shiftClickOccurred = false;
+        private bool _buttonsOnRight = false;
+        private bool _windowsStyleButtons = false;
+        private bool _slashActive = false;
+        private bool _noteLinkActive = false;
+        private int _popupSelectedIndex = 0;
+        private Image? _hoveredImage = null;
+        private Popup? _fontPickerPopup = null;
+        private readonly DispatcherTimer _fontPickerIdleTimer;
+        private readonly DispatcherTimer _quickToastTimer;
+        private DispatcherTimer? _trailTimer = null;
+        private double _ghostBaseLeft;
+        private double _ghostBaseTop;
+
         // Image tools
         private Image? _imageToolsTarget = null;
         private Popup?  _imageToolsPopup  = null;
