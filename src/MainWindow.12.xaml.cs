@@ -110,35 +110,35 @@ namespace CysaTra
                 var capturedFam = fam;
                 // Each entry's action applies the family string from its own iteration, for
                 // example "Georgia, Times New Roman" for Serif.
-                cmds.Add(new("Aa", label, "Font", () => ApplyFontToSelection(capturedFam)));
+                cmds.Add(new("Aa", label, "Font", () => ApplyFontFamily(capturedFam)));
             }
 
-            // The Style commands pass a one-letter code to ToggleFormat; the Color commands differ
-            // only in the flag passed to ShowInlineColorPalette.
+            // The Style commands run the toolbar's format wrappers; the Color commands differ only
+            // in the flag passed to OpenSlashColorPicker (true = highlight).
             cmds.AddRange(new List<SlashCommand>
             {
-                new("B",  "Bold",          "Style", () => ToggleFormat("B")),
-                new("I",  "Italic",        "Style", () => ToggleFormat("I")),
-                new("U",  "Underline",     "Style", () => ToggleFormat("U")),
-                new("S",  "Strikethrough", "Style", () => ToggleFormat("S")),
-                new("A",  "Text Color…",   "Color", () => ShowInlineColorPalette(false)),
-                new("▬",  "Highlight…",    "Color", () => ShowInlineColorPalette(true)),
+                new("B",  "Bold",          "Style", () => Format_Bold_Click()),
+                new("I",  "Italic",        "Style", () => Format_Italic_Click()),
+                new("U",  "Underline",     "Style", () => Format_Underline_Click()),
+                new("S",  "Strikethrough", "Style", () => Format_Strikethrough_Click()),
+                new("A",  "Text Color…",   "Color", () => OpenSlashColorPicker(false)),
+                new("▬",  "Highlight…",    "Color", () => OpenSlashColorPicker(true)),
                 new("•",  "Bullet List",   "List",  () => SetBlockType(BlockType.BulletList)),
                 new("1.", "Numbered List", "List",  () => SetBlockType(BlockType.NumberedList)),
                 new("", "Checklist",    "List",  () => SetBlockType(BlockType.Checklist),  "M3,6 L5,8 L8,4 M3,12 L5,14 L8,10 M3,18 L5,20 L8,16 M11,7 L20,7 M11,13 L20,13 M11,19 L20,19"),
-                new("—",  "Divider",       "Block", () => SetBlockType(BlockType.Paragraph)),
+                new("—",  "Divider",       "Block", () => InsertDivider()),
                 new("❝",  "Quote",         "Block", () => SetBlockType(BlockType.Quote)),
                 new("<>", "Code Block",    "Block", () => SetBlockType(BlockType.Code)),
                 new("▦",  "Table",         "Block", () => InsertTable()),
-                new("⇗",  "Link to Note…", "Block", () => ShowNoteLinkSearch()),
+                new("⇗",  "Link to Note…", "Block", () => TriggerNoteLinkFromSlash()),
             });
 
             // Typing "image" fires a hidden command that opens the
             // image file picker.
-            cmds.Add(new("📷", "image", "Hidden", () => InsertImageWithPicker()));
+            cmds.Add(new("📷", "image", "Hidden", () => Format_InsertImage_Click()));
 
             // Attach a document (PDF, Word, etc.)
-            cmds.Add(new("📎", "Attach Document", "Hidden", () => AttachDocument()));
+            cmds.Add(new("📎", "Attach Document", "Hidden", () => AttachDocuments()));
 
             return cmds;
         }
@@ -506,6 +506,10 @@ namespace CysaTra
 
             // Put caret back at the end of the (now empty) paragraph
             NoteContentBox.CaretPosition = para.ContentEnd.GetInsertionPosition(LogicalDirection.Backward);
+
+            // The edits above ran with text-change handling off, so the note is synced here, as
+            // SetBlockType does.
+            SyncCurrentNoteFromEditor();
         }
 
         // ── Enter key: continue or break list / quote ────────────────────────

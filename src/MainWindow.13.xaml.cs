@@ -99,11 +99,16 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Enters note-link mode with an empty query without a typed "[[", setting the same state that
-    /// typing it would.
+    /// Enters note-link mode with an empty query, setting the same state that typing "[[" would.
     /// </summary>
     private void TriggerNoteLinkFromSlash()
     {
+        // The "[[" is typed for the user, so later keystrokes narrow the list and a commit or
+        // Escape finds the token to delete, as after a typed "[[".
+        _ignoreTextChange = true;
+        NoteContentBox.Selection.Text = "[[";
+        NoteContentBox.CaretPosition = NoteContentBox.Selection.End;
+        _ignoreTextChange = false;
         _noteLinkActive = true;
         _noteLinkQuery  = "";
         OpenNoteLinkPopup();
@@ -120,9 +125,13 @@ public partial class MainWindow
     }
     private void CloseSlashPopup(bool deleteSlash)
     {
+        // Only an open command mode has a "/query" to delete: a second close (the colour picker
+        // opened by a committed command) or one with no popup open (the right-click menu) leaves
+        // the text alone.
+        bool wasActive  = _slashActive;
         _slashActive    = false;
         SlashPopup.IsOpen = false;
-        if (deleteSlash) DeleteSlashToken();
+        if (deleteSlash && wasActive) DeleteSlashToken();
     }
     /// <summary>
     /// Removes the "/" and the query typed after it, stepping back from the caret one position at a
@@ -289,9 +298,10 @@ public partial class MainWindow
     private void MovePopupSelection(int delta)
     {
         var panel = _slashActive ? SlashCommandList : NoteLinkList;
-        // Counts only the direct children that are Borders with an int Tag, which are the
-        // selectable rows.
-        int total = panel.Children.OfType<Border>().Count(b => b.Tag is int);
+        // Counts the Borders with an int Tag, which are the selectable rows, whether they sit
+        // directly in the panel (note list) or inside category cards (command list).
+        int total = panel.Children.OfType<Border>().Sum(b => b.Tag is int ? 1
+            : b.Child is StackPanel sp ? sp.Children.OfType<Border>().Count(r => r.Tag is int) : 0);
         if (total == 0) return;
         _popupSelectedIndex = Math.Clamp(_popupSelectedIndex + delta, 0, total - 1);
         HighlightPopupRow(panel, _popupSelectedIndex);
@@ -533,6 +543,19 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Line-icon geometries (24-unit space, drawn as rounded strokes) for the link hover card's
+    /// actions.
+    /// </summary>
+    private static class Design
+    {
+        internal static class LineIcons
+        {
+            internal const string ExternalLink = "M14,4 L20,4 L20,10 M20,4 L11,13 M18,14 L18,19 Q18,20 17,20 L5,20 Q4,20 4,19 L4,7 Q4,6 5,6 L10,6";
+            internal const string Minimize     = "M5,4 L19,4 Q20,4 20,5 L20,19 Q20,20 19,20 L5,20 Q4,20 4,19 L4,5 Q4,4 5,4 Z M8,15 L16,15";
+        }
+    }
+
+    /// <summary>
     /// Builds the small card shown when hovering a link: the note title, a divider, and "Go to
     /// note" and "Open in side view" actions. It closes on mouse leave.
     /// </summary>
@@ -619,7 +642,7 @@ public partial class MainWindow
         }
 
         panel.Children.Add(MakeAction("↗", "Go to note",       () => SelectNote(note)));
-        panel.Children.Add(MakeAction("⊡", "Open in side view", () => OpenNotePopup(note)));
+        panel.Children.Add(MakeAction("⊡", "Open in side view", () => OpenSideView(note)));
 
         var card = new Border
         {

@@ -28,10 +28,10 @@ public partial class MainWindow : Window
         // matches were found, not how many ranges were rebuilt below.
         int    count       = _findMatches.Count;
 
-        // Snapshot content for undo BEFORE touching anything
-        string snapshotRtf = GetRtf(NoteContentBox);
-
+        // The find highlights are cleared first, so the undo snapshot does not keep them
         ClearFindHighlights();
+        // Snapshot content for undo BEFORE replacing anything
+        string snapshotRtf = GetRtf(NoteContentBox);
         _findMatches.Clear();
 
         // Build TextRanges from document in ONE pass (enumerate once)
@@ -91,7 +91,8 @@ public partial class MainWindow : Window
             searchFrom = runIdx + 1;
         }
 
-        // Replace in REVERSE order so earlier ranges aren't invalidated
+        // Replace in REVERSE order so earlier ranges aren't invalidated; the edits are not typing
+        _ignoreTextChange = true;
         for (int i = textRanges.Count - 1; i >= 0; i--)
         {
             try { textRanges[i].Text = replacement; }
@@ -107,15 +108,17 @@ public partial class MainWindow : Window
             _currentNote.Modified = DateTime.Now;
         }
 
-        // Capture snapshot in closure var
+        // Capture snapshot in closure var, with the note it belongs to
         string undoSnapshot = snapshotRtf;
+        var undoNote = _currentNote;
         KeyEventHandler? undoHandler = null;
         // PreviewKeyDown tunnels from the window before the RichTextBox sees the key. Marking it
         // handled keeps the box's own undo from running as well.
         undoHandler = (s, ke) =>
         {
-            // Only plain Ctrl+Z triggers it; Ctrl+Shift+Z and other keys pass through.
-            if (ke.Key != System.Windows.Input.Key.Z
+            // Only plain Ctrl+Z in the note that was replaced triggers it; Ctrl+Shift+Z, other
+            // keys and Ctrl+Z in another note pass through.
+            if (!ReferenceEquals(_currentNote, undoNote) || ke.Key != System.Windows.Input.Key.Z
                 || (System.Windows.Input.Keyboard.Modifiers
                     & System.Windows.Input.ModifierKeys.Control) == 0
                 || (System.Windows.Input.Keyboard.Modifiers
@@ -133,6 +136,7 @@ public partial class MainWindow : Window
                 _currentNote.Content  = undoSnapshot;
                 _currentNote.Modified = DateTime.Now;
                 _ignoreTextChange = false;
+                ReattachAfterReload(_currentNote);
                 MarkUnsaved();
                 // Stopping before starting resets the timer, so a save happens one full interval
                 // after this change.

@@ -14,8 +14,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Panel = System.Windows.Controls.Panel;
@@ -38,6 +40,14 @@ namespace CysaTra
 {
     public partial class MainWindow : Window
     {
+        // History state: whether the panel is shown, whether a restore is loading content (no
+        // snapshot is taken then), and the id of the restored version (null = newest is current).
+        private bool _historyPanelOpen = false;
+        private bool _isRestoringSnapshot = false;
+        private string? _currentSnapshotId = null;
+        // The running width tween of each column, so a new one replaces it instead of racing it.
+        private readonly Dictionary<ColumnDefinition, EventHandler> _columnAnimations = new();
+
         // ── Links ─────────────────────────────────────────────────────────────
         private void Format_InsertLink(object s, RoutedEventArgs e)
         {
@@ -45,7 +55,7 @@ namespace CysaTra
             // The selection is read before the prompt opens, so the highlighted words become the
             // link label.
             string selectedText = NoteContentBox.Selection.IsEmpty ? "" : NoteContentBox.Selection.Text;
-            string url = PromptString("Insert Link", "URL:", "https://");
+            string? url = PromptString("Insert Link", "URL:", "https://");
             // A cancelled or blank prompt returns before anything in the document changes.
             if (string.IsNullOrWhiteSpace(url)) return;
             if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
@@ -309,6 +319,32 @@ namespace CysaTra
             });
         }
 
+        /// <summary>
+        /// Tweens a column's width from its current width to `to` over `dur` (ease-out), frame by
+        /// frame, then calls onCompleted. `instant` sets the width at once. A new call on the same
+        /// column stops the one still running there.
+        /// </summary>
+        private void AnimateColumnWidth(ColumnDefinition col, double to, TimeSpan dur, bool instant, Action? onCompleted)
+        {
+            if (_columnAnimations.Remove(col, out var running)) CompositionTarget.Rendering -= running;
+            if (instant || dur <= TimeSpan.Zero) { col.Width = new GridLength(to); onCompleted?.Invoke(); return; }
+            double from = col.ActualWidth;
+            var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
+            var started = DateTime.Now;
+            EventHandler? tick = null;
+            tick = (_, _) =>
+            {
+                double t = Math.Min(1.0, (DateTime.Now - started).TotalMilliseconds / dur.TotalMilliseconds);
+                col.Width = new GridLength(from + (to - from) * ease.Ease(t));
+                if (t < 1.0) return;
+                CompositionTarget.Rendering -= tick;
+                _columnAnimations.Remove(col);
+                onCompleted?.Invoke();
+            };
+            _columnAnimations[col] = tick;
+            CompositionTarget.Rendering += tick;
+        }
+
         private void RefreshHistoryPanel()
         {
             // The list is rebuilt from scratch on every call and is cleared before the null check,
@@ -541,6 +577,7 @@ namespace CysaTra
             SetRtf(NoteContentBox, snap.Content);
             _ignoreTextChange = false;
             _isRestoringSnapshot = false;
+            ReattachAfterReload(_currentNote);
             // The note's content, the baseline and the current id all move to the restored
             // version, so no automatic snapshot fires until a further noticeable edit and the
             // panel marks this card as Current.
@@ -553,6 +590,111 @@ namespace CysaTra
             MarkUnsaved();
             RefreshHistoryPanel();
             ShowQuickToast("Restored ✓", 900);
+        }
+
+        /// <summary>
+        /// A reload of the open note (a restored version, an undone Replace All) drops the
+        /// checklist circles, date chips and image and link handlers; these are the passes that
+        /// SelectNote runs after its load.
+        /// </summary>
+        private void ReattachAfterReload(Note note)
+        {
+            ReattachChecklistHandlers();
+            RestoreChecklistCircles(note);
+            ReattachDateChipHandlers();
+            ReattachImageHandlers();
+            ReattachNoteLinkHandlers();
+        }
+
+        /// <summary>
+        /// Shows the chosen version's text beside the note's current text, over the editor. Restore
+        /// closes the popup and rolls the note back through RestoreSnapshot; Close or a click
+        /// outside leaves the note as it is. index and snapshots locate the card in the
+        /// newest-first list, so the header can tell the newest version apart.
+        /// </summary>
+        private void OpenSnapshotDiffPopup(NoteSnapshot snap, int index, List<NoteSnapshot> snapshots)
+        {
+            var font = new FontFamily("Segoe UI Variable Text, Segoe UI");
+            var primaryBrush = (SolidColorBrush)Resources["PrimaryText"];
+            var subtleBrush = (SolidColorBrush)Resources["SubtleText"];
+            var accent = (SolidColorBrush)Resources["AccentBrush"];
+            var popup = new Popup
+            {
+                PlacementTarget = NoteContentBox,
+                Placement = PlacementMode.Center,
+                AllowsTransparency = true,
+                StaysOpen = false
+            };
+
+            // One column: a caption over a scrollable, read-only copy of the text.
+            UIElement MakeColumn(string caption, string text)
+            {
+                var col = new StackPanel { Width = 300, Margin = new Thickness(6, 0, 6, 0) };
+                col.Children.Add(new TextBlock
+                {
+                    Text = caption, FontFamily = font, FontSize = 11, FontWeight = FontWeights.SemiBold,
+                    Foreground = subtleBrush, Margin = new Thickness(2, 0, 0, 6)
+                });
+                col.Children.Add(new Border
+                {
+                    CornerRadius = new CornerRadius(10),
+                    Padding = new Thickness(10),
+                    Background = new SolidColorBrush(((SolidColorBrush)Resources["PillBackground"]).Color),
+                    Child = new ScrollViewer
+                    {
+                        Height = 320,
+                        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                        Content = new TextBlock
+                        {
+                            Text = text, FontFamily = font, FontSize = 12, Foreground = primaryBrush,
+                            TextWrapping = TextWrapping.Wrap, LineHeight = 18
+                        }
+                    }
+                });
+                return col;
+            }
+
+            // A text button in the style of the panel's pills.
+            Border MakeButton(string label, Brush bg, Brush fg, Action action)
+            {
+                var b = new Border
+                {
+                    CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 6, 14, 6),
+                    Margin = new Thickness(8, 0, 0, 0), Background = bg, Cursor = Cursors.Hand,
+                    Child = new TextBlock { Text = label, FontFamily = font, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = fg }
+                };
+                b.MouseLeftButtonDown += (_, me) => { me.Handled = true; popup.IsOpen = false; action(); };
+                return b;
+            }
+
+            var columns = new StackPanel { Orientation = Orientation.Horizontal };
+            columns.Children.Add(MakeColumn(
+                $"{(index == 0 ? "Newest version" : "Version")} · {snap.Timestamp:MMMM d, h:mm tt}  ({index + 1} of {snapshots.Count})",
+                PlainText(snap.Content).Trim()));
+            columns.Children.Add(MakeColumn("Current text", PlainText(GetRtf(NoteContentBox)).Trim()));
+
+            var buttons = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                Margin = new Thickness(0, 14, 6, 0)
+            };
+            buttons.Children.Add(MakeButton("Close", new SolidColorBrush(((SolidColorBrush)Resources["PillBackground"]).Color), primaryBrush, () => { }));
+            buttons.Children.Add(MakeButton("Restore this version", accent, Brushes.White, () => RestoreSnapshot(snap)));
+
+            var body = new StackPanel();
+            body.Children.Add(columns);
+            body.Children.Add(buttons);
+            popup.Child = new Border
+            {
+                CornerRadius = new CornerRadius(16),
+                Padding = new Thickness(12, 14, 12, 14),
+                Background = (SolidColorBrush)Resources["WindowBackground"],
+                BorderBrush = (SolidColorBrush)Resources["DividerColor"],
+                BorderThickness = new Thickness(1),
+                Child = body
+            };
+            popup.IsOpen = true;
         }
     }
 }
