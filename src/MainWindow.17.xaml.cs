@@ -228,6 +228,41 @@ namespace CysaTra
             OpenSideView(note);
         }
 
+        // The note shown in the side view, or null while it is closed.
+        private Note? _sideNote;
+
+        /// <summary>
+        /// Shows a note, read from its saved content, in the side view beside the editor. The
+        /// columns open and close like the history panel's.
+        /// </summary>
+        private void OpenSideView(Note note)
+        {
+            _sideNote = note;
+            SideViewTitleBox.Text = note.Title;
+            SetRtf(SideViewContentBox, note.Content);
+            SideViewPanel.Visibility = Visibility.Visible;
+            SideViewDivider.Visibility = Visibility.Visible;
+            AnimateColumnWidth(SideDividerColumn, 8, TimeSpan.FromMilliseconds(260), false, null);
+            AnimateColumnWidth(SideViewColumn, 280, TimeSpan.FromMilliseconds(260), false, null);
+        }
+
+        private void CloseSideView()
+        {
+            _sideNote = null;
+            AnimateColumnWidth(SideDividerColumn, 0, TimeSpan.FromMilliseconds(200), false, null);
+            AnimateColumnWidth(SideViewColumn, 0, TimeSpan.FromMilliseconds(200), false, () =>
+            {
+                SideViewPanel.Visibility = Visibility.Collapsed;
+                SideViewDivider.Visibility = Visibility.Collapsed;
+            });
+        }
+
+        private void SideViewClose_Click(object s, MouseButtonEventArgs e)
+        {
+            e.Handled = true;
+            CloseSideView();
+        }
+
         private void SaveNoteAsTemplate(Note note)
         {
             // Only content and appearance are copied. FolderId and Pinned are not set, and
@@ -501,6 +536,9 @@ namespace CysaTra
             return badge;
         }
 
+        // The last note opened by a plain card click.
+        private Note? _lastClickedNote;
+
         private void NoteCard_RightClick(Note note, MouseButtonEventArgs e)
         {
             // Handling the right-click keeps any other context menu from opening over the custom
@@ -627,6 +665,20 @@ namespace CysaTra
             // A finished drag always leaves select mode if it was on.
             if (_selectMode)
                 ExitSelectMode();
+        }
+
+        /// <summary>
+        /// Runs while a card drag is under way: keeps the ghost at the pointer, with the grab
+        /// offset and the ghost's 12-pixel padding taken off, and leads the trail ghosts there.
+        /// </summary>
+        private void NoteCard_GiveFeedback(object sender, GiveFeedbackEventArgs e)
+        {
+            if (!GetCursorPos(out var p)) return;
+            var src = PresentationSource.FromVisual(this);
+            double left = (p.X / (src?.CompositionTarget?.TransformToDevice.M11 ?? 1.0)) - _dragGrabOffset.X - 12;
+            double top  = (p.Y / (src?.CompositionTarget?.TransformToDevice.M22 ?? 1.0)) - _dragGrabOffset.Y - 12;
+            if (_dragGhost != null) { _dragGhost.Left = left; _dragGhost.Top = top; }
+            UpdateTrailGhosts(left, top);
         }
     }
 }

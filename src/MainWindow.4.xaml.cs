@@ -89,6 +89,21 @@ namespace CysaTra
                 NotesListPanel.Children.Add(MakeNoteCard(note, false));
         }
 
+        /// <summary>
+        /// Pinned notes first, then the order chosen in the sort popup (`_sortOrder`).
+        /// </summary>
+        private IEnumerable<Note> SortNotes(IEnumerable<Note> notes)
+        {
+            var pinnedFirst = notes.OrderByDescending(n => n.Pinned);
+            return _sortOrder switch
+            {
+                NoteSortOrder.ModifiedAsc => pinnedFirst.ThenBy(n => n.Modified),
+                NoteSortOrder.TitleAsc    => pinnedFirst.ThenBy(n => n.Title, StringComparer.CurrentCultureIgnoreCase),
+                NoteSortOrder.TitleDesc   => pinnedFirst.ThenByDescending(n => n.Title, StringComparer.CurrentCultureIgnoreCase),
+                _                         => pinnedFirst.ThenByDescending(n => n.Modified)
+            };
+        }
+
         private void RefreshAttachmentsUI()
         {
             AttachmentsWrap.Children.Clear();
@@ -686,6 +701,23 @@ namespace CysaTra
             }, isPrimary: true));
 
             FlowerEmojiPopupStack.Children.Add(actionRow);
+        }
+
+        private FrameworkElement? _flowerEmojiAnchor;
+        private Note? _flowerPopupNote;
+
+        /// <summary>
+        /// A pill button of the flower popup: the accent style when `isPrimary`, else a plain one.
+        /// `onClick` runs on MouseLeftButtonDown, which is also what Enter in the emoji box raises.
+        /// </summary>
+        private UIElement MakePopupButton(string label, Action onClick, bool isPrimary)
+        {
+            var ff = new FontFamily("Segoe UI Variable Text, Segoe UI");
+            var btn = isPrimary
+                ? MakeStorageActionButton(label, ((SolidColorBrush)Resources["AccentBrush"]).Color, Colors.White, ff)
+                : MakeStorageActionButton(label, ((SolidColorBrush)Resources["PillBackground"]).Color, ((SolidColorBrush)Resources["PrimaryText"]).Color, ff);
+            btn.MouseLeftButtonDown += (_, e) => { e.Handled = true; onClick(); };
+            return btn;
         }
 
         private void OpenFlowerPicker(Note note, FrameworkElement anchor)

@@ -2,9 +2,9 @@
  * Builds the note context popup and the unfiled-notes drop area for the main window's sidebar.
  * Each time it opens, the popup is rebuilt from the current note, template and folder lists, and
  * it closes before any row's action runs. Every action that changes data follows the same pattern:
- * mutate the Note objects in _notes, call Persist, then redraw with RenderNoteList or
- * RefreshSidebar. The unfiled section pairs a card list with drag handlers that clear FolderId on
- * dropped notes and switch a highlight on and off through two callbacks.
+ * mutate the Note objects in _notes, call Persist, then redraw with RefreshSidebar. The unfiled
+ * section pairs a card list with drag handlers that clear FolderId on dropped notes and switch a
+ * highlight on and off through two callbacks.
  */
 using System;
 using System.Collections.Generic;
@@ -43,6 +43,7 @@ namespace CysaTra
             var dangerFg = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE5, 0x3E, 0x3E));
             var dangerHover = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x19, 0xE5, 0x3E, 0x3E));
             var ff = new FontFamily("Segoe UI Variable Text, Segoe UI");
+            var palette = new MenuPalette { Primary = primary, Subtle = subtle, HoverBg = hoverBg, DangerFg = dangerFg, DangerHover = dangerHover, Font = ff };
 
             // Header: note title (truncated)
             string displayTitle = note.Title.Length > 28 ? note.Title.Substring(0, 28) + "…" : note.Title;
@@ -109,7 +110,7 @@ namespace CysaTra
                 string label = note.Pinned ? "Unpin note" : "Pin note";
                 var grid = new Grid();
                 // A fixed 26-pixel icon column keeps labels aligned with the rows that
-                // MakePopupRow produces.
+                // BuildContextMenuRow produces.
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 var tb = new TextBlock { Text = label, FontFamily = ff, FontSize = 13, Foreground = primary, VerticalAlignment = VerticalAlignment.Center };
@@ -118,9 +119,9 @@ namespace CysaTra
                 grid.Children.Add(tb);
                 pinRow.Child = grid;
 
-                pinRow.MouseEnter += (_, _) => AnimateRowHover(pinRow, pinRowSt, hoverBg);
-                pinRow.MouseLeave += (_, _) => AnimateRowHoverOut(pinRow, pinRowSt);
-                pinRow.PreviewMouseLeftButtonDown += (_, me) => AnimateClickBounce(pinRowSt);
+                pinRow.MouseEnter += (_, _) => PinRow_MouseEnter(pinRow, pinRowSt, hoverBg);
+                pinRow.MouseLeave += (_, _) => PinRow_MouseLeave(pinRow, pinRowSt);
+                pinRow.PreviewMouseLeftButtonDown += (_, me) => PinRow_PreviewMouseDown(pinRowSt);
                 // Marking the event handled keeps the click inside this row. The new flag is
                 // saved, the list is re-sorted, and it is re-rendered with the current search text
                 // so an active filter stays in place.
@@ -130,7 +131,7 @@ namespace CysaTra
                     note.Pinned = !note.Pinned;
                     Persist();
                     SortNotesInPlace();
-                    RenderNoteList(SearchBox.Text);
+                    RefreshSidebar(SearchBox.Text);
                     // The popup is open while this row can be clicked, so this toggle closes it.
                     ToggleNoteContextMenu();
                 };
@@ -138,27 +139,27 @@ namespace CysaTra
             }
 
             // ---- Rename -------------------------------------------------------
-            NoteContextList.Children.Add(MakePopupRow(
-                ComboIcon("M16,3 L21,8 L8,21 L3,21 L3,16 Z M14,5 L19,10", subtle),
-                "Rename", null,
+            NoteContextList.Children.Add(BuildContextMenuRow(NoteContextPopup, palette,
+                "M16,3 L21,8 L8,21 L3,21 L3,16 Z M14,5 L19,10",
+                "Rename",
                 delegate
                 {
                     // Each row action closes the popup before doing its work, so any dialog or
                     // editor focus change happens with the popup out of the way.
                     ToggleNoteContextMenu();
-                    Element(note.Id);
-                    // Force persist — rename may not trigger editor save in split/closed states
-                    if (split.LeftId != null && split.RightId != null)
-                        BuildSplit(split.LeftId);
-                    // Persist runs in every case. The split rebuild happens only when both panes
-                    // hold a note, and it is passed the left pane's id.
+                    RenameNote(note);
+                    // Force persist — rename may not trigger editor save while the side view is open
+                    if (_sideNote != null)
+                        OpenSideView(_sideNote);
+                    // Persist runs in every case. The side view is rebuilt only when it is open,
+                    // so it shows the new title.
                     Persist();
                 }, false));
 
             // ---- Duplicate ----------------------------------------------------
-            NoteContextList.Children.Add(MakePopupRow(
-                ComboIcon("M8,2 L18,2 L22,6 L22,20 L8,20 Z M5,5 L2,5 L2,22 L16,22 L16,20", subtle),
-                "Duplicate note", null,
+            NoteContextList.Children.Add(BuildContextMenuRow(NoteContextPopup, palette,
+                "M8,2 L18,2 L22,6 L22,20 L8,20 Z M5,5 L2,5 L2,22 L16,22 L16,20",
+                "Duplicate note",
                 delegate
                 {
                     ToggleNoteContextMenu();
@@ -168,15 +169,15 @@ namespace CysaTra
                 }, false));
 
             // ---- Open in split view -------------------------------------------
-            NoteContextList.Children.Add(MakePopupRow(
-                ComboIcon("M3,5 Q3,3 5,3 L19,3 Q21,3 21,5 L21,19 Q21,21 19,21 L5,21 Q3,21 3,19 Z M12,3 L12,21", subtle),
-                "Open in split view", null,
+            NoteContextList.Children.Add(BuildContextMenuRow(NoteContextPopup, palette,
+                "M3,5 Q3,3 5,3 L19,3 Q21,3 21,5 L21,19 Q21,21 19,21 L5,21 Q3,21 3,19 Z M12,3 L12,21",
+                "Open in split view",
                 delegate
                 {
                     ToggleNoteContextMenu();
-                    // Passes the right-clicked note with true to OpenInSplit after the popup has
-                    // closed.
-                    OpenInSplit(note, true);
+                    // Shows the right-clicked note in the side view after the popup has closed; if
+                    // it is already there, the side view closes.
+                    ToggleSideView(note);
                 }, false));
 
             // ---- Template actions ---------------------------------------------
@@ -186,17 +187,16 @@ namespace CysaTra
                 Margin = new Thickness(6, 4, 6, 4)
             });
             // Save as template (icon: file with corner fold)
-            NoteContextList.Children.Add(MakePopupRow(
-                ComboIcon("M6,4 L6,18 L18,18 L18,8 L14,4 Z M14,4 L14,8 L18,8 M8,11 L16,11 M8,13.5 L16,13.5 M8,16 L13,16", subtle),
-                "Save as template", null,
+            NoteContextList.Children.Add(BuildContextMenuRow(NoteContextPopup, palette,
+                "M6,4 L6,18 L18,18 L18,8 L14,4 Z M14,4 L14,8 L18,8 M8,11 L16,11 M8,13.5 L16,13.5 M8,16 L13,16",
+                "Save as template",
                 delegate
                 {
                     ToggleNoteContextMenu();
-                    // Only the flag is set, so the note stays a normal note in the list. Because
+                    // A template copy is added, so the note stays a normal note in the list. Because
                     // the template section is built from _notes each time the popup opens, the
-                    // note appears there on the next opening.
-                    note.IsTemplate = true;
-                    Persist();
+                    // copy appears there on the next opening.
+                    SaveNoteAsTemplate(note);
                 }, false));
 
             // ---- Template sections --------------------------------------------
@@ -292,15 +292,15 @@ namespace CysaTra
                             var result = MessageBox.Show(
                                 $"Delete template \"{tpl.Title}\"?",
                                 "Delete Template", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
-                            // Only OK deletes. The template goes to DeleteWithUndo as a one-item
-                            // list.
+                            // Only OK deletes, through the same removal the template trash handler
+                            // does.
                             if (result == MessageBoxResult.OK)
                             {
-                                DeleteWithUndo(new List<Note> { tpl });
+                                TemplateTrash_Click(tpl, me);
                             }
                         }
-                        if (split.Id == t.Id)
-                            ToggleSplit();
+                        if (_sideNote?.Id == t.Id)
+                            CloseSideView();
                     };
                     Grid.SetColumn(trashBtn, 2);
 
@@ -322,17 +322,17 @@ namespace CysaTra
                         var copy = new Note
                         {
                             Title = "Copy of " + tpl.Title,
-                            EditorJson = tpl.EditorJson, FolderId = tpl.FolderId,
+                            Content = tpl.Content, FolderId = tpl.FolderId,
                             IsTemplate = false
                         };
                         // Order: add, sort, save, leave select mode, redraw the sidebar with an
-                        // empty filter so the new note is visible, then pass its Id to Element.
+                        // empty filter so the new note is visible, then open it.
                         _notes.Add(copy);
                         SortNotesInPlace();
                         Persist();
                         ExitSelectMode();
                         RefreshSidebar("");
-                        Element(copy.Id);
+                        SelectNote(copy);
                     };
                     NoteContextList.Children.Add(tRow);
                 }
@@ -350,9 +350,9 @@ namespace CysaTra
                 // For a note in folder B with folders A, B and C, the rows are Unfiled, A and C; a
                 // note that is already unfiled gets only A, B and C.
                 if (note.FolderId != null) // only show Unfiled if note is currently in a folder
-                NoteContextList.Children.Add(MakePopupRow(
-                    ComboIcon("M3,9 L12,3 L21,9 L21,20 Q21,21 20,21 L4,21 Q3,21 3,20 Z", subtle),
-                    "Unfiled", null,
+                NoteContextList.Children.Add(BuildContextMenuRow(NoteContextPopup, palette,
+                    "M3,9 L12,3 L21,9 L21,20 Q21,21 20,21 L4,21 Q3,21 3,20 Z",
+                    "Unfiled",
                     delegate
                     {
                         ToggleNoteContextMenu();
@@ -368,10 +368,9 @@ namespace CysaTra
                     // The delegate below captures this local, so each row moves the note into its
                     // own folder.
                     var folder = f;
-                    NoteContextList.Children.Add(MakePopupRow(
-                        ComboIcon("M2,6 L2,17 Q2,18 3,18 L21,18 Q22,18 22,17 L22,9 Q22,8 21,8 L12,8 L10,6 Q9.5,5 9,5 L3,5 Q2,5 2,6 Z", subtle),
+                    NoteContextList.Children.Add(BuildContextMenuRow(NoteContextPopup, palette,
+                        "M2,6 L2,17 Q2,18 3,18 L21,18 Q22,18 22,17 L22,9 Q22,8 21,8 L12,8 L10,6 Q9.5,5 9,5 L3,5 Q2,5 2,6 Z",
                         folder.Name.Length > 22 ? folder.Name.Substring(0, 22) + "…" : folder.Name,
-                        null,
                         delegate
                         {
                             ToggleNoteContextMenu();
@@ -388,22 +387,32 @@ namespace CysaTra
                 Height = 1, Background = (SolidColorBrush)Resources["DividerColor"],
                 Margin = new Thickness(6, 4, 6, 4)
             });
-            // The trailing true is passed only for this row. Unlike the other actions, this one
-            // calls DeleteSelection instead of acting on note directly.
-            NoteContextList.Children.Add(MakePopupRow(
-                ComboIcon("M3,6 L21,6 M8,6 L8,4 L16,4 L16,6 M19,6 L18,20 L6,20 L5,6 M10,11 L10,17 M14,11 L14,17",
-                         new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE5, 0x3E, 0x3E))),
-                "Delete note", null,
+            // The trailing true is passed only for this row, which draws it in the danger colour.
+            // The delete asks for confirmation first.
+            NoteContextList.Children.Add(BuildContextMenuRow(NoteContextPopup, palette,
+                "M3,6 L21,6 M8,6 L8,4 L16,4 L16,6 M19,6 L18,20 L6,20 L5,6 M10,11 L10,17 M14,11 L14,17",
+                "Delete note",
                 delegate
                 {
                     ToggleNoteContextMenu();
-                    DeleteSelection();
+                    DeleteNoteWithConfirm(note);
                 }, true));
 
             // The popup opens only after every row has been added, and PopInPopup then animates
             // NoteContextScale for the entrance.
             NoteContextPopup.IsOpen = true;
             PopInPopup(NoteContextScale);
+        }
+
+        /// <summary>Only closes the popup: every row runs while it is open.</summary>
+        private void ToggleNoteContextMenu() => NoteContextPopup.IsOpen = false;
+
+        /// <summary>Applies SortNotes (pinned first, then _sortOrder) to _notes itself.</summary>
+        private void SortNotesInPlace()
+        {
+            var sorted = SortNotes(_notes).ToList();
+            _notes.Clear();
+            _notes.AddRange(sorted);
         }
 
         /// <summary>

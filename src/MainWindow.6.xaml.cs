@@ -5,7 +5,7 @@
  * `RefreshSidebar`, which rebuilds every card, so a card's look is fixed when it is built rather
  * than updated in place. Dragging runs through shared fields: `PreviewMouseLeftButtonDown` records
  * the source, `PreviewMouseMove` starts a blocking `DoDragDrop` once the pointer passes the system
- * threshold, and the move handler or `MouseLeftButtonUp` reorders `Notes` and resets the fields.
+ * threshold, and the move handler or `MouseLeftButtonUp` reorders `_notes` and resets the fields.
  * Formatting commands focus the editor first and then act on its selection. The font-family popup
  * is built lazily on the first pill click and then reused.
  */
@@ -226,8 +226,8 @@ namespace CysaTra
             card.Child = cardInner;
             outerGrid.Children.Add(card);
 
-            // Favourite star button — in the outer Grid with ClipToBounds=false on both levels.
-            var favBtn = BuildFavoriteButton();
+            // Flower badge — in the outer Grid with ClipToBounds=false on both levels.
+            var favBtn = BuildFlowerBadge(n);
             // The button is aligned top-left in the same outer cell as the card, so it overlaps
             // the card's corner instead of getting a column of its own.
             favBtn.HorizontalAlignment = HorizontalAlignment.Left;
@@ -244,7 +244,7 @@ namespace CysaTra
             // their own menu.
             card.MouseRightButtonDown += (_, me) =>
             {
-                ShowContextMenu(n, card);
+                ShowNoteContextMenu(n);
                 me.Handled = true;
             };
 
@@ -252,9 +252,10 @@ namespace CysaTra
             // has already recorded the drag start, so marking it handled does not stop a drag.
             card.MouseLeftButtonDown += (_, me) =>
             {
-                // The title is committed before `ShowNote` swaps the editor contents, so a
-                // half-typed title lands on the note that was open.
-                CommitTitleEdit();   // save any in-progress title edit before switching notes
+                // In select mode, or with Shift held, the click only toggles the note in the
+                // selection.
+                NoteCard_SelectClick(n, me);
+                if (me.Handled) return;
                 me.Handled = true;
                 // Ctrl+click toggles membership. Removing the open note re-shows it. Adding a note
                 // also adds the previously open note, so Ctrl-clicking a second card turns a
@@ -266,21 +267,21 @@ namespace CysaTra
                         _selectedNotes.Remove(n);
                         if (n == _currentNote)
                         {
-                            ShowNote(n);
+                            SelectNote(n);
                         }
                     }
                     else
                     {
                         _selectedNotes.Add(n);
                         if (_currentNote != null) _selectedNotes.Add(_currentNote);
-                        ShowNote(n);
+                        SelectNote(n);
                     }
                 }
                 else
                 {
                     // A plain click drops any multi-selection and opens just this note.
                     _selectedNotes.Clear();
-                    ShowNote(n);
+                    SelectNote(n);
                 }
                 // The sidebar is rebuilt with an empty filter so that every card is rebuilt
                 // against the new open and selected state.
@@ -294,8 +295,8 @@ namespace CysaTra
             {
                 if (_dragSourceNote != null && _dragInsertIdx >= 0)
                 {
-                    int srcIdx = Notes.IndexOf(_dragSourceNote);
-                    if (srcIdx >= 0) Notes.Move(srcIdx, _dragInsertIdx);
+                    int srcIdx = _notes.IndexOf(_dragSourceNote);
+                    if (srcIdx >= 0) { _notes.RemoveAt(srcIdx); _notes.Insert(_dragInsertIdx, _dragSourceNote); }
                     RefreshSidebar("");
                 }
                 _dragSourceNote = null;
@@ -303,8 +304,7 @@ namespace CysaTra
                 _dragGhost = null;
                 // Clearing `Canvas.Top` removes any offset that was placed on the source panel
                 // while dragging.
-                if (_dragSourcePanel != null) _dragSourcePanel.ClearValue(Canvas.TopProperty);
-                ClearDropGap();
+                if (_draggingElement != null) _draggingElement.ClearValue(Canvas.TopProperty);
             };
 
             // Hover — skip for active and selected notes
@@ -315,8 +315,7 @@ namespace CysaTra
                 // brush.
                 card.MouseEnter += (_, _) =>
                 {
-                    card.Background = (System.Windows.Media.Brush)FindResource("NoteCardHoverBackground");
-                    AnimateScale(card, 1.014);
+                    card.Background = (System.Windows.Media.Brush)FindResource("NoteCardHover");
                     // The hover shadow grows to blur 26 at opacity 0.15 over 160 ms. On leave it
                     // returns over 240 ms to blur 24 at opacity 0.1, which are the values the card
                     // was built with.
@@ -327,7 +326,6 @@ namespace CysaTra
                     // `FindResource` searches up the resource tree and throws if the key is not
                     // found.
                     card.Background = (System.Windows.Media.Brush)FindResource("NoteCardBackground");
-                    AnimateScale(card, 1.0);
                     AnimateShadow(card, new Duration(new TimeSpan(0, 0, 0, 0, 240)), 24, 4, 0.1);
                 };
             }
@@ -337,13 +335,13 @@ namespace CysaTra
             // Drag-and-drop: reorder notes by dragging (Obsidian-style)
             card.PreviewMouseLeftButtonDown += (_, me) =>
             {
-                // The start point is taken relative to `NotesPanel`, the same element that the
+                // The start point is taken relative to `NotesListPanel`, the same element that the
                 // move handler measures against, so the threshold test compares like with like.
-                _dragStartPoint = me.GetPosition(NotesPanel);
+                _dragStartPoint = me.GetPosition(NotesListPanel);
                 _dragSourceNote = n;
-                // The source index is read from `Notes`, the full list, not the position among
+                // The source index is read from `_notes`, the full list, not the position among
                 // visible cards, so it stays valid while a search filter hides cards.
-                _dragSourceIdx  = Notes.IndexOf(n);
+                _dragSourceIdx  = _notes.IndexOf(n);
                 _dragSourceOuterGrid = outerGrid;
             };
             card.PreviewMouseMove += (s, me) =>
@@ -351,7 +349,7 @@ namespace CysaTra
                 // Nothing happens unless the left button is still down and a press on a card
                 // recorded a source note.
                 if (me.LeftButton != MouseButtonState.Pressed || _dragSourceNote == null) return;
-                var pos = me.GetPosition(NotesPanel);
+                var pos = me.GetPosition(NotesListPanel);
                 // A drag starts only once movement on either axis passes the system drag
                 // distances, so ordinary clicks with slight jitter still select the card.
                 if (!_isDragging &&
@@ -364,7 +362,7 @@ namespace CysaTra
                     _dragCardBg = card.Background;
                     // The `as`/`is` pattern falls back to a fixed semi-transparent brush when the
                     // resource is missing or is not a Brush, instead of throwing.
-                    card.Background    = FindResource("SelectionAreaBackground") as System.Windows.Media.Brush
+                    card.Background    = TryFindResource("SelectionAreaBackground") as System.Windows.Media.Brush
                                         is { } sel ? sel : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(115, 90, 130, 255));
                     card.BorderBrush   = FindResource("AccentBrush") as System.Windows.Media.Brush
                                         is { } ab ? ab : System.Windows.Media.Brushes.DodgerBlue;
@@ -435,21 +433,36 @@ namespace CysaTra
                     _dragGhostOffsetX = pos.X - (zeroScreen.X / info.M11);
                     _dragGhostOffsetY = pos.Y - (zeroScreen.Y / info.M22);
                     _dragGhost.Show();
+                    // The ghost lets the pointer through, so the drop targets under it get the drag.
+                    var ghostHwnd = new System.Windows.Interop.WindowInteropHelper(_dragGhost).Handle;
+                    SetWindowLong(ghostHwnd, GWL_EXSTYLE, GetWindowLong(ghostHwnd, GWL_EXSTYLE) | WS_EX_LAYERED | WS_EX_TRANSPARENT);
                     UpdateDragGhostPos();
+                    GiveFeedbackEventHandler ghostFeedback = (_, _) => UpdateDragGhostPos();
+                    card.GiveFeedback += ghostFeedback;
                     DragDropEffects de = System.Windows.DragDropEffects.Move;
                     // `DoDragDrop` blocks until the drop or cancel finishes. It carries the Note
-                    // itself, which the Drop handler reads back by type, and the clean-up below
+                    // itself, which the Drop handler reads back by type, and the note's Id in the
+                    // "TelvatorNote" format (plus "TelvatorNoteMulti" when it is part of a
+                    // selection) that the folder and unfiled drop targets read. The clean-up below
                     // runs only after it returns.
-                    System.Windows.DragDrop.DoDragDrop(card, _dragSourceNote, de);
-                    // When no drop handler claimed the move, the reorder happens here. An insert
-                    // index past the source is reduced by one, because removing the source shifts
-                    // later items down: source 1 with insert 4 becomes `Move(1, 3)`, while insert
-                    // 0 stays 0.
-                    if (!_dropHandled)
+                    var data = new DataObject(_dragSourceNote);
+                    data.SetData("TelvatorNote", _dragSourceNote.Id);
+                    if (_selectedNotes.Count > 1 && _selectedNotes.Contains(_dragSourceNote))
+                        data.SetData("TelvatorNoteMulti", string.Join(";", _selectedNotes.Select(x => x.Id)));
+                    System.Windows.DragDrop.DoDragDrop(card, data, de);
+                    card.GiveFeedback -= ghostFeedback;
+                    // When no drop handler claimed the move and an insert index was set, the
+                    // reorder happens here. An insert index past the source is reduced by one,
+                    // because removing the source shifts later items down: source 1 with insert 4
+                    // becomes a move from 1 to 3, while insert 0 stays 0.
+                    if (!_dropHandled && _dragInsertIdx >= 0)
                     {
-                        int srcIdx = Notes.IndexOf(_dragSourceNote);
+                        int srcIdx = _notes.IndexOf(_dragSourceNote);
                         if (srcIdx >= 0)
-                            Notes.Move(srcIdx, _dragInsertIdx > srcIdx ? _dragInsertIdx - 1 : _dragInsertIdx);
+                        {
+                            _notes.RemoveAt(srcIdx);
+                            _notes.Insert(_dragInsertIdx > srcIdx ? _dragInsertIdx - 1 : _dragInsertIdx, _dragSourceNote);
+                        }
                         RefreshSidebar("");
                     }
                     // All drag fields are reset here so the next press starts fresh, including
@@ -458,8 +471,7 @@ namespace CysaTra
                     _dropHandled   = false;
                     _dragSourceNote = null;
                     _dragGhost?.Close(); _dragGhost = null;
-                    if (_dragSourcePanel != null) _dragSourcePanel.ClearValue(Canvas.TopProperty);
-                    ClearDropGap();
+                    if (_draggingElement != null) _draggingElement.ClearValue(Canvas.TopProperty);
                     card.Background = _dragCardBg ?? new System.Windows.Media.SolidColorBrush(Colors.White);
                     // `ClearValue` removes the local border values set at build and during the
                     // drag, leaving the Border's default brush and thickness.
@@ -486,6 +498,41 @@ namespace CysaTra
             // The outer grid is returned rather than the card, so the caller places the card
             // together with its overlapping favourite button.
             return outerGrid;
+        }
+
+        // Drag state of the sidebar cards
+        private Note? _dragSourceNote;
+        private int _dragSourceIdx = -1;
+        private Grid? _dragSourceOuterGrid;
+        private bool _isDragging;
+        private System.Windows.Media.Brush? _dragCardBg;
+        private double _dragGhostCardWpfWidth, _dragGhostOffsetX, _dragGhostOffsetY;
+        private bool _dropHandled;
+        private readonly List<(Border Card, Note Note)> _sidebarCards = new();
+
+        // Font picker
+        private TextBlock? _fontPickerLabel;
+        private Border? _fontPickerPopupBorder;
+
+        /// <summary>Animates the card's drop shadow to the given blur, depth and opacity.</summary>
+        private static void AnimateShadow(Border card, Duration dur, double blur, double depth, double opacity)
+        {
+            var shadow = (DropShadowEffect)card.Effect;
+            shadow.BeginAnimation(DropShadowEffect.BlurRadiusProperty, new DoubleAnimation(blur, dur));
+            shadow.BeginAnimation(DropShadowEffect.ShadowDepthProperty, new DoubleAnimation(depth, dur));
+            shadow.BeginAnimation(DropShadowEffect.OpacityProperty, new DoubleAnimation(opacity, dur));
+        }
+
+        /// <summary>
+        /// Keeps the drag ghost under the pointer: the pointer's position in `NotesListPanel`
+        /// minus the offsets taken when the drag started.
+        /// </summary>
+        private void UpdateDragGhostPos()
+        {
+            if (_dragGhost == null || !GetCursorPos(out var p)) return;
+            var pt = NotesListPanel.PointFromScreen(new WinPoint(p.X, p.Y));
+            _dragGhost.Left = pt.X - _dragGhostOffsetX;
+            _dragGhost.Top  = pt.Y - _dragGhostOffsetY;
         }
 
         // ---- editor events ----
@@ -718,7 +765,7 @@ namespace CysaTra
                 row.MouseLeftButtonDown += (_, _) =>
                 {
                     AnimateScale(rowSt, 1.0, new Duration(TimeSpan.FromMilliseconds(70)),
-                                 tBounce: 1.05, tBounceMs: 55);
+                                 overshoot: 1.05, overshootDelay: 55);
                     // The popup field is set later in this method, but this closure only runs on a
                     // click, after it has been assigned.
                     _fontPickerPopup!.IsOpen = false;
@@ -918,7 +965,7 @@ namespace CysaTra
         {
             // On release the pill bounces through 1.08 before settling back at 1.0.
             AnimateScale(FontFamilyPickerScale, 1.0, new Duration(TimeSpan.FromMilliseconds(90)),
-                         tBounce: 1.08, tBounceMs: 65);
+                         overshoot: 1.08, overshootDelay: 65);
         }
     }
 }
