@@ -1,11 +1,13 @@
 /*
  * Builds the main window's whole element tree in code and wires its events. Each named element is
  * a field created at construction, so the class's methods can reach it directly.
- * InitializeComponent nests them: a shadow border holds the root border, which holds a two-row
- * grid with the title bar on top and a six-column content area below. The settings, maximize and
- * splash overlays span both rows on top of everything. Mouse, click, key and text events are then
- * hooked to the class's handler methods.
+ * InitializeComponent makes the window borderless and transparent, merges the palette and button
+ * styles into its resources and nests the elements: a shadow border and the root border sit side
+ * by side in one grid, and the root border holds a two-row grid with the title bar on top and a
+ * six-column content area below. The settings, maximize and splash overlays span both rows on top
+ * of everything. Mouse, click, key and text events are then hooked to the class's handler methods.
  */
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -22,13 +24,12 @@ public partial class MainWindow : Window
 
     internal Border ShadowBorder = new();
     /// <summary>
-    /// Sits inside ShadowBorder and holds the root grid, and ShadowBorder becomes the window's
-    /// Content.
+    /// Sits beside ShadowBorder in the grid that is the window's Content, and holds the root grid.
     /// </summary>
     internal Border RootBorder = new();
     /// <summary>
-    /// Auto height, so the title bar's own height decides how much room row 0 takes and the star
-    /// row below gets the rest.
+    /// 52 high in the normal chrome (ApplyMaximizeChrome adds the frame offset when maximized); the
+    /// star row below gets the rest.
     /// </summary>
     internal RowDefinition TitleBarRow = new();
     internal Border TitleBarBorder = new();
@@ -211,8 +212,8 @@ public partial class MainWindow : Window
 
     internal Grid SettingsOverlay = new();
     /// <summary>
-    /// Set on the border inside SettingsOverlay. The overlay starts Collapsed and spans both root
-    /// rows, so it covers title bar and content once it is shown.
+    /// Set on the border inside SettingsOverlay. The overlay starts transparent and not
+    /// hit-testable and spans both root rows, so it covers title bar and content once it is shown.
     /// </summary>
     internal TranslateTransform SettingsSlide = new();
     internal StackPanel SettingsCategoryPanel = new();
@@ -258,14 +259,30 @@ public partial class MainWindow : Window
     {
         var center = new Point(0.5, 0.5);
 
+        // ── Window ──
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        Width = 1050;
+        Height = 680;
+        Title = "CysaTra";
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/Themes/AccentColors.xaml") });
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/Themes/Styles.xaml") });
+        var pillIconStyle = (Style)Resources["PillIconButton"];
+
         // ── Root ──
         var rootGrid = new Grid();
-        TitleBarRow.Height = GridLength.Auto;
+        TitleBarRow.Height = new GridLength(52);
         rootGrid.RowDefinitions.Add(TitleBarRow);
         rootGrid.RowDefinitions.Add(new RowDefinition());
         RootBorder.Child = rootGrid;
-        ShadowBorder.Child = RootBorder;
-        Content = ShadowBorder;
+        ShadowBorder.SetResourceReference(Border.BackgroundProperty, "WindowBackground");
+        ShadowBorder.SetResourceReference(EffectProperty, "WindowShadow");
+        RootBorder.SetResourceReference(Border.BackgroundProperty, "WindowBackground");
+        var windowGrid = new Grid();
+        windowGrid.Children.Add(ShadowBorder);
+        windowGrid.Children.Add(RootBorder);
+        Content = windowGrid;
 
         // ── Title bar ──
         var titleBarGrid = new Grid();
@@ -275,11 +292,13 @@ public partial class MainWindow : Window
         rootGrid.Children.Add(TitleBarBorder);
 
         TrafficLightPanel.Orientation = Orientation.Horizontal;
+        BtnClose.Style = BtnMinimize.Style = BtnMaximize.Style = (Style)Resources["StoplightButton"];
         BtnClose.Background = CloseBrush;
         BtnClose.Content = CloseIconGrid;
         BtnMinimize.Background = MinimizeBrush;
         BtnMinimize.Content = MinimizeIconRect;
         BtnMaximize.Background = MaximizeBrush;
+        MaximizeIconGrid.Width = MaximizeIconGrid.Height = 10;
         BtnMaximize.Content = MaximizeIconGrid;
         TrafficLightPanel.Children.Add(BtnClose);
         TrafficLightPanel.Children.Add(BtnMinimize);
@@ -288,18 +307,23 @@ public partial class MainWindow : Window
         var stoplightPill = new Border
         {
             HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Center,
+            CornerRadius = new CornerRadius(12),
+            Padding = new Thickness(8, 5, 8, 5),
             RenderTransformOrigin = center,
             RenderTransform = StoplightPillScale,
             Child = TrafficLightPanel
         };
+        stoplightPill.SetResourceReference(Border.BackgroundProperty, "PillBackground");
         titleBarGrid.Children.Add(stoplightPill);
 
-        var toggleSidebarButton = new Button();
-        var settingsButton = new Button();
+        var toggleSidebarButton = new Button { Content = "☰", Style = pillIconStyle };
+        var settingsButton = new Button { Content = "⚙", Style = pillIconStyle };
         var titlePillStack = new StackPanel { Orientation = Orientation.Horizontal };
         titlePillStack.Children.Add(toggleSidebarButton);
         titlePillStack.Children.Add(settingsButton);
         TitleBarPill.HorizontalAlignment = HorizontalAlignment.Center;
+        PillLook(TitleBarPill, "PillBackground");
         TitleBarPill.RenderTransformOrigin = center;
         TitleBarPill.RenderTransform = TitleBarPillScale;
         TitleBarPill.Child = titlePillStack;
@@ -307,7 +331,7 @@ public partial class MainWindow : Window
 
         // ── Content columns ──
         var contentGrid = new Grid();
-        SidebarColumn.Width = GridLength.Auto;
+        SidebarColumn.Width = new GridLength(240);
         SideDividerColumn.Width = new GridLength(0);
         SideViewColumn.Width = new GridLength(0);
         HistoryDividerColumn.Width = new GridLength(0);
@@ -331,9 +355,15 @@ public partial class MainWindow : Window
         contentGrid.Children.Add(sidebarGrid);
 
         var searchRow = new DockPanel();
+        SortButtonIcon.Width = SortButtonIcon.Height = 14;
+        SortButtonIcon.Stretch = Stretch.Uniform;
+        SortButtonIcon.StrokeThickness = 1.5;
+        SortButtonIcon.SetResourceReference(Shape.StrokeProperty, "PrimaryText");
+        SortButton.Style = pillIconStyle;
         SortButton.Content = SortButtonIcon;
         DockPanel.SetDock(SortButton, Dock.Right);
         searchRow.Children.Add(SortButton);
+        PillLook(SearchPill, "SearchBackground");
         SearchPill.RenderTransformOrigin = center;
         SearchPill.RenderTransform = SearchPillScale;
         SearchPill.Child = SearchBox;
@@ -346,18 +376,22 @@ public partial class MainWindow : Window
         SortPopupInner.Child = SortPopupList;
         SortPopup.PlacementTarget = SortButton;
         SortPopup.Child = SortPopupInner;
+        PopupLook(SortPopup, PlacementMode.Bottom, false);
         sidebarGrid.Children.Add(SortPopup);
 
         var bannerDock = new DockPanel();
         DockPanel.SetDock(SelectionBannerClose, Dock.Right);
         bannerDock.Children.Add(SelectionBannerClose);
         bannerDock.Children.Add(SelectionBannerText);
+        GlyphButton(SelectionBannerClose, "✕");
+        SelectionBanner.Visibility = Visibility.Collapsed;
         SelectionBanner.RenderTransformOrigin = center;
         SelectionBanner.RenderTransform = SelectionBannerScale;
         SelectionBanner.Child = bannerDock;
         Grid.SetRow(SelectionBanner, 1);
         sidebarGrid.Children.Add(SelectionBanner);
 
+        NotesListPanel.Background = Brushes.Transparent;
         var notesScroll = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -366,13 +400,14 @@ public partial class MainWindow : Window
         Grid.SetRow(notesScroll, 2);
         sidebarGrid.Children.Add(notesScroll);
 
-        var newNoteButton = new Button();
-        var newFolderButton = new Button();
-        var deleteNoteButton = new Button();
+        var newNoteButton = new Button { Content = "+", Style = pillIconStyle };
+        var newFolderButton = new Button { Content = "📁", Style = pillIconStyle };
+        var deleteNoteButton = new Button { Content = "🗑", Style = pillIconStyle };
         var bottomPillStack = new StackPanel { Orientation = Orientation.Horizontal };
         bottomPillStack.Children.Add(newNoteButton);
         bottomPillStack.Children.Add(newFolderButton);
         bottomPillStack.Children.Add(deleteNoteButton);
+        PillLook(BottomPillInner, "PillBackground");
         BottomPillInner.RenderTransformOrigin = center;
         BottomPillInner.RenderTransform = BottomPillScale;
         BottomPillInner.Child = bottomPillStack;
@@ -393,6 +428,10 @@ public partial class MainWindow : Window
         // Header: emoji, title, timeline
         var headerDock = new DockPanel();
         var emojiGrid = new Grid();
+        FlowerEmojiImage.Width = FlowerEmojiImage.Height = 28;
+        FlowerEmojiText.FontSize = 22;
+        FlowerEmojiPlus.Text = "+";
+        FlowerEmojiHost.Background = Brushes.Transparent;
         emojiGrid.Children.Add(FlowerEmojiImage);
         emojiGrid.Children.Add(FlowerEmojiText);
         emojiGrid.Children.Add(FlowerEmojiPlus);
@@ -401,6 +440,7 @@ public partial class MainWindow : Window
         FlowerEmojiHost.Child = emojiGrid;
         DockPanel.SetDock(FlowerEmojiHost, Dock.Left);
         headerDock.Children.Add(FlowerEmojiHost);
+        GlyphButton(TimelineBtn, "🕒");
         TimelineBtn.RenderTransformOrigin = center;
         TimelineBtn.RenderTransform = TimelineBtnScale;
         DockPanel.SetDock(TimelineBtn, Dock.Right);
@@ -412,10 +452,20 @@ public partial class MainWindow : Window
         FlowerEmojiPopupBorder.Child = FlowerEmojiPopupStack;
         FlowerEmojiPopup.PlacementTarget = FlowerEmojiHost;
         FlowerEmojiPopup.Child = FlowerEmojiPopupBorder;
+        PopupLook(FlowerEmojiPopup, PlacementMode.Bottom, true);
         editorColumn.Children.Add(FlowerEmojiPopup);
 
         // Formatting toolbar
         ToolbarStack.Orientation = Orientation.Horizontal;
+        BtnBold.Content = "B";
+        BtnBold.FontWeight = FontWeights.Bold;
+        BtnItalic.Content = "I";
+        BtnItalic.FontStyle = FontStyles.Italic;
+        BtnUnderline.Content = "U";
+        BtnStrike.Content = "S";
+        BtnAlignLeft.Content = "⇤";
+        BtnAlignCenter.Content = "↔";
+        BtnScanDates.Content = "📅";
         BtnBoldBorder.Child = BtnBold;
         BtnItalicBorder.Child = BtnItalic;
         BtnUnderlineBorder.Child = BtnUnderline;
@@ -425,12 +475,13 @@ public partial class MainWindow : Window
         ToolbarStack.Children.Add(BtnUnderlineBorder);
         ToolbarStack.Children.Add(BtnStrikeBorder);
 
-        var fontSizeDownButton = new Button();
-        var fontSizeUpButton = new Button();
+        var fontSizeDownButton = new Button { Content = "−" };
+        var fontSizeUpButton = new Button { Content = "+" };
         ToolbarStack.Children.Add(fontSizeDownButton);
         ToolbarStack.Children.Add(FontSizeLabel);
         ToolbarStack.Children.Add(fontSizeUpButton);
 
+        PillLook(FontPickerPillBorder, "PillBackground");
         FontPickerPillBorder.RenderTransformOrigin = center;
         FontPickerPillBorder.RenderTransform = FontFamilyPickerScale;
         FontPickerPillBorder.Child = FontPickerLabel;
@@ -441,34 +492,49 @@ public partial class MainWindow : Window
         ToolbarStack.Children.Add(BtnAlignLeftBorder);
         ToolbarStack.Children.Add(BtnAlignCenterBorder);
 
-        var bulletListButton = new Button();
-        var numberedListButton = new Button();
-        var checklistButton = new Button();
+        var bulletListButton = new Button { Content = "•" };
+        var numberedListButton = new Button { Content = "1." };
+        var checklistButton = new Button { Content = "☑" };
         ToolbarStack.Children.Add(bulletListButton);
         ToolbarStack.Children.Add(numberedListButton);
         ToolbarStack.Children.Add(checklistButton);
 
+        TextColorSwatchBrush.Color = Colors.Black;
+        TextColorSwatch.Width = TextColorSwatch.Height = 16;
+        TextColorSwatch.Margin = new Thickness(4, 0, 4, 0);
         TextColorSwatch.Background = TextColorSwatchBrush;
         TextColorPickerBorder.Child = TextColorSwatch;
         ToolbarStack.Children.Add(TextColorPickerBorder);
         TextColorPopupBorder.Child = TextColorPopupStack;
         TextColorPopup.PlacementTarget = TextColorPickerBorder;
         TextColorPopup.Child = TextColorPopupBorder;
+        PopupLook(TextColorPopup, PlacementMode.Bottom, true);
         ToolbarStack.Children.Add(TextColorPopup);
 
-        HighlightPickerBorder.Child = new Border { Background = HighlightSwatchBrush };
+        HighlightPickerBorder.Child = new Border
+        {
+            Background = HighlightSwatchBrush, Width = 16, Height = 16, Margin = new Thickness(4, 0, 4, 0),
+            BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1)
+        };
         ToolbarStack.Children.Add(HighlightPickerBorder);
         HighlightColorPopupBorder.Child = HighlightColorPopupStack;
         HighlightColorPopup.PlacementTarget = HighlightPickerBorder;
         HighlightColorPopup.Child = HighlightColorPopupBorder;
+        PopupLook(HighlightColorPopup, PlacementMode.Bottom, true);
         ToolbarStack.Children.Add(HighlightColorPopup);
 
-        var attachDocumentButton = new Button();
-        var insertImageButton = new Button();
+        var attachDocumentButton = new Button { Content = "📎" };
+        var insertImageButton = new Button { Content = "🖼" };
         ToolbarStack.Children.Add(attachDocumentButton);
         ToolbarStack.Children.Add(insertImageButton);
         ToolbarStack.Children.Add(BtnScanDates);
 
+        foreach (var b in new[] { BtnBold, BtnItalic, BtnUnderline, BtnStrike, fontSizeDownButton, fontSizeUpButton,
+                                  BtnAlignLeft, BtnAlignCenter, bulletListButton, numberedListButton, checklistButton,
+                                  attachDocumentButton, insertImageButton, BtnScanDates })
+            b.Style = pillIconStyle;
+        FontSizeLabel.VerticalAlignment = VerticalAlignment.Center;
+        PillLook(FormatPill, "PillBackground");
         FormatPill.RenderTransformOrigin = center;
         FormatPill.RenderTransform = FormatPillScale;
         FormatPill.Child = ToolbarStack;
@@ -481,6 +547,11 @@ public partial class MainWindow : Window
         editorColumn.Children.Add(AttachmentsContainer);
 
         // Find & replace bar
+        FindBox.Width = ReplaceBox.Width = 180;
+        GlyphButton(FindPrevBtn, "↑");
+        GlyphButton(FindNextBtn, "↓");
+        GlyphButton(ReplaceToggleBtn, "⇄");
+        GlyphButton(FindCloseBtn, "✕");
         var findRow = new StackPanel { Orientation = Orientation.Horizontal };
         findRow.Children.Add(FindBox);
         findRow.Children.Add(FindMatchCount);
@@ -490,12 +561,16 @@ public partial class MainWindow : Window
         findRow.Children.Add(FindCloseBtn);
 
         var replaceOneButton = new Border();
+        GlyphButton(replaceOneButton, "Replace");
+        GlyphButton(ReplaceAllBtn, "Replace all");
+        ReplaceRowBorder.Visibility = Visibility.Collapsed;
         var replaceRow = new StackPanel { Orientation = Orientation.Horizontal };
         replaceRow.Children.Add(ReplaceBox);
         replaceRow.Children.Add(replaceOneButton);
         replaceRow.Children.Add(ReplaceAllBtn);
         ReplaceRowBorder.Child = replaceRow;
 
+        FindBarPanel.Visibility = Visibility.Collapsed;
         FindBarPanel.RenderTransform = FindBarSlide;
         FindBarPanel.Children.Add(findRow);
         FindBarPanel.Children.Add(ReplaceRowBorder);
@@ -503,6 +578,7 @@ public partial class MainWindow : Window
         editorColumn.Children.Add(FindBarPanel);
 
         // Editor body and its popups
+        NoteContentBox.IsDocumentEnabled = true;
         EditorGrid.Children.Add(NoteContentBox);
 
         SlashPopup.PlacementTarget = NoteContentBox;
@@ -512,6 +588,7 @@ public partial class MainWindow : Window
             RenderTransform = SlashPopupScale,
             Child = SlashCommandList
         };
+        PopupLook(SlashPopup, PlacementMode.Relative, true);
         EditorGrid.Children.Add(SlashPopup);
 
         NoteLinkPopup.PlacementTarget = NoteContentBox;
@@ -521,6 +598,7 @@ public partial class MainWindow : Window
             RenderTransform = NoteLinkPopupScale,
             Child = NoteLinkList
         };
+        PopupLook(NoteLinkPopup, PlacementMode.Relative, true);
         EditorGrid.Children.Add(NoteLinkPopup);
 
         ContextMenuPopup.PlacementTarget = NoteContentBox;
@@ -530,6 +608,7 @@ public partial class MainWindow : Window
             RenderTransform = ContextMenuScale,
             Child = ContextMenuList
         };
+        PopupLook(ContextMenuPopup, PlacementMode.Relative, false);
         EditorGrid.Children.Add(ContextMenuPopup);
 
         Grid.SetRow(EditorGrid, 4);
@@ -547,6 +626,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(SideViewDivider, 2);
         contentGrid.Children.Add(SideViewDivider);
 
+        GlyphButton(SideViewCloseBtn, "✕");
         var sideViewHeader = new DockPanel();
         DockPanel.SetDock(SideViewCloseBtn, Dock.Right);
         sideViewHeader.Children.Add(SideViewCloseBtn);
@@ -567,6 +647,7 @@ public partial class MainWindow : Window
         contentGrid.Children.Add(HistoryDivider);
 
         var historyDock = new DockPanel();
+        GlyphButton(HistoryCloseBtn, "✕");
         HistoryCloseBtn.HorizontalAlignment = HorizontalAlignment.Right;
         DockPanel.SetDock(HistoryCloseBtn, Dock.Top);
         historyDock.Children.Add(HistoryCloseBtn);
@@ -586,6 +667,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(SettingsCategoryPanel, 0);
         settingsGrid.Children.Add(SettingsCategoryPanel);
 
+        GlyphButton(SettingsCloseBtn, "✕");
         SettingsCloseBtn.RenderTransformOrigin = center;
         SettingsCloseBtn.RenderTransform = SettingsCloseBtnScale;
         var settingsHeader = new DockPanel();
@@ -606,12 +688,21 @@ public partial class MainWindow : Window
         Grid.SetColumn(settingsDock, 1);
         settingsGrid.Children.Add(settingsDock);
 
-        SettingsOverlay.Visibility = Visibility.Collapsed;
-        SettingsOverlay.Children.Add(new Border
+        // OpenSettings and CloseSettings animate the opacity and switch the hit testing; the tinted
+        // background is the backdrop whose click closes the panel.
+        SettingsOverlay.Opacity = 0;
+        SettingsOverlay.IsHitTestVisible = false;
+        SettingsOverlay.Background = new SolidColorBrush(Color.FromArgb(0x40, 0, 0, 0));
+        var settingsCard = new Border
         {
             RenderTransform = SettingsSlide,
-            Child = settingsGrid
-        });
+            Child = settingsGrid,
+            Margin = new Thickness(40),
+            CornerRadius = new CornerRadius(16),
+            Padding = new Thickness(12)
+        };
+        settingsCard.SetResourceReference(Border.BackgroundProperty, "WindowBackground");
+        SettingsOverlay.Children.Add(settingsCard);
         Grid.SetRowSpan(SettingsOverlay, 2);
         rootGrid.Children.Add(SettingsOverlay);
 
@@ -620,12 +711,14 @@ public partial class MainWindow : Window
         FolderContextInner.RenderTransform = FolderContextScale;
         FolderContextInner.Child = FolderContextList;
         FolderContextPopup.Child = FolderContextInner;
+        PopupLook(FolderContextPopup, PlacementMode.MousePoint, false);
         rootGrid.Children.Add(FolderContextPopup);
 
         NoteContextInner.RenderTransformOrigin = center;
         NoteContextInner.RenderTransform = NoteContextScale;
         NoteContextInner.Child = NoteContextList;
         NoteContextPopup.Child = NoteContextInner;
+        PopupLook(NoteContextPopup, PlacementMode.MousePoint, false);
         rootGrid.Children.Add(NoteContextPopup);
 
         QuickToastPopup.Child = new Border
@@ -634,6 +727,8 @@ public partial class MainWindow : Window
             RenderTransform = QuickToastScale,
             Child = QuickToastText
         };
+        QuickToastPopup.PlacementTarget = RootBorder;
+        PopupLook(QuickToastPopup, PlacementMode.Center, true);
         rootGrid.Children.Add(QuickToastPopup);
 
         // ── Maximize & splash overlays ──
@@ -649,9 +744,19 @@ public partial class MainWindow : Window
         splashTransforms.Children.Add(SplashLogoTranslate);
         SplashLogoGroup.RenderTransformOrigin = center;
         SplashLogoGroup.RenderTransform = splashTransforms;
+        SplashLogoGroup.Children.Add(new TextBlock
+        {
+            Text = "CysaTra", FontSize = 40, FontWeight = FontWeights.SemiBold,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+        });
+        SplashOverlay.SetResourceReference(Border.BackgroundProperty, "WindowBackground");
+        SplashOverlay.CornerRadius = new CornerRadius(26);
         SplashOverlay.Child = SplashLogoGroup;
         Grid.SetRowSpan(SplashOverlay, 2);
         rootGrid.Children.Add(SplashOverlay);
+
+        // Starts in the normal (card) chrome: 28 inset, 26 corners.
+        ApplyMaximizeChrome(false);
 
         // ═══════════════════════════════════════════════════════════════
         // EVENT WIRING
@@ -757,8 +862,8 @@ public partial class MainWindow : Window
         NoteContentBox.PreviewKeyDown += NoteContentBox_PreviewKeyDown;
 
         SideViewCloseBtn.MouseLeftButtonDown += SideViewClose_Click;
-        SideViewCloseBtn.MouseEnter += SideViewCloseBtn_MouseEnter;
-        SideViewCloseBtn.MouseLeave += SideViewCloseBtn_MouseLeave;
+        SideViewCloseBtn.MouseEnter += HistoryCloseBtn_MouseEnter;
+        SideViewCloseBtn.MouseLeave += HistoryCloseBtn_MouseLeave;
 
         HistoryCloseBtn.MouseLeftButtonDown += HistoryClose_Click;
         HistoryCloseBtn.MouseEnter += HistoryCloseBtn_MouseEnter;
@@ -767,5 +872,47 @@ public partial class MainWindow : Window
         SettingsCloseBtn.MouseLeftButtonDown += SettingsClose_Click;
         SettingsCloseBtn.MouseEnter += SettingsCloseBtn_MouseEnter;
         SettingsCloseBtn.MouseLeave += SettingsCloseBtn_MouseLeave;
+        SettingsOverlay.MouseLeftButtonDown += SettingsOverlay_BackdropClick;
+    }
+
+    /// <summary>A rounded pill painted with the given palette brush.</summary>
+    private static void PillLook(Border pill, string brushKey)
+    {
+        pill.SetResourceReference(Border.BackgroundProperty, brushKey);
+        pill.CornerRadius = new CornerRadius(14);
+        pill.Padding = new Thickness(6, 2, 6, 2);
+        pill.VerticalAlignment = VerticalAlignment.Center;
+    }
+
+    /// <summary>
+    /// A Border used as a button: a pill background makes its whole area take clicks, and the
+    /// glyph shows what it does.
+    /// </summary>
+    private static void GlyphButton(Border b, string glyph)
+    {
+        b.SetResourceReference(Border.BackgroundProperty, "PillBackground");
+        b.CornerRadius = new CornerRadius(8);
+        b.Padding = new Thickness(7, 3, 7, 3);
+        b.Margin = new Thickness(2);
+        b.Cursor = System.Windows.Input.Cursors.Hand;
+        b.VerticalAlignment = VerticalAlignment.Center;
+        b.Child = new TextBlock { Text = glyph, HorizontalAlignment = HorizontalAlignment.Center };
+    }
+
+    /// <summary>
+    /// Where the popup opens and whether an outside click closes it; its content border gets the
+    /// window background, since the popup itself is transparent.
+    /// </summary>
+    private static void PopupLook(Popup popup, PlacementMode placement, bool staysOpen)
+    {
+        popup.Placement = placement;
+        popup.StaysOpen = staysOpen;
+        popup.AllowsTransparency = true;
+        if (popup.Child is Border inner)
+        {
+            inner.SetResourceReference(Border.BackgroundProperty, "WindowBackground");
+            inner.CornerRadius = new CornerRadius(10);
+            inner.Padding = new Thickness(4);
+        }
     }
 }

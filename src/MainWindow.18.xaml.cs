@@ -111,6 +111,14 @@ namespace CysaTra
         private double _ghostBaseLeft;
         private double _ghostBaseTop;
 
+        // Window core
+        private bool _animating = false;
+        private bool _isManuallyMaximized = false;
+        private bool _replaceRowOpen = false;
+        private NoteSortOrder _sortOrder = NoteSortOrder.ModifiedDesc;
+        private System.IO.FileSystemWatcher? _suiteWatcher = null;
+        private readonly DispatcherTimer _historySnapshotTimer;
+
         // Image tools
         private Image? _imageToolsTarget = null;
         private Popup?  _imageToolsPopup  = null;

@@ -383,6 +383,10 @@ namespace CysaTra
             // During a morph, state changes are ignored, so only the animation and its completion
             // handler set the chrome and flags.
             if (_animating) return;
+            // Minimizing, and coming back from it to an animated maximize (which keeps the state
+            // Normal at work-area bounds), leave the flags, saved bounds and chrome as they are.
+            if (WindowState == WindowState.Minimized) return;
+            if (WindowState == WindowState.Normal && _isManuallyMaximized && !_normalBounds.IsEmpty) return;
             bool showMax = WindowState == WindowState.Maximized;
             
             if (showMax)

@@ -143,14 +143,6 @@ public partial class MainWindow : Window
         ApplyWindowsAccentColors();
         WatchSystemTheme();
 
-        // Publishes this app's StoragePath to the shared suite config under "notes", then watches
-        // that config for changes.
-        DordeDor.DordeDorConfig.Update("notes", d => d.NotesDataPath = StoragePath);
-
-        _suiteWatcher = DordeDor.DordeDorConfig.CreateWatcher("notes", OnSuiteConfigChanged);
-
-        CheckPendingNoteOpen();
-
         // Paste handler: insert rich content (RTF, XAML, text) intact
         var pasteBinding = new CommandBinding(ApplicationCommands.Paste, (_, e) =>
         {
@@ -271,7 +263,17 @@ public partial class MainWindow : Window
         // in _notes.
         Load();
         ApplyButtonLayout();
+        UpdateSortButtonIcon();
         SelectNote(_notes[0]);
+
+        // After Load, so a custom storage folder is known and a requested note can be found.
+        // Publishes this app's StoragePath to the shared suite config under "notes", then watches
+        // that config for changes.
+        DordeDor.DordeDorConfig.Update("notes", d => d.NotesDataPath = StoragePath);
+
+        _suiteWatcher = DordeDor.DordeDorConfig.CreateWatcher("notes", OnSuiteConfigChanged);
+
+        CheckPendingNoteOpen();
 
         // Deselect all notes when clicking empty space in the NotesListPanel
         NotesListPanel.MouseLeftButtonDown += (_, me) =>
