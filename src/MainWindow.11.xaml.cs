@@ -6,9 +6,11 @@
  * _customStoragePath rather than being patched in place. The Storage tab reads and changes
  * _customStoragePath, copies the data file when the folder changes, and calls Persist after every
  * change to notes or location. Buttons are Borders with scale animations, made by one shared
- * helper.
+ * helper. The Themes tab lists the three themes (Accent, Monochrome, Custom) that ApplyTheme
+ * knows; the Custom one opens the custom colour popup run by the closure class de.
  */
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -20,6 +22,9 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using PdfSharp.Drawing;
+using PdfSharp.Fonts;
+using PdfSharp.Pdf;
 
 namespace CysaTra;
 
@@ -206,6 +211,194 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Applies a theme by name: "monochrome" and "custom" (the accent _customThemeColor) are
+    /// fixed palettes, and anything else follows the Windows accent colour.
+    /// </summary>
+    private void ApplyTheme(string theme)
+    {
+        switch (theme)
+        {
+            case "monochrome": ApplyMonochromeTheme(); break;
+            case "custom":     SetAccentColors(_customThemeColor); break;
+            default:           ApplyWindowsAccentColors(); break;
+        }
+    }
+
+    /// <summary>
+    /// One card per theme, in the style of the sidebar cards, with _currentTheme selected.
+    /// Choosing a card sets _currentTheme, applies and saves it and rebuilds the panel; the Custom
+    /// card then opens the custom colour popup, whose handlers live in the closure class de.
+    /// </summary>
+    private void BuildThemesTab()
+    {
+        var ff = new FontFamily("Segoe UI Variable Text, Segoe UI");
+        var primaryText = (SolidColorBrush)Resources["PrimaryText"];
+        var subtleText = (SolidColorBrush)Resources["SubtleText"];
+        AddSettingsSectionLabel("THEME", ff, subtleText);
+
+        var themes = new[]
+        {
+            ("accent",     "Accent",     "Follows your Windows accent color"),
+            ("monochrome", "Monochrome", "Greys with a near-black accent"),
+            ("custom",     "Custom",     "An accent color of your own"),
+        };
+        foreach (var (themeId, label, description) in themes)
+        {
+            bool isSelected = themeId == _currentTheme;
+            var st = new ScaleTransform(1.0, 1.0);
+            var card = new Border
+            {
+                CornerRadius = new CornerRadius(14),
+                Padding = new Thickness(14, 11, 14, 11),
+                Margin = new Thickness(0, 0, 0, 5),
+                Background = isSelected
+                    ? new SolidColorBrush(((SolidColorBrush)Resources["NoteCardSelectedBackground"]).Color)
+                    : Brushes.Transparent,
+                Cursor = Cursors.Hand,
+                RenderTransformOrigin = new Point(0.5, 0.5),
+                RenderTransform = st
+            };
+            var inner = new StackPanel();
+            inner.Children.Add(new TextBlock
+            {
+                Text = label, FontFamily = ff, FontSize = 13,
+                FontWeight = isSelected ? FontWeights.SemiBold : FontWeights.Normal,
+                Foreground = isSelected ? new SolidColorBrush(Colors.White) : primaryText
+            });
+            inner.Children.Add(new TextBlock
+            {
+                Text = description, FontFamily = ff, FontSize = 11, TextWrapping = TextWrapping.Wrap,
+                Foreground = isSelected ? new SolidColorBrush(Colors.White) : subtleText
+            });
+            card.Child = inner;
+
+            card.MouseEnter += (_, _) =>
+            {
+                if (themeId != _currentTheme)
+                    card.Background = new SolidColorBrush(((SolidColorBrush)Resources["NoteCardHover"]).Color);
+                AnimateScale(st, 0.985, new Duration(TimeSpan.FromMilliseconds(180)));
+            };
+            card.MouseLeave += (_, _) =>
+            {
+                if (themeId != _currentTheme)
+                    card.Background = Brushes.Transparent;
+                AnimateScale(st, 1.0, new Duration(TimeSpan.FromMilliseconds(220)));
+            };
+            card.PreviewMouseLeftButtonDown += (_, _) =>
+                AnimateScale(st, 0.95, new Duration(TimeSpan.FromMilliseconds(70)));
+            card.MouseLeftButtonDown += (_, ev) =>
+            {
+                ev.Handled = true;
+                _currentTheme = themeId;
+                ApplyTheme(themeId);
+                Persist();
+                // The rebuild repaints the cards with the new theme's colours.
+                BuildSettingsPanel();
+                if (themeId == "custom") OpenCustomColorPopup();
+            };
+            SettingsContent.Children.Add(card);
+        }
+
+        // The custom colour popup: saved colours, a hex box with preview and Save (Enter saves
+        // too). de applies the colour as the custom theme, saves it and closes _customColorPopup.
+        void OpenCustomColorPopup()
+        {
+            var d = new de { xz = this, accentColor = ((SolidColorBrush)Resources["AccentBrush"]).Color };
+            d.swatches = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+            d.hexPreview = new Border
+            {
+                Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(50, 0, 0, 0)),
+                BorderThickness = new Thickness(1.5),
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 6, 0)
+            };
+            d.hexBox = new TextBox
+            {
+                Width = 80, MaxLength = 6, CharacterCasing = CharacterCasing.Upper,
+                FontFamily = ff, FontSize = 12, Foreground = primaryText,
+                Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+                Padding = new Thickness(6, 4, 6, 4),
+                VerticalContentAlignment = VerticalAlignment.Center
+            };
+            d.hexBox.TextChanged += d.yf;
+            d.hexBox.KeyDown += d.ym;
+            d.hexBox.Text = $"{_customThemeColor.R:X2}{_customThemeColor.G:X2}{_customThemeColor.B:X2}";
+            d.saveBtnSt = new ScaleTransform(1, 1);
+            var saveBtn = new Border
+            {
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(12, 5, 12, 5),
+                Cursor = Cursors.Hand,
+                VerticalAlignment = VerticalAlignment.Center,
+                Background = new SolidColorBrush(d.accentColor),
+                Child = new TextBlock { Text = "Save", FontFamily = ff, FontSize = 11, Foreground = Brushes.White },
+                RenderTransformOrigin = new Point(0.5, 0.5),
+                RenderTransform = d.saveBtnSt
+            };
+            saveBtn.MouseEnter += d.yg;
+            saveBtn.MouseLeave += d.yh;
+            saveBtn.PreviewMouseLeftButtonDown += d.yi;
+            saveBtn.PreviewMouseLeftButtonUp += d.yj;
+            saveBtn.MouseLeftButtonDown += d.yl;
+
+            var hexRow = new StackPanel { Orientation = Orientation.Horizontal };
+            hexRow.Children.Add(d.hexPreview);
+            hexRow.Children.Add(new TextBlock
+            {
+                Text = "#", FontFamily = ff, FontSize = 12, FontWeight = FontWeights.SemiBold,
+                Foreground = subtleText, VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 2, 0)
+            });
+            hexRow.Children.Add(new Border
+            {
+                CornerRadius = new CornerRadius(12),
+                Background = (SolidColorBrush)Resources["PillBackground"],
+                Child = d.hexBox,
+                Margin = new Thickness(0, 0, 6, 0)
+            });
+            hexRow.Children.Add(saveBtn);
+
+            var panel = new StackPanel();
+            panel.Children.Add(new TextBlock
+            {
+                Text = "Custom color", FontFamily = ff, FontSize = 12, FontWeight = FontWeights.SemiBold,
+                Foreground = primaryText, Margin = new Thickness(0, 0, 0, 10)
+            });
+            panel.Children.Add(d.swatches);
+            panel.Children.Add(hexRow);
+            d.yc();
+
+            // StaysOpen: an outside click closes it through CloseCustomColorPopupIfClickedOutside.
+            _customColorPopup = new Popup
+            {
+                PlacementTarget = SettingsContent,
+                Placement = PlacementMode.MousePoint,
+                AllowsTransparency = true,
+                StaysOpen = true,
+                PopupAnimation = PopupAnimation.Fade,
+                Child = new Border
+                {
+                    Margin = new Thickness(16, 8, 16, 20),
+                    CornerRadius = new CornerRadius(16),
+                    Padding = new Thickness(16, 14, 16, 14),
+                    Background = (Brush)Resources["WindowBackground"],
+                    Child = panel,
+                    Effect = new System.Windows.Media.Effects.DropShadowEffect
+                    {
+                        BlurRadius = 24, ShadowDepth = 4, Direction = 270,
+                        Color = Colors.Black, Opacity = 0.10
+                    }
+                }
+            };
+            // Once it closes (after a save too), the panel is rebuilt in the current colours.
+            _customColorPopup.Closed += (_, _) => { if (_settingsOpen) BuildSettingsPanel(); };
+            _customColorPopup.IsOpen = true;
+            d.hexBox.Focus();
+        }
+    }
+
+    /// <summary>
     /// Lays out three sections: the data folder with change and reset, PDF export, and the delete
     /// and restore actions. Every action that changes state ends by rebuilding the panel.
     /// </summary>
@@ -321,8 +514,10 @@ public partial class MainWindow : Window
                 // folder is overwritten.
                 if (!string.Equals(oldFile, newFile, StringComparison.OrdinalIgnoreCase) && File.Exists(oldFile))
                     File.Copy(oldFile, newFile, overwrite: true);
-                // Persist runs after the copy, so the saved state follows the new location.
+                // Persist runs after the copy, so the saved state follows the new location, and
+                // the suite file names the new data file.
                 Persist();
+                DordeDor.DordeDorConfig.Update("notes", d => d.NotesDataPath = StoragePath);
                 ShowQuickToast("Storage location updated ✓", 1000);
             }
             catch (Exception ex)
@@ -361,6 +556,7 @@ public partial class MainWindow : Window
                         File.Copy(oldFile, newFile, overwrite: true);
                     }
                     Persist();
+                    DordeDor.DordeDorConfig.Update("notes", d => d.NotesDataPath = StoragePath);
                     ShowQuickToast("Restored default location ✓", 1000);
                 }
                 catch { }
@@ -479,6 +675,81 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Asks for a folder and writes one PDF per note into it, named after the note's title, with
+    /// the title and the note's plain text, then shows a toast.
+    /// </summary>
+    private void ExportNotesToPdf(IReadOnlyList<Note> notes)
+    {
+        var dlg = new System.Windows.Forms.FolderBrowserDialog
+        {
+            Description = notes.Count == 1 ? "Choose a folder for the PDF" : "Choose a folder for the PDF files",
+            UseDescriptionForTitle = true
+        };
+        if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+        try
+        {
+            // The Core build of PDFsharp takes its fonts (Arial here) from Windows only when asked.
+            GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+            var titleFont = new XFont("Arial", 18, XFontStyleEx.Bold);
+            var bodyFont = new XFont("Arial", 11);
+            var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var note in notes)
+            {
+                string title = string.IsNullOrWhiteSpace(note.Title) ? "Untitled" : note.Title;
+                string name = string.Concat(title.Split(Path.GetInvalidFileNameChars())).Trim();
+                if (name.Length == 0) name = "Untitled";
+                string fileName = name;
+                for (int i = 2; !usedNames.Add(fileName); i++) fileName = $"{name} ({i})";
+
+                using var doc = new PdfDocument();
+                doc.Info.Title = title;
+                const double margin = 50, lineHeight = 16;
+                var page = doc.AddPage();
+                var gfx = XGraphics.FromPdfPage(page);
+                double width = page.Width.Point - 2 * margin;
+                gfx.DrawString(title, titleFont, XBrushes.Black, new XRect(margin, margin, width, 30), XStringFormats.TopLeft);
+                double y = margin + 36;
+                // Each text line is word-wrapped to the page width; a full page starts a new one.
+                foreach (var textLine in PlainText(note.Content).Replace("\r\n", "\n").Split('\n'))
+                {
+                    var lines = new List<string>();
+                    string current = "";
+                    foreach (var word in textLine.Split(' '))
+                    {
+                        string candidate = current.Length == 0 ? word : current + " " + word;
+                        if (current.Length > 0 && gfx.MeasureString(candidate, bodyFont).Width > width)
+                        {
+                            lines.Add(current);
+                            current = word;
+                        }
+                        else current = candidate;
+                    }
+                    lines.Add(current);
+                    foreach (var line in lines)
+                    {
+                        if (y + lineHeight > page.Height.Point - margin)
+                        {
+                            gfx.Dispose();
+                            page = doc.AddPage();
+                            gfx = XGraphics.FromPdfPage(page);
+                            y = margin;
+                        }
+                        gfx.DrawString(line, bodyFont, XBrushes.Black, margin, y, XStringFormats.TopLeft);
+                        y += lineHeight;
+                    }
+                }
+                gfx.Dispose();
+                doc.Save(Path.Combine(dlg.SelectedPath, fileName + ".pdf"));
+            }
+            ShowQuickToast(notes.Count == 1 ? "Exported PDF ✓" : $"Exported {notes.Count} PDFs ✓", 1000);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Could not export PDF:\n{ex.Message}", "CysaTra", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
+    /// <summary>
     /// Builds a pill-shaped button as a Border with a label and a hover and press scale animation.
     /// Callers attach the click handler.
     /// </summary>
@@ -538,5 +809,57 @@ public partial class MainWindow : Window
         btn.PreviewMouseLeftButtonUp += (_, _) => AnimateScale(st, 1.0, new Duration(TimeSpan.FromMilliseconds(80)), 1.06, 60);
 
         return btn;
+    }
+
+    /// <summary>
+    /// Adds an upper-case section heading to the settings content.
+    /// </summary>
+    private void AddSettingsSectionLabel(string text, FontFamily ff, Brush fg)
+    {
+        SettingsContent.Children.Add(new TextBlock
+        {
+            Text = text, FontFamily = ff, FontSize = 10, FontWeight = FontWeights.SemiBold,
+            Foreground = fg, Margin = new Thickness(0, 0, 0, 8)
+        });
+    }
+
+    /// <summary>
+    /// A card like the path card, with an icon, a title, a description and a button on the right
+    /// that runs onClick.
+    /// </summary>
+    private UIElement MakeStorageDangerCard(string iconPath, string title, string description, string buttonLabel,
+        FontFamily ff, SolidColorBrush primaryText, SolidColorBrush subtleText, Action onClick)
+    {
+        var grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.Children.Add(new System.Windows.Shapes.Path
+        {
+            Data = Geometry.Parse(iconPath),
+            Stroke = subtleText, StrokeThickness = 1.6, Fill = Brushes.Transparent,
+            StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round,
+            Width = 18, Height = 18, Stretch = Stretch.Uniform,
+            Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center
+        });
+        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+        text.Children.Add(new TextBlock { Text = title, FontFamily = ff, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = primaryText });
+        text.Children.Add(new TextBlock { Text = description, FontFamily = ff, FontSize = 11, Foreground = subtleText, TextWrapping = TextWrapping.Wrap });
+        Grid.SetColumn(text, 1);
+        grid.Children.Add(text);
+        var btn = MakeStorageActionButton(buttonLabel, Colors.Transparent, primaryText.Color, ff, subtleText.Color);
+        btn.VerticalAlignment = VerticalAlignment.Center;
+        btn.MouseLeftButtonDown += (_, me) => { me.Handled = true; onClick(); };
+        Grid.SetColumn(btn, 2);
+        grid.Children.Add(btn);
+
+        return new Border
+        {
+            CornerRadius = new CornerRadius(12),
+            Padding = new Thickness(14, 11, 14, 11),
+            Margin = new Thickness(0, 0, 0, 10),
+            Background = new SolidColorBrush(((SolidColorBrush)Resources["NoteCardBackground"]).Color),
+            Child = grid
+        };
     }
 }

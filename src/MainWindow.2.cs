@@ -8,6 +8,8 @@
  * parents, while buttons and swatches share AnimateScale-driven scale feedback.
  */
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -91,7 +93,7 @@ namespace CysaTra
             {
                 summaryStack.Children.Add(new TextBlock
                 {
-                    Text = category.Name,
+                    Text = category.Family,
                     FontFamily = ff, FontSize = 10,
                     FontWeight = FontWeights.SemiBold,
                     Foreground = subtleText,
@@ -346,6 +348,23 @@ namespace CysaTra
             var pillBg = (SolidColorBrush)resources["PillBackground"];
             var dividerColor = (SolidColorBrush)resources["DividerColor"];
 
+            // A pick colours the selection and the toolbar swatch and leaves the popup open.
+            // Highlights use alpha 100 (the swatch 120), as in the slash picker. null clears the
+            // highlight or gives the text the default PrimaryText colour.
+            void applyToolbarColor(Color? picked)
+            {
+                var c = picked ?? (isHighlight ? Colors.Transparent : primaryText.Color);
+                if (isHighlight)
+                {
+                    ApplyBackground(Color.FromArgb(Math.Min(c.A, (byte)100), c.R, c.G, c.B));
+                    HighlightSwatchBrush.Color = Color.FromArgb(Math.Min(c.A, (byte)120), c.R, c.G, c.B);
+                }
+                else
+                {
+                    ApplyForeground(c);
+                    TextColorSwatchBrush.Color = c;
+                }
+            }
 
             // Title
             stack.Children.Add(new TextBlock
@@ -359,12 +378,30 @@ namespace CysaTra
             });
 
             var paletteStack = new StackPanel();
+            // Saved custom colours come first, newest first; a right-click removes one.
+            var customSwatches = new WrapPanel();
+            paletteStack.Children.Add(customSwatches);
+            void RefreshCustomSwatches()
+            {
+                customSwatches.Children.Clear();
+                foreach (var (hex, c) in LoadCustomColors())
+                {
+                    var sw = MakeSwatch(c, hex + " (Right-click to delete)", x => applyToolbarColor(x), accentColor);
+                    sw.MouseRightButtonDown += (_, me) =>
+                    {
+                        me.Handled = true;
+                        SaveCustomColors(LoadCustomColors().Where(x => x.Hex != hex));
+                        RefreshCustomSwatches();
+                    };
+                    customSwatches.Children.Add(sw);
+                }
+            }
 
             foreach (var category in SharedPalettes)
             {
                 paletteStack.Children.Add(new TextBlock
                 {
-                    Text = category.Name,
+                    Text = category.Family,
                     FontFamily = ff,
                     FontSize = 10,
                     FontWeight = FontWeights.SemiBold,
@@ -377,7 +414,7 @@ namespace CysaTra
                     // Swatches here show the colour name as a tooltip and, unlike the modal
                     // dialog, leave the popup open after applying.
                     wrap.Children.Add(MakeSwatch(c, colorName,
-                        applyToolbarColor, accentColor));
+                        x => applyToolbarColor(x), accentColor));
                 }
                 paletteStack.Children.Add(wrap);
             }
@@ -497,11 +534,11 @@ namespace CysaTra
             saveBtn.MouseLeave += (_, _) => AnimateScale(saveBtnSt, 1.00, new Duration(TimeSpan.FromMilliseconds(200)), 0, 0);
             saveBtn.PreviewMouseLeftButtonDown += (_, _) => AnimateScale(saveBtnSt, 0.92, new Duration(TimeSpan.FromMilliseconds(70)), 0, 0);
             saveBtn.PreviewMouseLeftButtonUp += (_, _) => AnimateScale(saveBtnSt, 1.0, new Duration(TimeSpan.FromMilliseconds(80)), 1.08, 60);
-            // Save fires on press. Text that is not exactly six hex digits after trimming,
+            // Save fires on press or Enter. Text that is not exactly six hex digits after trimming,
             // including text with a '#', returns without saving. A valid colour is stored with
             // AddCustomColor, the swatches are refreshed so it appears, and then it is applied
             // through applyToolbarColor.
-            saveBtn.MouseLeftButtonDown += (_, _) =>
+            void SaveHex()
             {
                 var hex = hexBox.Text.Trim().ToUpperInvariant();
                 if (hex.Length != 6 || !uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out uint argb)) return;
@@ -509,10 +546,12 @@ namespace CysaTra
                 AddCustomColor(c);
                 RefreshCustomSwatches();
                 applyToolbarColor(c);
-            };
+            }
+            saveBtn.MouseLeftButtonDown += (_, _) => SaveHex();
+            // Enter in the hex box saves too, like the slash picker's.
             hexBox.KeyDown += (_, ke) =>
             {
-                if (ke.Key == Key.Return) saveBtn.GetType();
+                if (ke.Key == Key.Return) { SaveHex(); ke.Handled = true; }
             };
 
             // Left to right, the row shows the preview circle, the '#', the input box and Save.
@@ -604,6 +643,37 @@ namespace CysaTra
             return swatch;
         }
 
+        // ── Saved custom colours ─────────────────────────────────────────
+        // _customColors holds upper-case six-digit hex without '#', newest first, at most 20;
+        // the pickers see them as ("#RRGGBB", Color) pairs. Entries that do not parse are skipped.
+        private List<(string Hex, Color Color)> LoadCustomColors()
+        {
+            var list = new List<(string Hex, Color Color)>();
+            foreach (var h in _customColors)
+                try { list.Add(("#" + h, (Color)ColorConverter.ConvertFromString("#" + h))); } catch { }
+            return list;
+        }
+
+        private void SaveCustomColors(IEnumerable<(string Hex, Color Color)> colors)
+        {
+            var hexes = colors.Select(x => x.Hex.TrimStart('#').ToUpperInvariant()).Distinct().Take(20).ToList();
+            _customColors.Clear();
+            _customColors.AddRange(hexes);
+            Persist();
+        }
+
+        private void AddCustomColor(Color c) =>
+            SaveCustomColors(LoadCustomColors().Prepend(($"#{c.R:X2}{c.G:X2}{c.B:X2}", c)));
+
+        /// <summary>
+        /// Closes the custom theme colour popup unless the press landed inside it.
+        /// </summary>
+        private void CloseCustomColorPopupIfClickedOutside(DependencyObject? src)
+        {
+            if (_customColorPopup is { IsOpen: true } p && (src == null || p.Child == null || !IsDescendantOf(src, p.Child)))
+                p.IsOpen = false;
+        }
+
         /// <summary>
         /// Marks the press handled, then toggles: an open text popup just closes. Otherwise the
         /// highlight popup is closed so that only one colour popup shows at a time, then the
@@ -639,5 +709,22 @@ namespace CysaTra
         }
 
         private void TextColor_Click(object sender, MouseButtonEventArgs e) { }
+
+        /// <summary>
+        /// Press spring for rows that are not buttons (the sort popup's rows), like the other
+        /// Attach* helpers: a shrink on press and a small overshoot back to 1.0 on release.
+        /// </summary>
+        private static class WindowsEffect
+        {
+            internal static void Attach(FrameworkElement row)
+            {
+                var st = new ScaleTransform(1.0, 1.0);
+                row.RenderTransform = st;
+                row.RenderTransformOrigin = new Point(0.5, 0.5);
+                row.PreviewMouseLeftButtonDown += (_, _) => AnimateScale(st, 0.96, new Duration(TimeSpan.FromMilliseconds(70)));
+                row.PreviewMouseLeftButtonUp   += (_, _) => AnimateScale(st, 1.0,  new Duration(TimeSpan.FromMilliseconds(60)), overshoot: 1.02, overshootDelay: 55);
+                row.MouseLeave                 += (_, _) => AnimateScale(st, 1.0,  new Duration(TimeSpan.FromMilliseconds(200)));
+            }
+        }
     }
 }

@@ -30,6 +30,12 @@ namespace CysaTra
 {
     public partial class MainWindow : Window
     {
+        // Image toolbar buttons and its shared hide callbacks (set by EnsureImageToolsPopup), and
+        // the hover hide timer of ScheduleImageHide.
+        private Button? _imageToolsWrapBtn, _imageToolsRoundBtn, _imageToolsShadowBtn, _imageToolsDeleteBtn;
+        private Action? _imageToolsScheduleHide, _imageToolsCancelHide;
+        private DispatcherTimer? _imageHideTimer;
+
         /// <summary>
         /// Builds the toolbar popup once. Every later call returns at the first check, because
         /// _imageToolsPopup is assigned only at the very end, after the buttons, the hide timer and
@@ -314,9 +320,9 @@ namespace CysaTra
                 sizeLabel.Text = w > 0 && h > 0 ? $"{(int)w}×{(int)h}" : "";
             }
 
-            // FindPath gives the button's icon path, and the block is skipped when none is
+            // GetButtonIconPath gives the button's icon path, and the block is skipped when none is
             // returned. The tooltip names the action the next click will take.
-            if (FindPath(_imageToolsWrapBtn) is { } p1)
+            if (GetButtonIconPath(_imageToolsWrapBtn!) is { } p1)
             {
                 bool isWrapped = IsImageWrapped(img);
                 p1.Data = Geometry.Parse(isWrapped
@@ -325,7 +331,7 @@ namespace CysaTra
                 _imageToolsWrapBtn!.ToolTip = isWrapped ? "Remove text wrap" : "Wrap text around image";
             }
 
-            if (FindPath(_imageToolsRoundBtn) is { } p2)
+            if (GetButtonIconPath(_imageToolsRoundBtn!) is { } p2)
             {
                 // A radius above zero counts as rounded. ToggleImageRounded uses 16 for on and 0
                 // for off.
@@ -336,7 +342,7 @@ namespace CysaTra
                 _imageToolsRoundBtn!.ToolTip = isRounded ? "Remove rounded corners" : "Round corners";
             }
 
-            if (FindPath(_imageToolsShadowBtn) is { } p3)
+            if (GetButtonIconPath(_imageToolsShadowBtn!) is { } p3)
             {
                 // The shadow icon keeps its shape and only changes colour: accent when on, primary
                 // text when off. Each brush is a new copy of the resource's colour.
@@ -783,6 +789,12 @@ namespace CysaTra
             };
             _imageHideTimer.Start();
         }
+
+        // Wired flag and corner radius of an image, stored as attached properties
+        private static bool GetTelvatorImageWired(DependencyObject d) => (bool)d.GetValue(TelvatorImageWiredProperty);
+        private static void SetTelvatorImageWired(DependencyObject d, bool v) => d.SetValue(TelvatorImageWiredProperty, v);
+        private static double GetTelvatorImageCornerRadius(DependencyObject d) => (double)d.GetValue(TelvatorImageCornerRadiusProperty);
+        private static void SetTelvatorImageCornerRadius(DependencyObject d, double v) => d.SetValue(TelvatorImageCornerRadiusProperty, v);
 
         // Drop shadow state stored as attached property
         private static bool GetTelvatorImageShadow(DependencyObject d) => (bool)d.GetValue(TelvatorImageShadowProperty);

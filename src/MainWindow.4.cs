@@ -214,9 +214,9 @@ namespace CysaTra
 
         void OpenSlashColorPicker(bool isHighlight)
         {
-            // The slash popup is closed with its original text restored before the picker opens,
-            // so the typed command is not left in the note.
-            CloseSlashPopup(restoreOriginalText: true);
+            // The slash popup is closed before the picker opens. Its "/query" text is left alone:
+            // the slash command that opened the picker has already removed it.
+            CloseSlashPopup(deleteSlash: false);
 
             // A borderless, transparent, owned and topmost window sized to its content. It is
             // shown modally at the end, so this method returns only after the picker closes.
@@ -464,11 +464,12 @@ namespace CysaTra
             resetSwatch.MouseLeave += (s, e) => { SpringTo(slashResetSt, 1.00); ((Border)s).Background = (SolidColorBrush)popup.Resources["PillBackground"]; };
             resetSwatch.PreviewMouseLeftButtonDown += (s, e) => SpringTo(slashResetSt, 0.93);
             resetSwatch.PreviewMouseLeftButtonUp += (s, e) => SpringTo(slashResetSt, 1.00);
-            // Reset sends Transparent when picking a highlight and White when picking a text
-            // color, through the same ApplySlashColor path as the swatches.
+            // Reset sends Transparent (which clears) when picking a highlight and the PrimaryText
+            // colour when picking a text color, through the same ApplySlashColor path as the
+            // swatches.
             resetSwatch.MouseLeftButtonDown += (s, e) =>
             {
-                ApplySlashColor(isHighlight ? Colors.Transparent : Colors.White, isHighlight, popup, ref closing);
+                ApplySlashColor(isHighlight ? Colors.Transparent : ((SolidColorBrush)popup.Resources["PrimaryText"]).Color, isHighlight, popup, ref closing);
                 e.Handled = true;
             };
             panel.Children.Add(resetSwatch);
@@ -484,14 +485,15 @@ namespace CysaTra
 
             var idleClose = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
             bool everHovered = false;
+            // Leaving the picker after having been over it starts a 500 ms check; the picker
+            // closes then unless the pointer came back.
             idleClose.Tick += (s, e) =>
             {
                 idleClose.Stop();
-                if (!everHovered && !popup.IsMouseOver)
-                    CloseSlashPopup(restoreOriginalText: true);
+                if (!closing && !outerBorder.IsMouseOver) { closing = true; popup.Close(); }
             };
             outerBorder.MouseEnter += (s, e) => { everHovered = true; idleClose.Stop(); };
-            outerBorder.MouseLeave += (s, e) => everHovered = true;
+            outerBorder.MouseLeave += (s, e) => { if (everHovered && !closing) idleClose.Start(); };
 
             // When the picker closes while closing is set, the caret collapses to the start of the
             // selection, so the colored text is no longer shown selected.
@@ -513,6 +515,36 @@ namespace CysaTra
             // modal loop.
             popup.ShowDialog();
         }
+
+        /// <summary>
+        /// Applies a picked colour to the editor selection and closes the picker once: closing is
+        /// shared with the picker's other close paths. Highlights use alpha 100 (the toolbar
+        /// swatch 120), so text under them stays readable; a transparent colour clears them.
+        /// </summary>
+        void ApplySlashColor(Color sc, bool isHighlight, Window popup, ref bool closing)
+        {
+            if (closing) return;
+            closing = true;
+            NoteContentBox.Focus();
+            if (isHighlight)
+            {
+                NoteContentBox.Selection.ApplyPropertyValue(TextElement.BackgroundProperty,
+                    new SolidColorBrush(Color.FromArgb(Math.Min(sc.A, (byte)100), sc.R, sc.G, sc.B)));
+                HighlightSwatchBrush.Color = Color.FromArgb(Math.Min(sc.A, (byte)120), sc.R, sc.G, sc.B);
+            }
+            else
+            {
+                NoteContentBox.Selection.ApplyPropertyValue(TextElement.ForegroundProperty, new SolidColorBrush(sc));
+                TextColorSwatchBrush.Color = sc;
+            }
+            popup.Close();
+        }
+
+        /// <summary>
+        /// Springs a button's scale to the given value over 160 ms.
+        /// </summary>
+        static void SpringTo(ScaleTransform st, double to) =>
+            AnimateScale(st, to, new Duration(TimeSpan.FromMilliseconds(160)));
 
         // ── Detached block inserts ────────────────────────────────────────────
 
@@ -692,7 +724,7 @@ namespace CysaTra
                 if (e.Key == Key.Down) { MovePopupSelection(1); e.Handled = true; return; }
                 if (e.Key == Key.Up) { MovePopupSelection(-1); e.Handled = true; return; }
                 if (e.Key == Key.Tab || e.Key == Key.Enter) { CommitSlashSelection(); e.Handled = true; return; }
-                if (e.Key == Key.Escape) { CloseSlashPopup(restoreOriginalText: true); e.Handled = true; return; }
+                if (e.Key == Key.Escape) { CloseSlashPopup(deleteSlash: true); e.Handled = true; return; }
             }
             // The slash popup is checked first, so if both flags are set, its keys win.
             if (_noteLinkActive)
@@ -700,7 +732,7 @@ namespace CysaTra
                 if (e.Key == Key.Down) { MovePopupSelection(1); e.Handled = true; return; }
                 if (e.Key == Key.Up) { MovePopupSelection(-1); e.Handled = true; return; }
                 if (e.Key == Key.Tab || e.Key == Key.Enter) { CommitNoteLinkSelection(); e.Handled = true; return; }
-                if (e.Key == Key.Escape) { CloseNoteLinkPopup(restoreOriginalText: true); e.Handled = true; return; }
+                if (e.Key == Key.Escape) { CloseNoteLinkPopup(deleteTrigger: true); e.Handled = true; return; }
             }
 
             // Markdown shortcuts on Space

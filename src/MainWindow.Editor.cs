@@ -126,6 +126,12 @@ public partial class MainWindow
     // Also refresh highlight when the editor gets focus
     private void NoteContentBox_GotFocus(object sender, RoutedEventArgs e) => UpdateToolbarHighlight();
 
+    // Momentum wheel scrolling: the cached inner ScrollViewer, the remaining velocity and the
+    // frame timer that spends it.
+    private ScrollViewer? _editorScrollViewer;
+    private double _scrollVelocity;
+    private System.Windows.Threading.DispatcherTimer? _scrollTimer;
+
     private ScrollViewer? GetEditorScrollViewer()
     {
         // The first ScrollViewer found inside the editor is cached in _editorScrollViewer, and
@@ -250,7 +256,7 @@ public partial class MainWindow
         string? lastCat = null;
         StackPanel? currentPill = null;
         // pillIndex counts across all categories, so each row's index is its position in the whole
-        // menu. isFirst is true only for the very first command.
+        // menu. Only the very first command is built selected.
         int pillIndex = 0;
 
         foreach (var cmd in filtered)
@@ -289,7 +295,7 @@ public partial class MainWindow
 
             // currentPill is never null here, because the first command always differs from the
             // initial null lastCat and so creates a pill.
-            currentPill!.Children.Add(MakeContextMenuRow(cmd, pillIndex, isFirst: pillIndex == 0));
+            currentPill!.Children.Add(MakeContextMenuRow(cmd, pillIndex, selected: pillIndex == 0));
             pillIndex++;
         }
 

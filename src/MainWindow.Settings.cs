@@ -279,8 +279,9 @@ public partial class MainWindow
             saveBtn.MouseLeave += (_, _) => AnimateScale(saveSt, 1.0, new Duration(TimeSpan.FromMilliseconds(200)));
             saveBtn.PreviewMouseLeftButtonDown += (_, _) => AnimateScale(saveSt, 0.98, new Duration(TimeSpan.FromMilliseconds(80)));
             // date.Value is always set here because this whole block runs only when date.HasValue.
-            // The click hands the day and the current title text to SendEventToCalendar.
-            saveBtn.MouseLeftButtonDown += (_, _) => SendEventToCalendar(date.Value, titleBox.Text);
+            // The click hands the day, the current title text and the note's id to
+            // SendEventToCalendar.
+            saveBtn.MouseLeftButtonDown += (_, _) => SendEventToCalendar(date.Value, titleBox.Text, note?.Id);
             Grid.SetColumn(saveBtn, 0);
 
             // "Open TelvatorCalendar" — tinted subtle with hover/press scale
@@ -562,11 +563,13 @@ public partial class MainWindow
 
     private void BtnScanDates_Click(object sender, RoutedEventArgs e)
     {
-        // Passing false asks InsertDateChipsInDocument for its non-forced scan.
-        InsertDateChipsInDocument(forceFullScan: false);
+        // Passing false (not silent) lets InsertDateChipsInDocument show its toast.
+        InsertDateChipsInDocument(false);
     }
 
     // ===== Settings panel =====
+
+    private bool _settingsOpen;
 
     private void Settings_Click(object sender, RoutedEventArgs e)
     {

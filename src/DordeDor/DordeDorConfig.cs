@@ -151,10 +151,11 @@ namespace DordeDor
             // Creates the directory first, because FileSystemWatcher throws when its path does not
             // exist.
             Directory.CreateDirectory(SuiteDir);
-            // Watches only this exact file name and reacts only to size and last-write changes.
+            // Watches only this exact file name and reacts to size and last-write changes, and to
+            // file-name changes, because Write replaces the file by moving a temporary file over it.
             var watcher = new FileSystemWatcher(SuiteDir, "suite.json")
             {
-                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size,
+                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.FileName,
                 EnableRaisingEvents = true,
             };
 
@@ -193,10 +194,11 @@ namespace DordeDor
                 timer.Start();
             }
 
-            // Created and Changed share one handler. The returned watcher belongs to the caller
-            // and keeps raising events while EnableRaisingEvents is true.
+            // Created, Changed and Renamed (the move in Write) share one handler. The returned
+            // watcher belongs to the caller and keeps raising events while EnableRaisingEvents is true.
             watcher.Changed += Handler;
             watcher.Created += Handler;
+            watcher.Renamed += Handler;
             return watcher;
         }
     }
