@@ -143,8 +143,11 @@ namespace CysaTra
             scale.BeginAnimation(ScaleTransform.ScaleYProperty, spring.Clone());
         }
 
+        // Both clicks are marked handled, so the press does not go on to the window's drag
+        // handler, whose DragMove would throw on the window that has just closed.
         private void Cancel_Click(object sender, MouseButtonEventArgs e)
         {
+            e.Handled = true;
             Confirmed = false;
             Close();
         }
@@ -161,6 +164,7 @@ namespace CysaTra
 
         private void Delete_Click(object sender, MouseButtonEventArgs e)
         {
+            e.Handled = true;
             Confirmed = true;
             Close();
         }

@@ -140,8 +140,11 @@ public partial class FolderDeleteChoiceDialog : Window
         scale.BeginAnimation(ScaleTransform.ScaleYProperty, spring.Clone());
     }
 
+    // The three clicks are marked handled, so the press does not go on to the window's drag
+    // handler, whose DragMove would throw on the window that has just closed.
     private void Cancel_Click(object sender, MouseButtonEventArgs e)
     {
+        e.Handled = true;
         Choice = DeleteChoice.None;
         Close();
     }
@@ -160,6 +163,7 @@ public partial class FolderDeleteChoiceDialog : Window
 
     private void Keep_Click(object sender, MouseButtonEventArgs e)
     {
+        e.Handled = true;
         Choice = DeleteChoice.KeepNotes;
         Close();
     }
@@ -176,6 +180,7 @@ public partial class FolderDeleteChoiceDialog : Window
 
     private void DeleteAll_Click(object sender, MouseButtonEventArgs e)
     {
+        e.Handled = true;
         Choice = DeleteChoice.DeleteAll;
         Close();
     }

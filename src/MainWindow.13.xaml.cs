@@ -670,6 +670,8 @@ public partial class MainWindow
         popup = new Popup
         {
             PlacementTarget      = NoteContentBox,
+            // Below the hovered link itself, so the pointer can reach the actions in time.
+            PlacementRectangle   = anchor.ContentStart.GetCharacterRect(LogicalDirection.Forward),
             Placement            = PlacementMode.Bottom,
             VerticalOffset       = 4,
             AllowsTransparency   = true,

@@ -790,6 +790,7 @@ public partial class MainWindow : Window
         SearchPill.MouseLeave += SearchPill_MouseLeave;
         SearchPill.PreviewMouseLeftButtonDown += SearchPill_MouseDown;
         SearchPill.PreviewMouseLeftButtonUp += SearchPill_MouseUp;
+        SearchPill.MouseLeftButtonDown += Search_Click;
         SearchBox.TextChanged += SearchBox_TextChanged;
         SortButton.Click += SortNotes_Click;
         SelectionBannerClose.MouseLeftButtonDown += SelectionBannerClose_Click;

@@ -532,6 +532,18 @@ namespace CysaTra
                 // dragging the note.
                 me.Handled = true;
                 OpenFlowerPicker(note, badge);
+                // The picker's choices refresh only the header, so the badge takes the note's new
+                // flower when the picker closes (its card is not rebuilt while the picker is open).
+                EventHandler? closed = null;
+                closed = (_, _) =>
+                {
+                    FlowerEmojiPopup.Closed -= closed;
+                    var fresh = BuildFlowerBadge(note);
+                    var content = fresh.Child;
+                    fresh.Child = null;
+                    badge.Child = content;
+                };
+                FlowerEmojiPopup.Closed += closed;
             };
             return badge;
         }

@@ -241,8 +241,9 @@ namespace CysaTra
             outerGrid.Children.Add(favBtn);
 
             // Marking the right-click handled stops it from bubbling to containers that might open
-            // their own menu.
-            card.MouseRightButtonDown += (_, me) =>
+            // their own menu. The menu opens on the release, as a context menu does: the popup
+            // closes on a button release outside it, and it opens beside the pointer.
+            card.MouseRightButtonUp += (_, me) =>
             {
                 ShowNoteContextMenu(n);
                 me.Handled = true;

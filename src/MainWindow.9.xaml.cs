@@ -443,8 +443,11 @@ namespace CysaTra
                 var data = DordeDor.DordeDorConfig.Read();
                 var hint = data.PendingNoteOpen;
                 if (hint == null) return;
-                // A missing or unparsable request time drops the request.
-                if (!DateTime.TryParse(hint.RequestedAt, out DateTime reqAt)) return;
+                // A missing or unparsable request time drops the request. The time is read as UTC
+                // (the suite writes UtcNow in "o" form), so it compares with UtcNow below.
+                if (!DateTime.TryParse(hint.RequestedAt, null,
+                        System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
+                        out DateTime reqAt)) return;
                 // Requests older than 60 seconds are ignored and left in place; for example, one
                 // made 45 seconds ago is handled and one made 90 seconds ago is not.
                 if ((DateTime.UtcNow - reqAt).TotalSeconds > 60) return;

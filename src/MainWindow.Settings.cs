@@ -351,10 +351,13 @@ public partial class MainWindow
         // Both handlers are declared as null first so each lambda can refer to itself and to the
         // other when detaching from the window.
         EventHandler? deactivatedHandler = null;
-        // A left press anywhere in this window, seen in the tunnelling phase before any child
-        // handles it, closes the popup and removes both window-level handlers.
-        outsideClickHandler = (_, _) =>
+        // A left press anywhere in this window outside the popup, seen in the tunnelling phase
+        // before any child handles it, closes the popup and removes both window-level handlers.
+        // Presses inside the popup reach this handler too, because a popup without a parent
+        // routes its events through its PlacementTarget (the chip); those are left alone.
+        outsideClickHandler = (_, me) =>
         {
+            if (me.OriginalSource is DependencyObject src && IsDescendantOf(src, outer)) return;
             try { popup.IsOpen = false; } catch { /* popup may be mid-close */ }
             PreviewMouseLeftButtonDown -= outsideClickHandler;
             try { Deactivated -= deactivatedHandler; } catch { /* best-effort */ }
@@ -458,7 +461,8 @@ public partial class MainWindow
         {
             d.PendingEvent = new DordeDorConfig.PendingEventHint
             {
-                Date = date.ToString("o"),
+                // The day only, in the yyyy-MM-dd form that PendingEventHint.Date documents.
+                Date = date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                 SuggestedTitle = suggestedTitle,
                 SourceNoteId = noteId ?? "",
                 RequestedAt = DateTime.UtcNow.ToString("o")

@@ -97,8 +97,9 @@ public partial class MainWindow : Window
         grid.Children.Add(nameBlock);
         row.Child = grid;
 
-        // Context menu on right-click
-        row.MouseRightButtonDown += (_, e) =>
+        // Context menu on right-click, opened on the release as in the note cards (the popup
+        // closes on a button release outside it)
+        row.MouseRightButtonUp += (_, e) =>
         {
             // Marking the event handled stops the right-click from bubbling on to ancestor
             // elements once the folder menu is opened.

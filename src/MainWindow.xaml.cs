@@ -112,9 +112,10 @@ public partial class MainWindow : Window
         MinimizeBrush.Color = StoplightRest;
         MaximizeBrush.Color = StoplightRest;
 
-        // On close, pending changes are persisted first and then the suite config watcher is
-        // disposed; the null-conditional allows for no watcher existing.
-        Closing += (_, _) => { Persist(); _suiteWatcher?.Dispose(); };
+        // On close, an editor change still waiting for the RTF sync is taken into the note, pending
+        // changes are persisted and then the suite config watcher is disposed; the null-conditional
+        // allows for no watcher existing.
+        Closing += (_, _) => { if (_rtfSyncTimer.IsEnabled) SyncCurrentNoteFromEditor(); Persist(); _suiteWatcher?.Dispose(); };
         Activated += (_, _) => CheckPendingNoteOpen();
         StateChanged += OnWindowStateChanged;
         PreviewMouseLeftButtonDown += MainWindow_CloseColorPopupsOnClickOutside;
