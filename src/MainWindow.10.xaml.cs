@@ -240,8 +240,10 @@ namespace CysaTra
                 if (dep is Border b && b.Tag is string tag && tag.StartsWith("datechip:"))
                 {
                     // The event is marked handled only when a chip is found, so other clicks keep
-                    // their normal editing behaviour.
+                    // their normal editing behaviour. The editor's own release handler then does
+                    // not run, so the capture it took on the press is released here.
                     e.Handled = true;
+                    NoteContentBox.ReleaseMouseCapture();
                     var isoStr = tag.Substring("datechip:".Length);
                     DateTime? chipDate = null;
                     // If the part after the prefix does not parse, chipDate stays null and the

@@ -525,13 +525,15 @@ public partial class MainWindow : Window
 
         var attachDocumentButton = new Button { Content = "📎" };
         var insertImageButton = new Button { Content = "🖼" };
+        var insertLinkButton = new Button { Content = "🔗", ToolTip = "Insert link" };
         ToolbarStack.Children.Add(attachDocumentButton);
         ToolbarStack.Children.Add(insertImageButton);
+        ToolbarStack.Children.Add(insertLinkButton);
         ToolbarStack.Children.Add(BtnScanDates);
 
         foreach (var b in new[] { BtnBold, BtnItalic, BtnUnderline, BtnStrike, fontSizeDownButton, fontSizeUpButton,
                                   BtnAlignLeft, BtnAlignCenter, bulletListButton, numberedListButton, checklistButton,
-                                  attachDocumentButton, insertImageButton, BtnScanDates })
+                                  attachDocumentButton, insertImageButton, insertLinkButton, BtnScanDates })
             b.Style = pillIconStyle;
         FontSizeLabel.VerticalAlignment = VerticalAlignment.Center;
         PillLook(FormatPill, "PillBackground");
@@ -637,6 +639,8 @@ public partial class MainWindow : Window
         sideViewDock.Children.Add(sideViewHeader);
         DockPanel.SetDock(SideViewLabel, Dock.Bottom);
         sideViewDock.Children.Add(SideViewLabel);
+        // The side view only shows a note: nothing saves it, so it takes no typing.
+        SideViewContentBox.IsReadOnly = true;
         sideViewDock.Children.Add(SideViewContentBox);
         SideViewPanel.Child = sideViewDock;
         Grid.SetColumn(SideViewPanel, 3);
@@ -839,6 +843,7 @@ public partial class MainWindow : Window
         HighlightPickerBorder.MouseLeftButtonDown += HighlightPicker_Click;
         attachDocumentButton.Click += AttachDocument_Click;
         insertImageButton.Click += Format_InsertImage;
+        insertLinkButton.Click += Format_InsertLink;
         BtnScanDates.Click += BtnScanDates_Click;
 
         FindBox.TextChanged += FindBox_TextChanged;
@@ -857,7 +862,7 @@ public partial class MainWindow : Window
         NoteContentBox.SelectionChanged += NoteContentBox_SelectionChanged;
         NoteContentBox.GotFocus += NoteContentBox_GotFocus;
         NoteContentBox.PreviewMouseWheel += NoteContentBox_PreviewMouseWheel;
-        NoteContentBox.PreviewMouseRightButtonDown += NoteContentBox_RightClick;
+        NoteContentBox.PreviewMouseRightButtonUp += NoteContentBox_RightClick;
         NoteContentBox.PreviewDragOver += NoteContentBox_PreviewDragOver;
         NoteContentBox.Drop += NoteContentBox_Drop;
         NoteContentBox.PreviewKeyDown += NoteContentBox_PreviewKeyDown;

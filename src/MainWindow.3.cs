@@ -201,14 +201,14 @@ namespace CysaTra
                     barHideTimer?.Stop();
                     barHideTimer = null;
                     // The pointer is checked again when the timer fires. Only if it is over
-                    // neither the image nor the popup, and an image is still hovered, is that
-                    // image's adorner and toolbar hidden and _hoveredImage cleared.
+                    // neither the image nor the popup are the hovered image's adorner (if an
+                    // image is still hovered) and the toolbar hidden and _hoveredImage cleared.
                     bool overImage = _hoveredImage != null && _hoveredImage.IsMouseOver;
                     bool overPopup = _imageToolsPopup?.Child != null && ((UIElement)_imageToolsPopup.Child).IsMouseOver;
-                    if (!overImage && !overPopup && _hoveredImage != null)
+                    if (!overImage && !overPopup)
                     {
-                        HideImageResizeAdorner(_hoveredImage);
-                        HideImageToolsPopupIfNotHovering(_hoveredImage);
+                        if (_hoveredImage != null) HideImageResizeAdorner(_hoveredImage);
+                        if (_imageToolsPopup != null) _imageToolsPopup.IsOpen = false;
                         _hoveredImage = null;
                     }
                 };

@@ -750,6 +750,9 @@ namespace CysaTra
         {
             if (e.Key == Key.LeftShift || e.Key == Key.RightShift)
             {
+                // The key's auto-repeats while it is held keep the state of its first press, so
+                // a long Shift+click is not taken for a lone tap.
+                if (e.IsRepeat) return;
                 // Only a Shift press with no other modifier held counts, so Ctrl+Shift or
                 // Alt+Shift never toggles select mode.
                 _shiftWasSoleKey = Keyboard.Modifiers == ModifierKeys.Shift;

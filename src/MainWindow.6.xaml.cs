@@ -438,7 +438,17 @@ namespace CysaTra
                     var ghostHwnd = new System.Windows.Interop.WindowInteropHelper(_dragGhost).Handle;
                     SetWindowLong(ghostHwnd, GWL_EXSTYLE, GetWindowLong(ghostHwnd, GWL_EXSTYLE) | WS_EX_LAYERED | WS_EX_TRANSPARENT);
                     UpdateDragGhostPos();
-                    GiveFeedbackEventHandler ghostFeedback = (_, _) => UpdateDragGhostPos();
+                    // A note dragged as part of a multi-selection leads a trail of the other
+                    // selected notes. The trail windows pad their cards by 12, as ShowTrailGhosts
+                    // places them, so their base sits 12 above and left of the ghost.
+                    bool multi = _selectedNotes.Count > 1 && _selectedNotes.Contains(_dragSourceNote);
+                    if (multi)
+                        ShowTrailGhosts(_selectedNotes.Where(x => x != _dragSourceNote).ToList(), me.GetPosition(card));
+                    GiveFeedbackEventHandler ghostFeedback = (_, _) =>
+                    {
+                        UpdateDragGhostPos();
+                        if (_dragGhost != null) UpdateTrailGhosts(_dragGhost.Left - 12, _dragGhost.Top - 12);
+                    };
                     card.GiveFeedback += ghostFeedback;
                     DragDropEffects de = System.Windows.DragDropEffects.Move;
                     // `DoDragDrop` blocks until the drop or cancel finishes. It carries the Note
@@ -448,10 +458,11 @@ namespace CysaTra
                     // runs only after it returns.
                     var data = new DataObject(_dragSourceNote);
                     data.SetData("TelvatorNote", _dragSourceNote.Id);
-                    if (_selectedNotes.Count > 1 && _selectedNotes.Contains(_dragSourceNote))
+                    if (multi)
                         data.SetData("TelvatorNoteMulti", string.Join(";", _selectedNotes.Select(x => x.Id)));
                     System.Windows.DragDrop.DoDragDrop(card, data, de);
                     card.GiveFeedback -= ghostFeedback;
+                    HideTrailGhosts();
                     // When no drop handler claimed the move and an insert index was set, the
                     // reorder happens here. An insert index past the source is reduced by one,
                     // because removing the source shifts later items down: source 1 with insert 4

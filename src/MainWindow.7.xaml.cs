@@ -578,9 +578,11 @@ namespace CysaTra
                     return;
                 }
                 // The start point is taken relative to the editor, the same reference the move
-                // handler uses, so the difference is in one coordinate space.
+                // handler uses, so the difference is in one coordinate space. The press is marked
+                // handled so the editor does not capture the mouse and the move handler below runs.
                 _imageDragStart = e.GetPosition(NoteContentBox);
                 _imageDragArmed = true;
+                e.Handled = true;
             };
             img.PreviewMouseMove += (_, e) =>
             {

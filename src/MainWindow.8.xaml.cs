@@ -557,10 +557,14 @@ namespace CysaTra
                 }
                 card.Child = body;
                 // The click passes the full list and the card's index along with the snapshot to
-                // the diff popup.
-                card.MouseLeftButtonDown += (_, me) =>
+                // the diff popup. It opens on the release of a press made on this card: the popup
+                // closes on a button release outside it.
+                card.MouseLeftButtonDown += (_, me) => { me.Handled = true; card.CaptureMouse(); };
+                card.MouseLeftButtonUp += (_, me) =>
                 {
+                    if (!card.IsMouseCaptured) return;
                     me.Handled = true;
+                    card.ReleaseMouseCapture();
                     OpenSnapshotDiffPopup(snap, index, snapshots);
                 };
                 HistoryListPanel.Children.Add(card);

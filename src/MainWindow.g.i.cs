@@ -530,7 +530,16 @@ namespace CysaTra {
             finally { _ignoreTextChange = false; }
 
             NoteContentBox.Selection.Select(range.Start, range.End);
-            try { range.Start.GetCharacterRect(System.Windows.Documents.LogicalDirection.Forward); } catch { }
+            // The focus stays in the find box, so the selection alone does not scroll the editor:
+            // a match outside the visible part (the rectangle is relative to the editor) is
+            // scrolled to the middle of it.
+            try
+            {
+                var rect = range.Start.GetCharacterRect(System.Windows.Documents.LogicalDirection.Forward);
+                if (rect.Top < 0 || rect.Bottom > NoteContentBox.ViewportHeight)
+                    NoteContentBox.ScrollToVerticalOffset(NoteContentBox.VerticalOffset + rect.Top - NoteContentBox.ViewportHeight / 2);
+            }
+            catch { }
         }
 
         private void UpdateMatchLabel()
@@ -571,6 +580,9 @@ namespace CysaTra {
             _ignoreTextChange = true;
             range.Text = replacement;
             _ignoreTextChange = false;
+            // The find highlights are cleared before the sync, so the saved note does not keep
+            // them; RunFind puts them back.
+            ClearFindHighlights();
             SyncCurrentNoteFromEditor();
             RunFind();
         }
