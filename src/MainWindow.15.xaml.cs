@@ -323,7 +323,7 @@ public partial class MainWindow : Window
         titlePillStack.Children.Add(toggleSidebarButton);
         titlePillStack.Children.Add(settingsButton);
         TitleBarPill.HorizontalAlignment = HorizontalAlignment.Center;
-        PillLook(TitleBarPill, "PillBackground");
+        ApplyPillLook(TitleBarPill, "PillBackground");
         TitleBarPill.RenderTransformOrigin = center;
         TitleBarPill.RenderTransform = TitleBarPillScale;
         TitleBarPill.Child = titlePillStack;
@@ -363,7 +363,7 @@ public partial class MainWindow : Window
         SortButton.Content = SortButtonIcon;
         DockPanel.SetDock(SortButton, Dock.Right);
         searchRow.Children.Add(SortButton);
-        PillLook(SearchPill, "SearchBackground");
+        ApplyPillLook(SearchPill, "SearchBackground");
         SearchPill.RenderTransformOrigin = center;
         SearchPill.RenderTransform = SearchPillScale;
         SearchPill.Child = SearchBox;
@@ -376,14 +376,14 @@ public partial class MainWindow : Window
         SortPopupInner.Child = SortPopupList;
         SortPopup.PlacementTarget = SortButton;
         SortPopup.Child = SortPopupInner;
-        PopupLook(SortPopup, PlacementMode.Bottom, false);
+        ApplyPopupLook(SortPopup, PlacementMode.Bottom, false);
         sidebarGrid.Children.Add(SortPopup);
 
         var bannerDock = new DockPanel();
         DockPanel.SetDock(SelectionBannerClose, Dock.Right);
         bannerDock.Children.Add(SelectionBannerClose);
         bannerDock.Children.Add(SelectionBannerText);
-        GlyphButton(SelectionBannerClose, "✕");
+        MakeGlyphButton(SelectionBannerClose, "✕");
         SelectionBanner.Visibility = Visibility.Collapsed;
         SelectionBanner.RenderTransformOrigin = center;
         SelectionBanner.RenderTransform = SelectionBannerScale;
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
         bottomPillStack.Children.Add(newNoteButton);
         bottomPillStack.Children.Add(newFolderButton);
         bottomPillStack.Children.Add(deleteNoteButton);
-        PillLook(BottomPillInner, "PillBackground");
+        ApplyPillLook(BottomPillInner, "PillBackground");
         BottomPillInner.RenderTransformOrigin = center;
         BottomPillInner.RenderTransform = BottomPillScale;
         BottomPillInner.Child = bottomPillStack;
@@ -440,7 +440,7 @@ public partial class MainWindow : Window
         FlowerEmojiHost.Child = emojiGrid;
         DockPanel.SetDock(FlowerEmojiHost, Dock.Left);
         headerDock.Children.Add(FlowerEmojiHost);
-        GlyphButton(TimelineBtn, "🕒");
+        MakeGlyphButton(TimelineBtn, "🕒");
         TimelineBtn.RenderTransformOrigin = center;
         TimelineBtn.RenderTransform = TimelineBtnScale;
         DockPanel.SetDock(TimelineBtn, Dock.Right);
@@ -452,7 +452,7 @@ public partial class MainWindow : Window
         FlowerEmojiPopupBorder.Child = FlowerEmojiPopupStack;
         FlowerEmojiPopup.PlacementTarget = FlowerEmojiHost;
         FlowerEmojiPopup.Child = FlowerEmojiPopupBorder;
-        PopupLook(FlowerEmojiPopup, PlacementMode.Bottom, true);
+        ApplyPopupLook(FlowerEmojiPopup, PlacementMode.Bottom, true);
         editorColumn.Children.Add(FlowerEmojiPopup);
 
         // Formatting toolbar
@@ -481,7 +481,7 @@ public partial class MainWindow : Window
         ToolbarStack.Children.Add(FontSizeLabel);
         ToolbarStack.Children.Add(fontSizeUpButton);
 
-        PillLook(FontPickerPillBorder, "PillBackground");
+        ApplyPillLook(FontPickerPillBorder, "PillBackground");
         FontPickerPillBorder.RenderTransformOrigin = center;
         FontPickerPillBorder.RenderTransform = FontFamilyPickerScale;
         FontPickerPillBorder.Child = FontPickerLabel;
@@ -508,7 +508,7 @@ public partial class MainWindow : Window
         TextColorPopupBorder.Child = TextColorPopupStack;
         TextColorPopup.PlacementTarget = TextColorPickerBorder;
         TextColorPopup.Child = TextColorPopupBorder;
-        PopupLook(TextColorPopup, PlacementMode.Bottom, true);
+        ApplyPopupLook(TextColorPopup, PlacementMode.Bottom, true);
         ToolbarStack.Children.Add(TextColorPopup);
 
         HighlightPickerBorder.Child = new Border
@@ -520,7 +520,7 @@ public partial class MainWindow : Window
         HighlightColorPopupBorder.Child = HighlightColorPopupStack;
         HighlightColorPopup.PlacementTarget = HighlightPickerBorder;
         HighlightColorPopup.Child = HighlightColorPopupBorder;
-        PopupLook(HighlightColorPopup, PlacementMode.Bottom, true);
+        ApplyPopupLook(HighlightColorPopup, PlacementMode.Bottom, true);
         ToolbarStack.Children.Add(HighlightColorPopup);
 
         var attachDocumentButton = new Button { Content = "📎" };
@@ -536,7 +536,7 @@ public partial class MainWindow : Window
                                   attachDocumentButton, insertImageButton, insertLinkButton, BtnScanDates })
             b.Style = pillIconStyle;
         FontSizeLabel.VerticalAlignment = VerticalAlignment.Center;
-        PillLook(FormatPill, "PillBackground");
+        ApplyPillLook(FormatPill, "PillBackground");
         FormatPill.RenderTransformOrigin = center;
         FormatPill.RenderTransform = FormatPillScale;
         FormatPill.Child = ToolbarStack;
@@ -550,10 +550,10 @@ public partial class MainWindow : Window
 
         // Find & replace bar
         FindBox.Width = ReplaceBox.Width = 180;
-        GlyphButton(FindPrevBtn, "↑");
-        GlyphButton(FindNextBtn, "↓");
-        GlyphButton(ReplaceToggleBtn, "⇄");
-        GlyphButton(FindCloseBtn, "✕");
+        MakeGlyphButton(FindPrevBtn, "↑");
+        MakeGlyphButton(FindNextBtn, "↓");
+        MakeGlyphButton(ReplaceToggleBtn, "⇄");
+        MakeGlyphButton(FindCloseBtn, "✕");
         var findRow = new StackPanel { Orientation = Orientation.Horizontal };
         findRow.Children.Add(FindBox);
         findRow.Children.Add(FindMatchCount);
@@ -563,8 +563,8 @@ public partial class MainWindow : Window
         findRow.Children.Add(FindCloseBtn);
 
         var replaceOneButton = new Border();
-        GlyphButton(replaceOneButton, "Replace");
-        GlyphButton(ReplaceAllBtn, "Replace all");
+        MakeGlyphButton(replaceOneButton, "Replace");
+        MakeGlyphButton(ReplaceAllBtn, "Replace all");
         ReplaceRowBorder.Visibility = Visibility.Collapsed;
         var replaceRow = new StackPanel { Orientation = Orientation.Horizontal };
         replaceRow.Children.Add(ReplaceBox);
@@ -590,7 +590,7 @@ public partial class MainWindow : Window
             RenderTransform = SlashPopupScale,
             Child = SlashCommandList
         };
-        PopupLook(SlashPopup, PlacementMode.Relative, true);
+        ApplyPopupLook(SlashPopup, PlacementMode.Relative, true);
         EditorGrid.Children.Add(SlashPopup);
 
         NoteLinkPopup.PlacementTarget = NoteContentBox;
@@ -600,7 +600,7 @@ public partial class MainWindow : Window
             RenderTransform = NoteLinkPopupScale,
             Child = NoteLinkList
         };
-        PopupLook(NoteLinkPopup, PlacementMode.Relative, true);
+        ApplyPopupLook(NoteLinkPopup, PlacementMode.Relative, true);
         EditorGrid.Children.Add(NoteLinkPopup);
 
         ContextMenuPopup.PlacementTarget = NoteContentBox;
@@ -610,7 +610,7 @@ public partial class MainWindow : Window
             RenderTransform = ContextMenuScale,
             Child = ContextMenuList
         };
-        PopupLook(ContextMenuPopup, PlacementMode.Relative, false);
+        ApplyPopupLook(ContextMenuPopup, PlacementMode.Relative, false);
         EditorGrid.Children.Add(ContextMenuPopup);
 
         Grid.SetRow(EditorGrid, 4);
@@ -628,7 +628,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(SideViewDivider, 2);
         contentGrid.Children.Add(SideViewDivider);
 
-        GlyphButton(SideViewCloseBtn, "✕");
+        MakeGlyphButton(SideViewCloseBtn, "✕");
         var sideViewHeader = new DockPanel();
         DockPanel.SetDock(SideViewCloseBtn, Dock.Right);
         sideViewHeader.Children.Add(SideViewCloseBtn);
@@ -651,7 +651,7 @@ public partial class MainWindow : Window
         contentGrid.Children.Add(HistoryDivider);
 
         var historyDock = new DockPanel();
-        GlyphButton(HistoryCloseBtn, "✕");
+        MakeGlyphButton(HistoryCloseBtn, "✕");
         HistoryCloseBtn.HorizontalAlignment = HorizontalAlignment.Right;
         DockPanel.SetDock(HistoryCloseBtn, Dock.Top);
         historyDock.Children.Add(HistoryCloseBtn);
@@ -671,7 +671,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(SettingsCategoryPanel, 0);
         settingsGrid.Children.Add(SettingsCategoryPanel);
 
-        GlyphButton(SettingsCloseBtn, "✕");
+        MakeGlyphButton(SettingsCloseBtn, "✕");
         SettingsCloseBtn.RenderTransformOrigin = center;
         SettingsCloseBtn.RenderTransform = SettingsCloseBtnScale;
         var settingsHeader = new DockPanel();
@@ -715,14 +715,14 @@ public partial class MainWindow : Window
         FolderContextInner.RenderTransform = FolderContextScale;
         FolderContextInner.Child = FolderContextList;
         FolderContextPopup.Child = FolderContextInner;
-        PopupLook(FolderContextPopup, PlacementMode.MousePoint, false);
+        ApplyPopupLook(FolderContextPopup, PlacementMode.MousePoint, false);
         rootGrid.Children.Add(FolderContextPopup);
 
         NoteContextInner.RenderTransformOrigin = center;
         NoteContextInner.RenderTransform = NoteContextScale;
         NoteContextInner.Child = NoteContextList;
         NoteContextPopup.Child = NoteContextInner;
-        PopupLook(NoteContextPopup, PlacementMode.MousePoint, false);
+        ApplyPopupLook(NoteContextPopup, PlacementMode.MousePoint, false);
         rootGrid.Children.Add(NoteContextPopup);
 
         QuickToastPopup.Child = new Border
@@ -732,7 +732,7 @@ public partial class MainWindow : Window
             Child = QuickToastText
         };
         QuickToastPopup.PlacementTarget = RootBorder;
-        PopupLook(QuickToastPopup, PlacementMode.Center, true);
+        ApplyPopupLook(QuickToastPopup, PlacementMode.Center, true);
         rootGrid.Children.Add(QuickToastPopup);
 
         // ── Maximize & splash overlays ──
@@ -882,7 +882,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>A rounded pill painted with the given palette brush.</summary>
-    private static void PillLook(Border pill, string brushKey)
+    private static void ApplyPillLook(Border pill, string brushKey)
     {
         pill.SetResourceReference(Border.BackgroundProperty, brushKey);
         pill.CornerRadius = new CornerRadius(14);
@@ -894,7 +894,7 @@ public partial class MainWindow : Window
     /// A Border used as a button: a pill background makes its whole area take clicks, and the
     /// glyph shows what it does.
     /// </summary>
-    private static void GlyphButton(Border b, string glyph)
+    private static void MakeGlyphButton(Border b, string glyph)
     {
         b.SetResourceReference(Border.BackgroundProperty, "PillBackground");
         b.CornerRadius = new CornerRadius(8);
@@ -909,7 +909,7 @@ public partial class MainWindow : Window
     /// Where the popup opens and whether an outside click closes it; its content border gets the
     /// window background, since the popup itself is transparent.
     /// </summary>
-    private static void PopupLook(Popup popup, PlacementMode placement, bool staysOpen)
+    private static void ApplyPopupLook(Popup popup, PlacementMode placement, bool staysOpen)
     {
         popup.Placement = placement;
         popup.StaysOpen = staysOpen;

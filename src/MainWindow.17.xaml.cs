@@ -228,9 +228,6 @@ namespace CysaTra
             OpenSideView(note);
         }
 
-        // The note shown in the side view, or null while it is closed.
-        private Note? _sideNote;
-
         /// <summary>
         /// Shows a note, read from its saved content, in the side view beside the editor. The
         /// columns open and close like the history panel's.
@@ -532,24 +529,18 @@ namespace CysaTra
                 // dragging the note.
                 me.Handled = true;
                 OpenFlowerPicker(note, badge);
-                // The picker's choices refresh only the header, so the badge takes the note's new
-                // flower when the picker closes (its card is not rebuilt while the picker is open).
+                // The picker's choices refresh only the header, so the sidebar is rebuilt once the
+                // picker closes and the card's badge shows the note's new flower.
                 EventHandler? closed = null;
                 closed = (_, _) =>
                 {
                     FlowerEmojiPopup.Closed -= closed;
-                    var fresh = BuildFlowerBadge(note);
-                    var content = fresh.Child;
-                    fresh.Child = null;
-                    badge.Child = content;
+                    RefreshSidebar(SearchBox.Text);
                 };
                 FlowerEmojiPopup.Closed += closed;
             };
             return badge;
         }
-
-        // The last note opened by a plain card click.
-        private Note? _lastClickedNote;
 
         private void NoteCard_RightClick(Note note, MouseButtonEventArgs e)
         {

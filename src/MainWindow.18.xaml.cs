@@ -1,7 +1,8 @@
 /*
  * Holds more of the main window's shared state. The fields are read and changed by the handlers of
- * this partial class and hold the open note, drag state, theme palettes, user settings, image-tool
- * targets and the saved window bounds. The note list, folders, custom colours and theme live in
+ * this partial class and hold the open note, drag state, theme palettes, user settings, the state
+ * of select mode, the popups, the side view, find, history and settings, image-tool targets and
+ * the saved window bounds. The note list, folders, custom colours and theme live in
  * MainWindow.xaml.cs, whose constructor also creates the save timer declared here.
  */
 using System;
@@ -94,30 +95,81 @@ namespace CysaTra
 
 
 
-        // Shared by several parts of the window
+        // Select mode, and the Shift state that tells a lone Shift tap (which toggles it) from a
+        // Shift+click
         private bool _selectMode = false;
         private bool _shiftWasSoleKey = false;
         private bool _shiftClickOccurred = false;
+
+        // Title bar buttons: their side and their look, read from data.json
         private bool _buttonsOnRight = false;
         private bool _windowsStyleButtons = false;
+
+        // Maximize morph: one is running; the window was maximized by the morph
+        private bool _animating = false;
+        private bool _isManuallyMaximized = false;
+
+        // Slash-command and note-link popups, and the row the arrow keys have selected in them
         private bool _slashActive = false;
         private bool _noteLinkActive = false;
         private int _popupSelectedIndex = 0;
-        private Image? _hoveredImage = null;
+
+        // Font picker
         private Popup? _fontPickerPopup = null;
         private readonly DispatcherTimer _fontPickerIdleTimer;
-        private readonly DispatcherTimer _quickToastTimer;
+        private TextBlock? _fontPickerLabel;
+        private Border? _fontPickerPopupBorder;
+
+        // Sidebar: sort order, the last note opened by a plain card click, and the note and anchor
+        // of the flower picker
+        private NoteSortOrder _sortOrder = NoteSortOrder.ModifiedDesc;
+        private Note? _lastClickedNote;
+        private FrameworkElement? _flowerEmojiAnchor;
+        private Note? _flowerPopupNote;
+
+        // Drag state of the sidebar cards
+        private Note? _dragSourceNote;
+        private int _dragSourceIdx = -1;
+        private Grid? _dragSourceOuterGrid;
+        private bool _isDragging;
+        private Brush? _dragCardBg;
+        private double _dragGhostCardWpfWidth;
+        private double _dragGhostOffsetX;
+        private double _dragGhostOffsetY;
+        private bool _dropHandled;
+        private readonly List<(Border Card, Note Note)> _sidebarCards = new();
+
+        // Trail of a multi-note drag: its frame timer and the base its first ghost follows
         private DispatcherTimer? _trailTimer = null;
         private double _ghostBaseLeft;
         private double _ghostBaseTop;
 
-        // Window core
-        private bool _animating = false;
-        private bool _isManuallyMaximized = false;
+        // The note shown in the side view, or null while it is closed.
+        private Note? _sideNote;
+
+        // Find bar: the replace row is shown
         private bool _replaceRowOpen = false;
-        private NoteSortOrder _sortOrder = NoteSortOrder.ModifiedDesc;
-        private System.IO.FileSystemWatcher? _suiteWatcher = null;
+
+        // History state: whether the panel is shown, whether a restore is loading content (no
+        // snapshot is taken then), the id of the restored version (null = newest is current),
+        // and the timer that tries for a snapshot every 30 s.
+        private bool _historyPanelOpen = false;
+        private bool _isRestoringSnapshot = false;
+        private string? _currentSnapshotId = null;
         private readonly DispatcherTimer _historySnapshotTimer;
+        // The running width tween of each column, so a new one replaces it instead of racing it.
+        private readonly Dictionary<ColumnDefinition, EventHandler> _columnAnimations = new();
+
+        // Momentum wheel scrolling: the cached inner ScrollViewer, the remaining velocity and the
+        // frame timer that spends it.
+        private ScrollViewer? _editorScrollViewer;
+        private double _scrollVelocity;
+        private DispatcherTimer? _scrollTimer;
+
+        // Settings overlay, the quick toast's timer, and the watcher of the suite file
+        private bool _settingsOpen;
+        private readonly DispatcherTimer _quickToastTimer;
+        private System.IO.FileSystemWatcher? _suiteWatcher = null;
 
         // Image tools
         private Image? _imageToolsTarget = null;
@@ -125,12 +177,25 @@ namespace CysaTra
         private bool _imageTablePopupHover = false;
         private string _imageToolsTargetNoteId = "";
         private string _imageToolsTargetImgUri = ""; // captured at open time — never look up Source from target
+        // The image under the pointer, the toolbar's buttons and its shared hide callbacks (set
+        // by EnsureImageToolsPopup), and the hover hide timer of ScheduleImageHide
+        private Image? _hoveredImage = null;
+        private Button? _imageToolsWrapBtn;
+        private Button? _imageToolsRoundBtn;
+        private Button? _imageToolsShadowBtn;
+        private Button? _imageToolsDeleteBtn;
+        private Action? _imageToolsScheduleHide;
+        private Action? _imageToolsCancelHide;
+        private DispatcherTimer? _imageHideTimer;
+        // Image drag: where the press started (editor coordinates) and whether a drag may start.
+        private Point _imageDragStart;
+        private bool _imageDragArmed = false;
 
         // Also save window position
         private double _savedLeft   = double.NaN;
         /// <summary>
         /// NaN means no position has been saved yet. The default width and height match the 1050 by
-        /// 680 size set in the XAML.
+        /// 680 size that the view (MainWindow.15.xaml.cs) sets.
         /// </summary>
         private double _savedTop    = double.NaN;
         private double _savedWidth  = 1050;

@@ -30,12 +30,6 @@ namespace CysaTra
 {
     public partial class MainWindow : Window
     {
-        // Image toolbar buttons and its shared hide callbacks (set by EnsureImageToolsPopup), and
-        // the hover hide timer of ScheduleImageHide.
-        private Button? _imageToolsWrapBtn, _imageToolsRoundBtn, _imageToolsShadowBtn, _imageToolsDeleteBtn;
-        private Action? _imageToolsScheduleHide, _imageToolsCancelHide;
-        private DispatcherTimer? _imageHideTimer;
-
         /// <summary>
         /// Builds the toolbar popup once. Every later call returns at the first check, because
         /// _imageToolsPopup is assigned only at the very end, after the buttons, the hide timer and

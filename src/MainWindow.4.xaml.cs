@@ -703,9 +703,6 @@ namespace CysaTra
             FlowerEmojiPopupStack.Children.Add(actionRow);
         }
 
-        private FrameworkElement? _flowerEmojiAnchor;
-        private Note? _flowerPopupNote;
-
         /// <summary>
         /// A pill button of the flower popup: the accent style when `isPrimary`, else a plain one.
         /// `onClick` runs on MouseLeftButtonDown, which is also what Enter in the emoji box raises.

@@ -512,20 +512,6 @@ namespace CysaTra
             return outerGrid;
         }
 
-        // Drag state of the sidebar cards
-        private Note? _dragSourceNote;
-        private int _dragSourceIdx = -1;
-        private Grid? _dragSourceOuterGrid;
-        private bool _isDragging;
-        private System.Windows.Media.Brush? _dragCardBg;
-        private double _dragGhostCardWpfWidth, _dragGhostOffsetX, _dragGhostOffsetY;
-        private bool _dropHandled;
-        private readonly List<(Border Card, Note Note)> _sidebarCards = new();
-
-        // Font picker
-        private TextBlock? _fontPickerLabel;
-        private Border? _fontPickerPopupBorder;
-
         /// <summary>Animates the card's drop shadow to the given blur, depth and opacity.</summary>
         private static void AnimateShadow(Border card, Duration dur, double blur, double depth, double opacity)
         {

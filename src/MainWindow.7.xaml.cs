@@ -54,10 +54,6 @@ namespace CysaTra
 {
     public partial class MainWindow : Window
     {
-        // Image drag: where the press started (editor coordinates) and whether a drag may start.
-        private Point _imageDragStart;
-        private bool _imageDragArmed = false;
-
         private void TextColorReset_Click(object sender, MouseButtonEventArgs e)
         {
         }

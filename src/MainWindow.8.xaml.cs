@@ -40,14 +40,6 @@ namespace CysaTra
 {
     public partial class MainWindow : Window
     {
-        // History state: whether the panel is shown, whether a restore is loading content (no
-        // snapshot is taken then), and the id of the restored version (null = newest is current).
-        private bool _historyPanelOpen = false;
-        private bool _isRestoringSnapshot = false;
-        private string? _currentSnapshotId = null;
-        // The running width tween of each column, so a new one replaces it instead of racing it.
-        private readonly Dictionary<ColumnDefinition, EventHandler> _columnAnimations = new();
-
         // ── Links ─────────────────────────────────────────────────────────────
         private void Format_InsertLink(object s, RoutedEventArgs e)
         {
@@ -621,7 +613,6 @@ namespace CysaTra
             var font = new FontFamily("Segoe UI Variable Text, Segoe UI");
             var primaryBrush = (SolidColorBrush)Resources["PrimaryText"];
             var subtleBrush = (SolidColorBrush)Resources["SubtleText"];
-            var accent = (SolidColorBrush)Resources["AccentBrush"];
             var popup = new Popup
             {
                 PlacementTarget = NoteContentBox,
@@ -658,19 +649,6 @@ namespace CysaTra
                 return col;
             }
 
-            // A text button in the style of the panel's pills.
-            Border MakeButton(string label, Brush bg, Brush fg, Action action)
-            {
-                var b = new Border
-                {
-                    CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 6, 14, 6),
-                    Margin = new Thickness(8, 0, 0, 0), Background = bg, Cursor = Cursors.Hand,
-                    Child = new TextBlock { Text = label, FontFamily = font, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = fg }
-                };
-                b.MouseLeftButtonDown += (_, me) => { me.Handled = true; popup.IsOpen = false; action(); };
-                return b;
-            }
-
             var columns = new StackPanel { Orientation = Orientation.Horizontal };
             columns.Children.Add(MakeColumn(
                 $"{(index == 0 ? "Newest version" : "Version")} · {snap.Timestamp:MMMM d, h:mm tt}  ({index + 1} of {snapshots.Count})",
@@ -683,8 +661,13 @@ namespace CysaTra
                 HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(0, 14, 6, 0)
             };
-            buttons.Children.Add(MakeButton("Close", new SolidColorBrush(((SolidColorBrush)Resources["PillBackground"]).Color), primaryBrush, () => { }));
-            buttons.Children.Add(MakeButton("Restore this version", accent, Brushes.White, () => RestoreSnapshot(snap)));
+            buttons.Children.Add(MakePopupButton("Close", () => popup.IsOpen = false, isPrimary: false));
+            buttons.Children.Add(new Border { Width = 8, Background = Brushes.Transparent });
+            buttons.Children.Add(MakePopupButton("Restore this version", () =>
+            {
+                popup.IsOpen = false;
+                RestoreSnapshot(snap);
+            }, isPrimary: true));
 
             var body = new StackPanel();
             body.Children.Add(columns);

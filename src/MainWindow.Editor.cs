@@ -126,12 +126,6 @@ public partial class MainWindow
     // Also refresh highlight when the editor gets focus
     private void NoteContentBox_GotFocus(object sender, RoutedEventArgs e) => UpdateToolbarHighlight();
 
-    // Momentum wheel scrolling: the cached inner ScrollViewer, the remaining velocity and the
-    // frame timer that spends it.
-    private ScrollViewer? _editorScrollViewer;
-    private double _scrollVelocity;
-    private System.Windows.Threading.DispatcherTimer? _scrollTimer;
-
     private ScrollViewer? GetEditorScrollViewer()
     {
         // The first ScrollViewer found inside the editor is cached in _editorScrollViewer, and

@@ -573,8 +573,6 @@ public partial class MainWindow
 
     // ===== Settings panel =====
 
-    private bool _settingsOpen;
-
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
         // _settingsOpen is the single source of truth, so one button both opens and closes the

@@ -1,8 +1,8 @@
 /*
  * Asks for one line of text. The caller reads Result once the window has closed: the text when OK
  * or Enter is used, null when the dialog is cancelled (Cancel, Escape or closing it any other way).
- * The constructor copies the owner's palette into the dialog's own resources, as the two delete
- * dialogs do, fills in the title, label and default text, and wires the keyboard and drag handlers.
+ * The constructor copies the owner's brushes that the XAML reads into the dialog's own resources,
+ * fills in the title, label and default text, and wires the keyboard and drag handlers.
  */
 using System.Windows;
 using System.Windows.Input;
@@ -24,15 +24,11 @@ namespace CysaTra.Assets
             Owner = owner;
             Title = title;
 
-            // Copy the main window's brushes so the dialog follows its light/dark palette.
+            // Copy the main window's brushes that the dialog's XAML reads, so the dialog follows
+            // its light/dark palette.
             var brushKeys = new[]
             {
-                "AccentBrush", "AccentLightBrush", "AccentDarkBrush",
-                "WindowBackground", "TitleBarBackground", "SidebarBackground",
-                "EditorBackground", "SearchBackground", "DividerColor",
-                "PillBackground", "PillHoverBackground", "PillButtonHover",
-                "NoteCardBackground", "NoteCardSelectedBackground", "NoteCardHover",
-                "PrimaryText", "SubtleText", "TitleTextColor"
+                "AccentBrush", "PillBackground", "EditorBackground", "DividerColor", "PrimaryText", "SubtleText"
             };
             foreach (var key in brushKeys)
             {
@@ -45,7 +41,7 @@ namespace CysaTra.Assets
             InputBox.Text = defaultValue;
 
             // Keyboard shortcuts: Escape = cancel, Enter = OK
-            PreviewKeyDown += (_, e) =>
+            KeyDown += (_, e) =>
             {
                 if (e.Key == Key.Escape) { Result = null; Close(); e.Handled = true; }
                 if (e.Key == Key.Enter) { Result = InputBox.Text; Close(); e.Handled = true; }

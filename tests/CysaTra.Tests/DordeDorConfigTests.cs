@@ -20,6 +20,16 @@ namespace CysaTra.Tests
         }
     }
 
+    // On Windows, ApplicationData is the user's real folder (XDG_CONFIG_HOME is not followed there), and
+    // the tests would replace the suite file that the calendar shares: they are skipped on Windows.
+    public sealed class NotOnWindowsFactAttribute : FactAttribute
+    {
+        public NotOnWindowsFactAttribute()
+        {
+            if (OperatingSystem.IsWindows()) Skip = "would overwrite the user's %APPDATA%\\Telvator\\suite.json";
+        }
+    }
+
     // One class: the tests share the suite file, so they must not run in parallel.
     public class DordeDorConfigTests
     {
@@ -28,7 +38,7 @@ namespace CysaTra.Tests
             if (File.Exists(DordeDorConfig.SuitePath)) File.Delete(DordeDorConfig.SuitePath);
         }
 
-        [Fact]
+        [NotOnWindowsFact]
         public void ReadGivesDefaultsForMissingPartialAndUnreadableFiles()
         {
             var missing = DordeDorConfig.Read();
@@ -49,7 +59,7 @@ namespace CysaTra.Tests
             Assert.NotNull(DordeDorConfig.Read());
         }
 
-        [Fact]
+        [NotOnWindowsFact]
         public void WriteStampsReplacesTheFileAndRoundTripsTheHints()
         {
             Directory.CreateDirectory(DordeDorConfig.SuiteDir);
@@ -82,7 +92,7 @@ namespace CysaTra.Tests
             Assert.Equal("/n/data.json", doc.RootElement.GetProperty("notesDataPath").GetString());
         }
 
-        [Fact]
+        [NotOnWindowsFact]
         public void UpdateMutatesAndKeepsTheOtherFields()
         {
             DordeDorConfig.Write(new DordeDorConfig.SuiteData { NotesDataPath = "/a", SharedAccentHex = "#123456" }, "Calendar");
