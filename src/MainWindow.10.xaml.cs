@@ -294,12 +294,14 @@ namespace CysaTra
                     if (chip.ParaIndex < 0 || chip.ParaIndex >= paras.Count) continue;
                     var para = paras[chip.ParaIndex];
 
-                    // Does this paragraph still hold any InlineUIContainer whose Border has our tag?
+                    // Does this paragraph still hold an InlineUIContainer whose Border has this
+                    // entry's tag?
                     bool hasChip = para.Inlines.OfType<InlineUIContainer>()
-                        .Any(iuc => iuc.Child is Border cb && cb.Tag is string ct && ct.StartsWith("datechip:"));
+                        .Any(iuc => iuc.Child is Border cb && cb.Tag is string ct && ct == "datechip:" + chip.IsoDate);
 
-                    // hasChip is per paragraph, not per entry. Any tagged chip counts, so a
-                    // paragraph with several entries re-runs this branch once per entry.
+                    // hasChip is per entry, so a lost chip is re-inserted below even when another
+                    // chip of its paragraph survived. A paragraph with several surviving entries
+                    // re-runs this branch once per entry.
                     if (hasChip)
                     {
                         // Chips already intact — re-ensure hover is wired and colours are correct

@@ -500,6 +500,7 @@ public partial class MainWindow : Window
             // If the dialog is cancelled, nothing changes and the panel is not rebuilt.
             if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
             string newDir = dlg.SelectedPath;
+            var oldCustomPath = _customStoragePath;
             try
             {
                 // StoragePath is read before and after _customStoragePath changes, so the old and
@@ -522,8 +523,9 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                // On failure, a warning shows the exception message, and the early return skips
-                // the rebuild of the panel.
+                // On failure the old location is kept, a warning shows the exception message, and
+                // the early return skips the rebuild of the panel.
+                _customStoragePath = oldCustomPath;
                 MessageBox.Show($"Could not move data file:\n{ex.Message}", "CysaTra", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
@@ -541,6 +543,7 @@ public partial class MainWindow : Window
             {
                 me.Handled = true;
                 var oldFile = StoragePath;
+                var oldCustomPath = _customStoragePath;
                 // An empty string counts as "no custom path" in the IsNullOrWhiteSpace checks, so
                 // StoragePath now gives the default file.
                 _customStoragePath = "";
@@ -559,8 +562,15 @@ public partial class MainWindow : Window
                     DordeDor.DordeDorConfig.Update("notes", d => d.NotesDataPath = StoragePath);
                     ShowQuickToast("Restored default location ✓", 1000);
                 }
-                catch { }
-                // The panel is rebuilt whether or not the try block succeeded.
+                catch (Exception ex)
+                {
+                    // As for a failed change of folder, the custom location is kept and a warning
+                    // shows the exception message.
+                    _customStoragePath = oldCustomPath;
+                    MessageBox.Show($"Could not move data file:\n{ex.Message}", "CysaTra", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                // The panel is rebuilt whether or not the try block succeeded, and shows the
+                // location in use.
                 BuildSettingsPanel();
             };
             dirRow.Children.Add(resetBtn);

@@ -327,16 +327,19 @@ namespace CysaTra
 
         private string ExtractBlockText(Paragraph para)
         {
-            // Only top-level Run inlines are read, in document order; text inside Span-based
-            // inlines such as Bold or Hyperlink is not a Run at this level and is skipped.
-            string raw = string.Concat(para.Inlines.OfType<Run>().ToList().Select(r => r.Text));
+            // Run text is read in document order, inside Span-based inlines such as Bold or
+            // Hyperlink too; UI containers such as a checkbox are not Runs and give none.
+            static IEnumerable<Run> Runs(InlineCollection inlines) =>
+                inlines.SelectMany(i => i is Span s ? Runs(s.Inlines) : i is Run r ? new[] { r } : Enumerable.Empty<Run>());
+            string raw = string.Concat(Runs(para.Inlines).Select(r => r.Text));
             // Strip any block marker we may have prepended
             if (raw.StartsWith("• "))        raw = raw.Substring(2);
-            // The number pattern is stripped from any paragraph whatever its type, so a plain
-            // paragraph reading "12. Milk" comes back as "Milk". The bullet is stripped first, so
-            // "• 3. x" loses both prefixes.
+            // The number pattern is stripped only from a numbered-list paragraph, so a plain
+            // paragraph reading "12. Milk" keeps its text. The bullet is stripped first, so a
+            // numbered "• 3. x" loses both prefixes.
             var numberedMatch = Regex.Match(raw, @"^\d+\.\s");
-            if (numberedMatch.Success)        raw = raw.Substring(numberedMatch.Length);
+            if (numberedMatch.Success && para.Tag is BlockTag { Type: BlockType.NumberedList })
+                raw = raw.Substring(numberedMatch.Length);
             // Only trailing line breaks are removed; leading spaces are kept.
             return raw.TrimEnd('\r', '\n');
         }
@@ -563,7 +566,7 @@ namespace CysaTra
             if (blockType == BlockType.Quote || blockType == BlockType.Code)
             {
                 // If caret is at the very end of the block
-                if (caret.CompareTo(para.ContentEnd.GetNextInsertionPosition(LogicalDirection.Backward)) >= 0)
+                if (caret.CompareTo(para.ContentEnd.GetInsertionPosition(LogicalDirection.Backward)) >= 0)
                 {
                     // Insert a new plain paragraph
                     var newPara = new Paragraph();

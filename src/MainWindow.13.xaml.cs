@@ -476,20 +476,24 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Inserts a pill-styled hyperlink to the target note into the caret's paragraph and moves the
-    /// caret past it.
+    /// Inserts a pill-styled hyperlink to the target note at the caret, where the trigger was
+    /// typed, and moves the caret past it.
     /// </summary>
     private void InsertNoteLink(Note target)
     {
         NoteContentBox.Focus();
         // If the caret has no paragraph, a new Paragraph is created so the inline calls below
-        // still have a target.
-        var para       = NoteContentBox.CaretPosition.GetInsertionPosition(LogicalDirection.Forward).Paragraph ?? new Paragraph();
+        // still have a target; the link then goes at its end. Links do not nest, so a caret inside
+        // a link puts the new one just after it.
+        var caretPos   = NoteContentBox.CaretPosition.GetInsertionPosition(LogicalDirection.Forward);
+        var para       = caretPos.Paragraph ?? new Paragraph();
+        var insertAt   = caretPos.Paragraph == null ? para.ContentEnd
+                       : caretPos.Parent is Run { Parent: Hyperlink outer } ? outer.ElementEnd : caretPos;
         var accentBrush = (SolidColorBrush)Resources["AccentBrush"];
         var pillBg      = (SolidColorBrush)Resources["PillBackground"];
         var pillHover   = (SolidColorBrush)Resources["PillButtonHover"];
 
-        var link = new Hyperlink(new Run("  → " + target.Title + "  "))
+        var link = new Hyperlink(new Run("  → " + target.Title + "  "), insertAt)
         {
             Foreground   = accentBrush,
             Background   = pillBg,
@@ -516,29 +520,30 @@ public partial class MainWindow
             var id = link.NavigateUri?.AbsolutePath.TrimStart('/');
             var note = id != null ? _notes.FirstOrDefault(n => n.Id == id) : null;
             if (note == null) return;
-            // Each hover builds a new popup for the note found from the link's own URI.
+            // Each hover builds a new popup for the note found from the link's own URI; the one
+            // from an earlier hover, still open when the pointer comes back quickly, is closed.
+            if (hoverPopup != null) hoverPopup.IsOpen = false;
             hoverPopup = BuildNoteLinkHoverPopup(note, link);
             hoverPopup.IsOpen = true;
         };
         link.MouseLeave += (_, _) =>
         {
             link.Background = pillBg;
-            // Closing waits 180 ms and is skipped if the pointer is over the popup by then. This
-            // leaves time to move from the link onto the popup's actions.
+            // Closing waits 180 ms and is skipped if the pointer is over the popup, or back on the
+            // link, by then. This leaves time to move from the link onto the popup's actions.
             var closeTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
             closeTimer.Tick += (_, _) =>
             {
                 closeTimer.Stop();
-                if (hoverPopup != null && !hoverPopup.IsMouseOver)
+                if (hoverPopup != null && !hoverPopup.IsMouseOver && !link.IsMouseOver)
                     hoverPopup.IsOpen = false;
             };
             closeTimer.Start();
         };
 
-        // Adds the link after the paragraph's last inline. The space Run after it gives the user
-        // text to type into outside the hyperlink.
-        para.Inlines.Add(link);
-        para.Inlines.Add(new Run(" "));
+        // The link was inserted by its constructor. The space Run after it gives the user text to
+        // type into outside the hyperlink.
+        new Run(" ", link.ElementEnd);
         NoteContentBox.CaretPosition = link.ElementEnd;
     }
 

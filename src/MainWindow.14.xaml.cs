@@ -88,7 +88,9 @@ public partial class MainWindow : Window
                            ?? runs[runEnd - 1].ptr;
             var range = new TextRange(startPtr, endPtr);
             textRanges.Add(range);
-            searchFrom = runIdx + 1;
+            // The next search starts after this match, so overlapping matches ("aa" in "aaa")
+            // are not replaced twice.
+            searchFrom = runEnd;
         }
 
         // Replace in REVERSE order so earlier ranges aren't invalidated; the edits are not typing
@@ -108,9 +110,10 @@ public partial class MainWindow : Window
             _currentNote.Modified = DateTime.Now;
         }
 
-        // Capture snapshot in closure var, with the note it belongs to
+        // Capture snapshot in closure var, with the note it belongs to and its modified time
         string undoSnapshot = snapshotRtf;
         var undoNote = _currentNote;
+        var replacedAt = _currentNote?.Modified;
         KeyEventHandler? undoHandler = null;
         // PreviewKeyDown tunnels from the window before the RichTextBox sees the key. Marking it
         // handled keeps the box's own undo from running as well.
@@ -124,9 +127,12 @@ public partial class MainWindow : Window
                 || (System.Windows.Input.Keyboard.Modifiers
                     & System.Windows.Input.ModifierKeys.Shift) != 0)
                 return;
-            ke.Handled = true;
             // The handler detaches itself on first use, so the snapshot is restored at most once.
             RemoveHandler(PreviewKeyDownEvent, undoHandler!);
+            // After a later edit of the note the snapshot would throw that edit away, so the key
+            // goes to the editor's own undo instead.
+            if (_currentNote?.Modified != replacedAt) return;
+            ke.Handled = true;
             if (_currentNote != null)
             {
                 // The flag is raised around SetRtf so that reloading the snapshot is treated

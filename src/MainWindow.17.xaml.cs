@@ -164,6 +164,8 @@ namespace CysaTra
                     var removed = _notes.Where(n => n.FolderId == folder.Id).ToList();
                     foreach (var n in removed)
                         _notes.Remove(n);
+                    // Deleted notes leave the select-mode selection too.
+                    _selectedNotes.ExceptWith(removed);
                     _folders.Remove(folder);
 
                     // If the open note was among the deleted ones, the editor must move to another

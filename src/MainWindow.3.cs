@@ -579,7 +579,9 @@ namespace CysaTra
                 return;
 
             HideImageResizeAdorner(img);
-            HideImageToolsPopupIfNotHovering(null!);
+            // Closed even with the pointer on it (its delete button was just clicked), so the
+            // toolbar does not stay on the removed image.
+            if (_imageToolsPopup != null) _imageToolsPopup.IsOpen = false;
             SyncCurrentNoteFromEditor();
         }
 
@@ -598,6 +600,20 @@ namespace CysaTra
                 ConvertInlineImageToWrapped(img);
             }
             SyncCurrentNoteFromEditor();
+        }
+
+        /// <summary>
+        /// A wrap toggle puts a copy in the image's place: the toolbar, the hover and its adorner
+        /// move to the copy, so later toolbar clicks act on the image in the document. The adorner
+        /// waits for the copy's layout, since an image outside the visual tree has no adorner layer.
+        /// </summary>
+        private void FollowImageCopy(Image img, Image copy)
+        {
+            if (_imageToolsTarget == img) _imageToolsTarget = copy;
+            if (_hoveredImage != img) return;
+            HideImageResizeAdorner(img);
+            _hoveredImage = copy;
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => { if (_hoveredImage == copy) ShowImageResizeAdorner(copy); }));
         }
 
         /// <summary>
@@ -676,6 +692,7 @@ namespace CysaTra
 
             Image clonedImg = CloneImage(img);
             AttachImageBehaviors(clonedImg);
+            FollowImageCopy(img, clonedImg);
             // Anchored at the page's left edge with text flowing on both sides. The 10 right
             // margin keeps text off the image.
             var figure = new Figure(new BlockUIContainer(clonedImg))
@@ -704,6 +721,7 @@ namespace CysaTra
 
             Image clonedImg = CloneImage(img);
             AttachImageBehaviors(clonedImg);
+            FollowImageCopy(img, clonedImg);
             // Centre baseline alignment lines the image up with the middle of the surrounding text
             // line.
             var container = new InlineUIContainer(clonedImg)

@@ -711,9 +711,9 @@ namespace CysaTra
                 SelectionBanner.Background = new SolidColorBrush(Color.FromArgb(28, accent.Color.R, accent.Color.G, accent.Color.B));
                 SelectionBanner.BorderBrush = new SolidColorBrush(Color.FromArgb(60, accent.Color.R, accent.Color.G, accent.Color.B));
                 SelectionBanner.BorderThickness = new Thickness(1);
-                // The pop-in runs only when the banner appears from collapsed; count changes while
-                // it is visible only update the text and colours.
-                if (SelectionBanner.Visibility == Visibility.Collapsed)
+                // The pop-in runs when the banner appears from collapsed or is still fading out;
+                // count changes while it is fully shown only update the text and colours.
+                if (SelectionBanner.Visibility == Visibility.Collapsed || SelectionBanner.Opacity < 1)
                 {
                     SelectionBanner.Visibility = Visibility.Visible;
                     ScaleTransform sc = SelectionBannerScale;
@@ -736,10 +736,11 @@ namespace CysaTra
             else if (SelectionBanner.Visibility == Visibility.Visible)
             {
                 // FillBehavior.Stop hands opacity back to its base value of 0, set during the
-                // pop-in, when the fade ends, and Completed then collapses the banner.
+                // pop-in, when the fade ends, and Completed then collapses the banner unless
+                // select mode was entered again meanwhile.
                 DoubleAnimation fadeOut = new(1, 0, new Duration(TimeSpan.FromMilliseconds(130)))
                     { FillBehavior = FillBehavior.Stop };
-                fadeOut.Completed += (_, __) => { SelectionBanner.Visibility = Visibility.Collapsed; };
+                fadeOut.Completed += (_, __) => { if (!_selectMode) SelectionBanner.Visibility = Visibility.Collapsed; };
                 SelectionBanner.BeginAnimation(UIElement.OpacityProperty, fadeOut);
             }
         }

@@ -404,15 +404,15 @@ namespace CysaTra
 
             // Only full six-digit input is stored: after '#' is added the length must be 7, and
             // each pair is read as a base-16 byte, so "FF8000" becomes R 255, G 128, B 0. Shorter
-            // input such as "F00" still previews but is not saved, and the box is cleared either
-            // way.
+            // input such as "F00" still previews but is not saved, nor is input with a character
+            // that is not a hex digit, and the box is cleared either way.
             void DoSave()
             {
                 string hex = hexBox.Text.Trim();
                 if (!hex.StartsWith("#")) hex = "#" + hex;
                 // The new color is placed first in the saved list, so it shows as the first custom
                 // swatch after the rebuild.
-                if (hex.Length == 7)
+                if (hex.Length == 7 && hex.Skip(1).All(Uri.IsHexDigit))
                     SaveCustomColors(LoadCustomColors().Prepend((hex, Color.FromRgb(
                         Convert.ToByte(hex.Substring(1, 2), 16),
                         Convert.ToByte(hex.Substring(3, 2), 16),
@@ -562,16 +562,16 @@ namespace CysaTra
             var newPara = new Paragraph();
 
             // Find the direct child of Document that contains the caret
-            Block? caretBlock = NoteContentBox.CaretPosition.Paragraph;
-            // Climbs from the caret's paragraph to the block that sits directly in the document. A
-            // caret inside a table cell or list item therefore places the divider after the whole
-            // table or list.
+            TextElement? caretBlock = NoteContentBox.CaretPosition.Paragraph;
+            // Climbs from the caret's paragraph, through cells, rows and list items, to the block
+            // that sits directly in the document. A caret inside a table cell or list item
+            // therefore places the divider after the whole table or list.
             while (caretBlock != null && caretBlock.Parent != NoteContentBox.Document)
-                caretBlock = caretBlock.Parent as Block;
+                caretBlock = caretBlock.Parent as TextElement;
 
             if (caretBlock != null)
             {
-                NoteContentBox.Document.Blocks.InsertAfter(caretBlock, container);
+                NoteContentBox.Document.Blocks.InsertAfter((Block)caretBlock, container);
                 NoteContentBox.Document.Blocks.InsertAfter(container, newPara);
             }
             else
@@ -660,13 +660,13 @@ namespace CysaTra
 
             // Same climb as for dividers: the table goes after the top-level block holding the
             // caret, followed by an empty paragraph, or at the document end when none is found.
-            Block? tableBlock = NoteContentBox.CaretPosition.Paragraph;
+            TextElement? tableBlock = NoteContentBox.CaretPosition.Paragraph;
             while (tableBlock != null && tableBlock.Parent != NoteContentBox.Document)
-                tableBlock = tableBlock.Parent as Block;
+                tableBlock = tableBlock.Parent as TextElement;
 
             if (tableBlock != null)
             {
-                NoteContentBox.Document.Blocks.InsertAfter(tableBlock, table);
+                NoteContentBox.Document.Blocks.InsertAfter((Block)tableBlock, table);
                 NoteContentBox.Document.Blocks.InsertAfter(table, afterPara);
             }
             else

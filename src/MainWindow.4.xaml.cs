@@ -334,13 +334,13 @@ namespace CysaTra
             // stamped, persisted and redrawn.
             _currentNote.Attachments.Remove(attachment);
             _currentNote.Modified = DateTime.Now;
-            Persist();
+            bool saved = Persist();
 
             RefreshAttachmentsUI();
             // The sidebar is rebuilt as well as the card row, so note cards reflect the changed
             // `Modified` stamp and attachment list.
             RefreshSidebar();
-            SaveStatus("Saved");
+            SaveStatus(saved ? "Saved" : "Not saved");
         }
 
         /// <summary>
@@ -391,11 +391,11 @@ namespace CysaTra
                 return;
 
             _currentNote.Modified = DateTime.Now;
-            Persist();
+            bool saved = Persist();
 
             RefreshAttachmentsUI();
             RefreshSidebar();
-            SaveStatus("Saved");
+            SaveStatus(saved ? "Saved" : "Not saved");
             ShowQuickToast("Linked attachment(s) — moving/deleting breaks the link", 1200);
         }
 
@@ -695,9 +695,9 @@ namespace CysaTra
             {
                 note.ShowFlowerEmoji = false;
                 note.FlowerEmojiImageBase64 = "";
-                Persist();
+                bool saved = Persist();
                 RefreshFlowerEmojiUI();
-                SaveStatus("Saved");
+                SaveStatus(saved ? "Saved" : "Not saved");
             }, isPrimary: true));
 
             FlowerEmojiPopupStack.Children.Add(actionRow);

@@ -297,10 +297,10 @@ namespace CysaTra
                             if (result == MessageBoxResult.OK)
                             {
                                 TemplateTrash_Click(tpl, me);
+                                if (_sideNote?.Id == t.Id)
+                                    CloseSideView();
                             }
                         }
-                        if (_sideNote?.Id == t.Id)
-                            CloseSideView();
                     };
                     Grid.SetColumn(trashBtn, 2);
 

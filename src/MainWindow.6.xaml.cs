@@ -284,9 +284,9 @@ namespace CysaTra
                     _selectedNotes.Clear();
                     SelectNote(n);
                 }
-                // The sidebar is rebuilt with an empty filter so that every card is rebuilt
+                // The sidebar is rebuilt with the search box's filter so that every card is rebuilt
                 // against the new open and selected state.
-                RefreshSidebar("");
+                RefreshSidebar(SearchBox.Text);
             };
 
             // This handles a button release on a card while a drag source and an insert index are
@@ -537,11 +537,12 @@ namespace CysaTra
         void NoteTitle_TextChanged(object sender, TextChangedEventArgs e)
         {
             // `_ignoreTextChange` makes the handler skip changes to the box text while the flag is
-            // set. The sidebar is rebuilt on every keystroke so the card title follows the box.
+            // set. The sidebar is rebuilt on every keystroke, with the search box's filter, so the
+            // card title follows the box.
             if (_ignoreTextChange || _currentNote == null) return;
             _currentNote.Title = NoteTitleBox.Text;
             _currentNote.Modified = DateTime.Now;
-            RefreshSidebar("");
+            RefreshSidebar(SearchBox.Text);
             MarkUnsaved();
         }
 
@@ -853,7 +854,7 @@ namespace CysaTra
             if (_currentNote != null)
             {
                 _currentNote.TitleFontFamily = fontFamily;
-                RefreshSidebar(""); // sidebar rebuild — title formatting was the only change
+                RefreshSidebar(SearchBox.Text); // sidebar rebuild — title formatting was the only change
             }
 
             // An unmatched family gives the default tuple, whose Name is null, so `??` falls back

@@ -390,6 +390,7 @@ namespace CysaTra
                 // round-trip through the XAML cache + theme swap).
                 var pillBg    = new SolidColorBrush(((SolidColorBrush)Resources["PillBackground"]).Color);
                 var pillHover = new SolidColorBrush(((SolidColorBrush)Resources["PillButtonHover"]).Color);
+                link.Background = pillBg;
 
                 // Only wire up once per link to avoid duplicate handlers.
                 if (link.Tag is true) continue;
@@ -407,7 +408,9 @@ namespace CysaTra
                 {
                     link.Background = pillHover;
                     // Every enter builds a new popup and overwrites the variable, so the leave
-                    // handler only sees the most recent one.
+                    // handler only sees the most recent one; the earlier one, still open when the
+                    // pointer comes back quickly, is closed first.
+                    if (hoverPopup != null) hoverPopup.IsOpen = false;
                     hoverPopup = BuildNoteLinkHoverPopup(target, link);
                     hoverPopup.IsOpen = true;
                 };
@@ -415,12 +418,13 @@ namespace CysaTra
                 link.MouseLeave += (_, _) =>
                 {
                     link.Background = pillBg;
-                    // Give the user a moment to move into the popup before closing
+                    // Give the user a moment to move into the popup before closing; a pointer back
+                    // on the link keeps it open
                     var closeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
                     closeTimer.Tick += (_, _) =>
                     {
                         closeTimer.Stop();
-                        if (hoverPopup != null && !hoverPopup.IsMouseOver)
+                        if (hoverPopup != null && !hoverPopup.IsMouseOver && !link.IsMouseOver)
                             hoverPopup.IsOpen = false;
                     };
                     closeTimer.Start();
@@ -505,15 +509,13 @@ namespace CysaTra
                                 yield return img;
                         break;
                     case Table table:
-                        // Table cells are searched one level deep only: paragraphs directly in a
-                        // cell, not sections or lists inside it.
+                        // Table cells are searched like the document, sections and lists inside
+                        // them included.
                         foreach (var rg in table.RowGroups)
                             foreach (var row in rg.Rows)
                                 foreach (var cell in row.Cells)
-                                    foreach (var b in cell.Blocks)
-                                        if (b is Paragraph p)
-                                            foreach (var img in EnumerateImages(p.Inlines))
-                                                yield return img;
+                                    foreach (var img in EnumerateImages(cell.Blocks))
+                                        yield return img;
                         break;
                 }
             }

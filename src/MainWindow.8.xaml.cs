@@ -233,6 +233,8 @@ namespace CysaTra
                 IsManual = isManual
             });
             while (list.Count > 60) list.RemoveAt(list.Count - 1);
+            // The new entry is the current version, also after a restore had marked an older one.
+            _currentSnapshotId = null;
             // The panel is rebuilt so the new card appears at the top when it is showing.
             if (_historyPanelOpen) RefreshHistoryPanel();
         }

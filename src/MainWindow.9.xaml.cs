@@ -139,16 +139,17 @@ namespace CysaTra
             // 2. Load from StoragePath
             try
             {
-                // Any exception here is swallowed and loading moves on to the migration step.
+                // An exception here is reported below and loading moves on to the migration step.
                 if (File.Exists(StoragePath))
                 {
                     var data = JsonSerializer.Deserialize<AppData>(File.ReadAllText(StoragePath));
-                    // A data file with no notes counts as missing, so loading falls through to
-                    // migration or seeding even if folders or settings were saved.
-                    if (data != null && data.Notes.Count > 0)
+                    // A data file with no notes still holds folders and settings, so it is loaded,
+                    // with one blank note for the start to select.
+                    if (data != null)
                     {
                         _folders.AddRange(data.Folders);
                         _notes.AddRange(data.Notes);
+                        if (_notes.Count == 0) _notes.Add(new Note());
                         _customColors.AddRange(data.CustomColors);
                         // A missing theme name falls back to "accent".
                         _currentTheme = data.Theme ?? "accent";
@@ -174,7 +175,15 @@ namespace CysaTra
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // The file exists but cannot be read: a copy is kept beside it before seeding and
+                // later saves write over it, and the user is told where.
+                string kept = $"A copy was kept as {StoragePath}.bak";
+                try { File.Copy(StoragePath, StoragePath + ".bak", overwrite: true); } catch { kept = "No copy of it could be made."; }
+                MessageBox.Show($"Could not read the notes file:\n{ex.Message}\n\n{kept}",
+                    "CysaTra", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
 
             // 3. Migration from old per-file JSON store
             string oldFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -350,10 +359,10 @@ namespace CysaTra
         }
 
         /// <summary>
-        /// Writes the whole in-memory state in one call; every error, including directory creation
-        /// or write failure, is swallowed without reporting.
+        /// Writes the whole in-memory state in one call; any error, including directory creation
+        /// or write failure, makes it return false, so callers do not report a save that failed.
         /// </summary>
-        private void Persist()
+        private bool Persist()
         {
             try
             {
@@ -403,8 +412,9 @@ namespace CysaTra
                         }, new JsonSerializerOptions { WriteIndented = true }));
                     }
                 }
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         // ?? Suite sync protocol ———————————————————————————————————————————————

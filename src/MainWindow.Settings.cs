@@ -420,7 +420,8 @@ public partial class MainWindow
                 : data.CalendarDataPath;
             if (!File.Exists(calendarPath)) return result;
 
-            var root = JsonDocument.Parse(File.ReadAllText(calendarPath)).RootElement;
+            using var doc = JsonDocument.Parse(File.ReadAllText(calendarPath));
+            var root = doc.RootElement;
             if (!root.TryGetProperty("Events", out var eventsArr)) return result;
 
             // An exception at any point, such as Events not being an array, a non-string Start or

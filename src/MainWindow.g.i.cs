@@ -484,7 +484,8 @@ namespace CysaTra {
                     range.ApplyPropertyValue(System.Windows.Documents.TextElement.BackgroundProperty,
                         new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(60, accent.R, accent.G, accent.B)));
 
-                    start = idx + 1;
+                    // Matches do not overlap, so Replace All changes as many ranges as are counted.
+                    start = endIdx;
                 }
             }
             finally { _ignoreTextChange = false; }
@@ -562,8 +563,7 @@ namespace CysaTra {
                             range.ApplyPropertyValue(System.Windows.Documents.TextElement.BackgroundProperty, originalBg);
                         else
                             // No original background: clear it
-                            range.ApplyPropertyValue(System.Windows.Documents.TextElement.BackgroundProperty,
-                                System.Windows.DependencyProperty.UnsetValue);
+                            range.ApplyPropertyValue(System.Windows.Documents.TextElement.BackgroundProperty, null);
                     }
                     catch { }
                 }

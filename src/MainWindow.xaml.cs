@@ -132,7 +132,7 @@ public partial class MainWindow : Window
         _saveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
         // Autosave fires 1.5 s after the last start, then stops until restarted, so a burst of
         // edits produces a single Persist call.
-        _saveTimer.Tick += (_, _) => { _saveTimer.Stop(); Persist(); SaveStatus("Saved"); };
+        _saveTimer.Tick += (_, _) => { _saveTimer.Stop(); SaveStatus(Persist() ? "Saved" : "Not saved"); };
 
         // Unlike the other timers, this one is not stopped in its Tick, so TryRecordSnapshot is
         // attempted every 30 seconds for as long as the window runs.

@@ -94,8 +94,13 @@ namespace DordeDor
         }
 
         // ── Read / write ──────────────────────────────────────────────────────
-        public static SuiteData Read()
+        public static SuiteData Read() => Read(out _);
+
+        // failed is set when the file exists but reading or parsing it throws, so that Update can
+        // tell Read's defaults from the file's contents.
+        private static SuiteData Read(out bool failed)
         {
+            failed = false;
             try
             {
                 if (File.Exists(SuitePath))
@@ -107,9 +112,10 @@ namespace DordeDor
                     return JsonSerializer.Deserialize<SuiteData>(json) ?? new SuiteData();
                 }
             }
-            catch { }
-            // Reached when the file is absent or when reading or parsing throws. Callers therefore
-            // always get a non-null object and cannot tell a missing file from an unreadable one.
+            catch { failed = true; }
+            // Reached when the file is absent or when reading or parsing throws. Callers of Read()
+            // therefore always get a non-null object and cannot tell a missing file from an
+            // unreadable one.
             return new SuiteData();
         }
 
@@ -137,10 +143,13 @@ namespace DordeDor
         /// <summary>Read-modify-write helper: reads current state, applies mutation, saves.</summary>
         public static void Update(string writtenBy, Action<SuiteData> update)
         {
-            // Whatever Read returns, including a default object after a failed read, is mutated
-            // and written back in full. For example, Update("x", d => d.SyncTheme = true) rewrites
-            // every other field with the value just read.
-            var data = Read();
+            // What Read returns, a default object for a missing file, is mutated and written back
+            // in full. For example, Update("x", d => d.SyncTheme = true) rewrites every other
+            // field with the value just read. A file that exists but cannot be read or parsed (the
+            // other app holding it, say) is left as it is and the change is dropped, as a failed
+            // Write drops it, rather than overwritten with defaults.
+            var data = Read(out bool failed);
+            if (failed) return;
             update(data);
             Write(data, writtenBy);
         }

@@ -104,6 +104,12 @@ namespace CysaTra.Tests
             Assert.Equal("/a", read.NotesDataPath);
             Assert.Equal("#123456", read.SharedAccentHex);
             Assert.Equal("CysaTra", read.LastWrittenBy);
+
+            // A file that cannot be parsed is not replaced by defaults carrying the change.
+            var unreadable = "{\"notesDataPath\": \"/a\", \"sharedAccentHex\": \"#1234";
+            File.WriteAllText(DordeDorConfig.SuitePath, unreadable);
+            DordeDorConfig.Update("CysaTra", d => d.PendingNoteOpen = null);
+            Assert.Equal(unreadable, File.ReadAllText(DordeDorConfig.SuitePath));
         }
     }
 }
