@@ -3,7 +3,7 @@
  * this partial class and hold the open note, drag state, theme palettes, user settings, the state
  * of select mode, the popups, the side view, find, history and settings, image-tool targets and
  * the saved window bounds. The note list, folders, custom colours and theme live in
- * MainWindow.xaml.cs, whose constructor also creates the save timer declared here.
+ * MainWindow.cs, whose constructor also creates the save timer declared here.
  */
 using System;
 using System.Collections.Generic;
@@ -195,7 +195,7 @@ namespace CysaTra
         private double _savedLeft   = double.NaN;
         /// <summary>
         /// NaN means no position has been saved yet. The default width and height match the 1050 by
-        /// 680 size that the view (MainWindow.15.xaml.cs) sets.
+        /// 680 size that the view (MainWindow.View.cs) sets.
         /// </summary>
         private double _savedTop    = double.NaN;
         private double _savedWidth  = 1050;
