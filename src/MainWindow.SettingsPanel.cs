@@ -7,7 +7,7 @@
  * _customStoragePath, copies the data file when the folder changes, and calls Persist after every
  * change to notes or location. Buttons are Borders with scale animations, made by one shared
  * helper. The Themes tab lists the three themes (Accent, Monochrome, Custom) that ApplyTheme
- * knows; the Custom one opens the custom colour popup run by the closure class de.
+ * knows; the Custom one opens the custom colour popup run by CustomThemeColorPopup.
  */
 using System;
 using System.Collections.Generic;
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// One card per theme, in the style of the sidebar cards, with _currentTheme selected.
     /// Choosing a card sets _currentTheme, applies and saves it and rebuilds the panel; the Custom
-    /// card then opens the custom colour popup, whose handlers live in the closure class de.
+    /// card then opens the custom colour popup, whose handlers live in CustomThemeColorPopup.
     /// </summary>
     private void BuildThemesTab()
     {
@@ -300,10 +300,11 @@ public partial class MainWindow : Window
         }
 
         // The custom colour popup: saved colours, a hex box with preview and Save (Enter saves
-        // too). de applies the colour as the custom theme, saves it and closes _customColorPopup.
+        // too). CustomThemeColorPopup applies the colour as the custom theme, saves it and closes
+        // _customColorPopup.
         void OpenCustomColorPopup()
         {
-            var d = new de { xz = this, accentColor = ((SolidColorBrush)Resources["AccentBrush"]).Color };
+            var d = new CustomThemeColorPopup { window = this, accentColor = ((SolidColorBrush)Resources["AccentBrush"]).Color };
             d.swatches = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             d.hexPreview = new Border
             {
@@ -321,8 +322,8 @@ public partial class MainWindow : Window
                 Padding = new Thickness(6, 4, 6, 4),
                 VerticalContentAlignment = VerticalAlignment.Center
             };
-            d.hexBox.TextChanged += d.yf;
-            d.hexBox.KeyDown += d.ym;
+            d.hexBox.TextChanged += d.HexBox_TextChanged;
+            d.hexBox.KeyDown += d.HexBox_KeyDown;
             d.hexBox.Text = $"{_customThemeColor.R:X2}{_customThemeColor.G:X2}{_customThemeColor.B:X2}";
             d.saveBtnSt = new ScaleTransform(1, 1);
             var saveBtn = new Border
@@ -336,11 +337,11 @@ public partial class MainWindow : Window
                 RenderTransformOrigin = new Point(0.5, 0.5),
                 RenderTransform = d.saveBtnSt
             };
-            saveBtn.MouseEnter += d.yg;
-            saveBtn.MouseLeave += d.yh;
-            saveBtn.PreviewMouseLeftButtonDown += d.yi;
-            saveBtn.PreviewMouseLeftButtonUp += d.yj;
-            saveBtn.MouseLeftButtonDown += d.yl;
+            saveBtn.MouseEnter += d.SaveBtn_MouseEnter;
+            saveBtn.MouseLeave += d.SaveBtn_MouseLeave;
+            saveBtn.PreviewMouseLeftButtonDown += d.SaveBtn_MouseDown;
+            saveBtn.PreviewMouseLeftButtonUp += d.SaveBtn_MouseUp;
+            saveBtn.MouseLeftButtonDown += d.SaveBtn_Click;
 
             var hexRow = new StackPanel { Orientation = Orientation.Horizontal };
             hexRow.Children.Add(d.hexPreview);
@@ -367,7 +368,7 @@ public partial class MainWindow : Window
             });
             panel.Children.Add(d.swatches);
             panel.Children.Add(hexRow);
-            d.yc();
+            d.RebuildSwatches();
 
             // StaysOpen: an outside click closes it through CloseCustomColorPopupIfClickedOutside.
             _customColorPopup = new Popup
