@@ -280,7 +280,7 @@ public partial class MainWindow
                         FontFamily = new System.Windows.Media.FontFamily("Segoe UI Variable Text, Segoe UI"),
                         FontSize = 9,
                         FontWeight = FontWeights.SemiBold,
-                        Foreground = (System.Windows.Media.Brush)(SolidColorBrush)Resources["SubtleText"],
+                        Foreground = (SolidColorBrush)Resources["SubtleText"],
                         Margin = new Thickness(10, 6, 0, 2)
                     });
                 }

@@ -179,7 +179,7 @@ namespace CysaTra
             pill.MouseLeave += (_, _) =>
             {
                 bool overImage = _hoveredImage != null && _hoveredImage.IsMouseOver;
-                bool overPopup = _imageToolsPopup?.Child != null && ((UIElement)_imageToolsPopup.Child).IsMouseOver;
+                bool overPopup = _imageToolsPopup?.Child != null && _imageToolsPopup.Child.IsMouseOver;
                 if (overImage || overPopup) return;
                 _imageToolsScheduleHide?.Invoke();
             };
@@ -198,7 +198,7 @@ namespace CysaTra
                     // neither the image nor the popup are the hovered image's adorner (if an
                     // image is still hovered) and the toolbar hidden and _hoveredImage cleared.
                     bool overImage = _hoveredImage != null && _hoveredImage.IsMouseOver;
-                    bool overPopup = _imageToolsPopup?.Child != null && ((UIElement)_imageToolsPopup.Child).IsMouseOver;
+                    bool overPopup = _imageToolsPopup?.Child != null && _imageToolsPopup.Child.IsMouseOver;
                     if (!overImage && !overPopup)
                     {
                         if (_hoveredImage != null) HideImageResizeAdorner(_hoveredImage);
@@ -284,7 +284,7 @@ namespace CysaTra
         {
             if (_imageToolsPopup is not { IsOpen: true }) return;
 
-            var popupChild = _imageToolsPopup.Child as UIElement;
+            var popupChild = _imageToolsPopup.Child;
             if (popupChild is not null && popupChild.IsMouseOver)
             {
                 _imageToolsCancelHide?.Invoke();
@@ -665,7 +665,7 @@ namespace CysaTra
                 {
                     if (inline is Figure fig)
                     {
-                        foreach (var blockContainer in ((AnchoredBlock)fig).Blocks.OfType<BlockUIContainer>())
+                        foreach (var blockContainer in fig.Blocks.OfType<BlockUIContainer>())
                         {
                             if (blockContainer.Child == img)
                             {
