@@ -86,12 +86,12 @@ namespace CysaTra
                 Margin = new Thickness(0, 0, 0, 10),
             });
 
-            var summaryStack = new StackPanel();
+            var paletteStack = new StackPanel();
             // One labelled group per palette category. Swatches here get an empty tooltip, unlike
             // the toolbar popup, which shows colour names.
             foreach (var category in SharedPalettes)
             {
-                summaryStack.Children.Add(new TextBlock
+                paletteStack.Children.Add(new TextBlock
                 {
                     Text = category.Family,
                     FontFamily = ff, FontSize = 10,
@@ -107,7 +107,7 @@ namespace CysaTra
                     wrap.Children.Add(MakeSwatch(c, "",
                         color => { apply(color); win.Close(); }, accentColor));
                 }
-                summaryStack.Children.Add(wrap);
+                paletteStack.Children.Add(wrap);
             }
 
             // Only the palette scrolls, once it passes 280 units tall; the title, divider and
@@ -116,7 +116,7 @@ namespace CysaTra
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 MaxHeight = 280,
-                Content = summaryStack,
+                Content = paletteStack,
             });
 
             rootStack.Children.Add(new Border
@@ -262,16 +262,16 @@ namespace CysaTra
             if (TextColorPopup.IsOpen)
             {
                 bool overPicker = src != null && IsDescendantOf(src, TextColorPickerBorder);
-                bool overMini   = src != null && IsDescendantOf(src, TextColorPopupBorder);
-                if (!overPicker && !overMini)
+                bool overPopup  = src != null && IsDescendantOf(src, TextColorPopupBorder);
+                if (!overPicker && !overPopup)
                     TextColorPopup.IsOpen = false;
             }
 
             if (HighlightColorPopup.IsOpen)
             {
                 bool overPicker = src != null && IsDescendantOf(src, HighlightPickerBorder);
-                bool overMini   = src != null && IsDescendantOf(src, HighlightColorPopupBorder);
-                if (!overPicker && !overMini)
+                bool overPopup  = src != null && IsDescendantOf(src, HighlightColorPopupBorder);
+                if (!overPicker && !overPopup)
                     HighlightColorPopup.IsOpen = false;
             }
 
@@ -714,7 +714,7 @@ namespace CysaTra
         /// Press spring for rows that are not buttons (the sort popup's rows), like the other
         /// Attach* helpers: a shrink on press and a small overshoot back to 1.0 on release.
         /// </summary>
-        private static class WindowsEffect
+        private static class RowPressSpring
         {
             internal static void Attach(FrameworkElement row)
             {

@@ -189,10 +189,10 @@ public partial class MainWindow
         _popupSelectedIndex = 0;
 
         // Detect if the right-click landed inside a table cell
-        var hitTest = NoteContentBox.GetPositionFromPoint(clickPos, snapToText: true);
+        var clickPointer = NoteContentBox.GetPositionFromPoint(clickPos, snapToText: true);
         // The lambdas below capture clickedCell, so each action targets the cell that was
         // right-clicked even though it runs later.
-        var clickedCell = hitTest != null ? FindAncestor<TableCell>(hitTest.Parent) : null;
+        var clickedCell = clickPointer != null ? FindAncestor<TableCell>(clickPointer.Parent) : null;
         if (clickedCell != null)
         {
             ContextMenuList.Children.Add(MakePopupSectionLabel("Table"));
@@ -249,9 +249,9 @@ public partial class MainWindow
         var filtered = AllSlashCommands().Where(c => c.Category != "Hidden").ToList();
         string? lastCat = null;
         StackPanel? currentPill = null;
-        // pillIndex counts across all categories, so each row's index is its position in the whole
+        // rowIndex counts across all categories, so each row's index is its position in the whole
         // menu. Only the very first command is built selected.
-        int pillIndex = 0;
+        int rowIndex = 0;
 
         foreach (var cmd in filtered)
         {
@@ -289,8 +289,8 @@ public partial class MainWindow
 
             // currentPill is never null here, because the first command always differs from the
             // initial null lastCat and so creates a pill.
-            currentPill!.Children.Add(MakeContextMenuRow(cmd, pillIndex, selected: pillIndex == 0));
-            pillIndex++;
+            currentPill!.Children.Add(MakeContextMenuRow(cmd, rowIndex, selected: rowIndex == 0));
+            rowIndex++;
         }
 
         ContextMenuPopup.IsOpen = true;

@@ -285,14 +285,13 @@ namespace CysaTra
                 var swatchPanel = new WrapPanel();
                 foreach (var (originalHex, c) in saved)
                 {
-                    string capturedHex = originalHex;
                     var sw = MakeSwatch(c, "Custom", delegate(Color sel) { ApplySlashColor(sel, isHighlight, popup, ref closing); }, accentColor);
                     // A right-click removes every saved entry whose hex equals this swatch's,
                     // writes the list back and redraws the row. Handled is set so the click goes
                     // no further.
                     sw.MouseRightButtonDown += (s, e) =>
                     {
-                        SaveCustomColors(LoadCustomColors().Where(x => x.Hex != capturedHex));
+                        SaveCustomColors(LoadCustomColors().Where(x => x.Hex != originalHex));
                         RebuildCustomSwatches();
                         e.Handled = true;
                     };
@@ -335,7 +334,7 @@ namespace CysaTra
             });
 
             // Preview swatch
-            var prevSwatch = new Border
+            var previewSwatch = new Border
             {
                 Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
                 Background = Brushes.Transparent,
@@ -372,14 +371,14 @@ namespace CysaTra
             hexBox.TextChanged += (s, e) =>
             {
                 string hex = hexBox.Text.Trim();
-                if (hex.Length < 3) { prevSwatch.Background = Brushes.Transparent; return; }
+                if (hex.Length < 3) { previewSwatch.Background = Brushes.Transparent; return; }
                 if (!hex.StartsWith("#")) hex = "#" + hex;
                 try
                 {
                     var c = (Color)ColorConverter.ConvertFromString(hex);
-                    prevSwatch.Background = new SolidColorBrush(c);
+                    previewSwatch.Background = new SolidColorBrush(c);
                 }
-                catch { prevSwatch.Background = Brushes.Transparent; }
+                catch { previewSwatch.Background = Brushes.Transparent; }
             };
 
             // Save button
@@ -419,7 +418,7 @@ namespace CysaTra
                         Convert.ToByte(hex.Substring(5, 2), 16)))));
                 RebuildCustomSwatches();
                 hexBox.Text = "";
-                prevSwatch.Background = Brushes.Transparent;
+                previewSwatch.Background = Brushes.Transparent;
             }
             saveBtn.MouseLeftButtonDown += (s, e) => DoSave();
             // Enter in the hex box saves, and Handled stops the key from doing anything else.
@@ -430,7 +429,7 @@ namespace CysaTra
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0, 0, 0, 8),
             };
-            customRow.Children.Add(prevSwatch);
+            customRow.Children.Add(previewSwatch);
             customRow.Children.Add(new TextBlock
             {
                 Text = "#",
@@ -443,7 +442,7 @@ namespace CysaTra
             customRow.Children.Add(saveBtn);
             panel.Children.Add(customRow);
 
-            var resetSwatch = new Border
+            var resetBtn = new Border
             {
                 CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(12, 5, 12, 5),
@@ -459,20 +458,20 @@ namespace CysaTra
                 RenderTransformOrigin = new Point(0.5, 0.5),
                 RenderTransform = new ScaleTransform(1, 1),
             };
-            var slashResetSt = (ScaleTransform)resetSwatch.RenderTransform;
-            resetSwatch.MouseEnter += (s, e) => { SpringTo(slashResetSt, 1.07); ((Border)s).Background = (SolidColorBrush)popup.Resources["WindowBackground"]; };
-            resetSwatch.MouseLeave += (s, e) => { SpringTo(slashResetSt, 1.00); ((Border)s).Background = (SolidColorBrush)popup.Resources["PillBackground"]; };
-            resetSwatch.PreviewMouseLeftButtonDown += (s, e) => SpringTo(slashResetSt, 0.93);
-            resetSwatch.PreviewMouseLeftButtonUp += (s, e) => SpringTo(slashResetSt, 1.00);
+            var slashResetSt = (ScaleTransform)resetBtn.RenderTransform;
+            resetBtn.MouseEnter += (s, e) => { SpringTo(slashResetSt, 1.07); ((Border)s).Background = (SolidColorBrush)popup.Resources["WindowBackground"]; };
+            resetBtn.MouseLeave += (s, e) => { SpringTo(slashResetSt, 1.00); ((Border)s).Background = (SolidColorBrush)popup.Resources["PillBackground"]; };
+            resetBtn.PreviewMouseLeftButtonDown += (s, e) => SpringTo(slashResetSt, 0.93);
+            resetBtn.PreviewMouseLeftButtonUp += (s, e) => SpringTo(slashResetSt, 1.00);
             // Reset sends Transparent (which clears) when picking a highlight and the PrimaryText
             // colour when picking a text color, through the same ApplySlashColor path as the
             // swatches.
-            resetSwatch.MouseLeftButtonDown += (s, e) =>
+            resetBtn.MouseLeftButtonDown += (s, e) =>
             {
                 ApplySlashColor(isHighlight ? Colors.Transparent : ((SolidColorBrush)popup.Resources["PrimaryText"]).Color, isHighlight, popup, ref closing);
                 e.Handled = true;
             };
-            panel.Children.Add(resetSwatch);
+            panel.Children.Add(resetBtn);
 
             var outerBorder = new Border
             {
@@ -660,13 +659,13 @@ namespace CysaTra
 
             // Same climb as for dividers: the table goes after the top-level block holding the
             // caret, followed by an empty paragraph, or at the document end when none is found.
-            TextElement? tableBlock = NoteContentBox.CaretPosition.Paragraph;
-            while (tableBlock != null && tableBlock.Parent != NoteContentBox.Document)
-                tableBlock = tableBlock.Parent as TextElement;
+            TextElement? caretBlock = NoteContentBox.CaretPosition.Paragraph;
+            while (caretBlock != null && caretBlock.Parent != NoteContentBox.Document)
+                caretBlock = caretBlock.Parent as TextElement;
 
-            if (tableBlock != null)
+            if (caretBlock != null)
             {
-                NoteContentBox.Document.Blocks.InsertAfter((Block)tableBlock, table);
+                NoteContentBox.Document.Blocks.InsertAfter((Block)caretBlock, table);
                 NoteContentBox.Document.Blocks.InsertAfter(table, afterPara);
             }
             else

@@ -391,7 +391,7 @@ namespace CysaTra
 
             Image cloned = CloneImage(droppedImage);
             AttachImageBehaviors(cloned);
-            var container = new InlineUIContainer(cloned, dropPointer);
+            new InlineUIContainer(cloned, dropPointer);
 
             SyncCurrentNoteFromEditor();
         }
@@ -473,9 +473,9 @@ namespace CysaTra
         private int GetImageIndex(FlowDocument doc, Image target)
         {
             int idx = 0;
-            foreach (var container in EnumerateImages(doc))
+            foreach (var img in EnumerateImages(doc))
             {
-                if (container == target) return idx;
+                if (img == target) return idx;
                 idx++;
             }
             return -1;

@@ -508,7 +508,7 @@ namespace CysaTra
                 }
                 row.MouseEnter += (_, _) => row.Background = hoverBg;
                 row.MouseLeave += (_, _) => row.Background = System.Windows.Media.Brushes.Transparent;
-                WindowsEffect.Attach(row);
+                RowPressSpring.Attach(row);
                 // A click stores the order, closes the popup and saves. It then rebuilds the
                 // sidebar with the current search text, so the search is kept, and updates the
                 // toolbar icon.

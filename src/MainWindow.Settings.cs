@@ -313,18 +313,18 @@ public partial class MainWindow
                 {
                     // If the entry assembly or its location is missing, the directory falls back
                     // to empty, so the probes below resolve against the current working directory.
-                    var callerDir = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location ?? "") ?? "";
+                    var exeDir = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location ?? "") ?? "";
                     // Three candidate locations are tried in order: four levels up into a sibling
                     // project's release build output, then two levels up, then a subfolder beside
                     // this executable. The first one where the executable exists is started, and
                     // the handler returns.
-                    var calDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(callerDir, "..", "..", "..", "..", "TelvatorCalendar", "bin", "Release", "net10.0-windows"));
+                    var calDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(exeDir, "..", "..", "..", "..", "TelvatorCalendar", "bin", "Release", "net10.0-windows"));
                     var calExe = System.IO.Path.Combine(calDir, "TelvatorCalendar.exe");
                     if (File.Exists(calExe)) { System.Diagnostics.Process.Start(calExe); return; }
-                    calDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(callerDir, "..", "..", "TelvatorCalendar"));
+                    calDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(exeDir, "..", "..", "TelvatorCalendar"));
                     calExe = System.IO.Path.Combine(calDir, "TelvatorCalendar.exe");
                     if (File.Exists(calExe)) { System.Diagnostics.Process.Start(calExe); return; }
-                    calDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(callerDir, "TelvatorCalendar"));
+                    calDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(exeDir, "TelvatorCalendar"));
                     calExe = System.IO.Path.Combine(calDir, "TelvatorCalendar.exe");
                     // When no candidate exists nothing is launched and no message is shown; any
                     // exception from path handling or process start is swallowed as well.

@@ -94,7 +94,6 @@ public partial class MainWindow : Window
         foreach (var (tabId, iconData, label) in categories)
         {
             bool isSelected = tabId == _activeSettingsTab;
-            var accentColor = ((SolidColorBrush)Resources["AccentBrush"]).Color;
             var ff = new FontFamily("Segoe UI Variable Text, Segoe UI");
             var primaryText = (SolidColorBrush)Resources["PrimaryText"];
             var subtleText = (SolidColorBrush)Resources["SubtleText"];
