@@ -43,7 +43,7 @@ namespace CysaTra
 
             // Copy accent + semantic brushes from the main window so the dialog
             // always inherits the correct light/dark palette without a live binding.
-            var accentKeys = new[]
+            var brushKeys = new[]
             {
                 "AccentBrush", "AccentLightBrush", "AccentDarkBrush",
                 "WindowBackground", "TitleBarBackground", "SidebarBackground",
@@ -55,7 +55,7 @@ namespace CysaTra
             // Each brush found on the owner is copied as a new brush of the same colour, so later
             // theme changes on the owner do not reach an open dialog. Keys the owner lacks keep
             // the XAML defaults, or stay absent if the XAML defines none.
-            foreach (var key in accentKeys)
+            foreach (var key in brushKeys)
             {
                 if (owner.TryFindResource(key) is SolidColorBrush src)
                     Resources[key] = new SolidColorBrush(src.Color);

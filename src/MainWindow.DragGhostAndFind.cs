@@ -75,7 +75,7 @@ namespace CysaTra {
             };
 
             // Position so grab point stays under cursor (account for bg Padding = 12)
-            if (!GetCursorPos(out var _p)) return;
+            if (!GetCursorPos(out var p)) return;
             var src = System.Windows.PresentationSource.FromVisual(this);
             double scaleX = src?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
             double scaleY = src?.CompositionTarget?.TransformToDevice.M22 ?? 1.0;
@@ -89,8 +89,8 @@ namespace CysaTra {
                 Topmost = true,
                 IsHitTestVisible = false,
                 SizeToContent = System.Windows.SizeToContent.WidthAndHeight,
-                Left = (_p.X / scaleX) - grabOffset.X - 12,
-                Top  = (_p.Y / scaleY) - grabOffset.Y - 12,
+                Left = (p.X / scaleX) - grabOffset.X - 12,
+                Top  = (p.Y / scaleY) - grabOffset.Y - 12,
                 Opacity = 0,
                 Content = bg
             };
@@ -129,13 +129,13 @@ namespace CysaTra {
             HideTrailGhosts();
             _trailPos.Clear();
 
-            if (!GetCursorPos(out var _p)) return;
+            if (!GetCursorPos(out var p)) return;
             var src = System.Windows.PresentationSource.FromVisual(this);
             double scaleX = src?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
             double scaleY = src?.CompositionTarget?.TransformToDevice.M22 ?? 1.0;
 
-            _ghostBaseLeft = (_p.X / scaleX) - grabOffset.X - 12;
-            _ghostBaseTop  = (_p.Y / scaleY) - grabOffset.Y - 12;
+            _ghostBaseLeft = (p.X / scaleX) - grabOffset.X - 12;
+            _ghostBaseTop  = (p.Y / scaleY) - grabOffset.Y - 12;
 
             int count = System.Math.Min(extras.Count, 4);
             for (int i = 0; i < count; i++)
@@ -274,14 +274,13 @@ namespace CysaTra {
 
             foreach (var win in System.Linq.Enumerable.ToList(_trailGhosts))
             {
-                var w = win;
                 var fade = new System.Windows.Media.Animation.DoubleAnimation(
-                    w.Opacity, 0, new System.Windows.Duration(System.TimeSpan.FromMilliseconds(110)))
+                    win.Opacity, 0, new System.Windows.Duration(System.TimeSpan.FromMilliseconds(110)))
                 {
                     EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn }
                 };
-                fade.Completed += (_, _) => w.Close();
-                w.BeginAnimation(System.Windows.UIElement.OpacityProperty, fade);
+                fade.Completed += (_, _) => win.Close();
+                win.BeginAnimation(System.Windows.UIElement.OpacityProperty, fade);
             }
             _trailGhosts.Clear();
         }
@@ -433,41 +432,40 @@ namespace CysaTra {
             // consecutive insertion points is "\n" or "\r\n" it's a boundary we should count once.
             var doc = NoteContentBox.Document;
             var positions = new System.Collections.Generic.List<System.Windows.Documents.TextPointer>();
-            var lineBuilder = new System.Text.StringBuilder();
+            var textBuilder = new System.Text.StringBuilder();
 
             System.Windows.Documents.TextPointer? pos = doc.ContentStart.GetInsertionPosition(System.Windows.Documents.LogicalDirection.Forward);
             while (pos != null && pos.CompareTo(doc.ContentEnd) < 0)
             {
                 var next = pos.GetNextInsertionPosition(System.Windows.Documents.LogicalDirection.Forward);
                 if (next == null) break;
-                var run = new System.Windows.Documents.TextRange(pos, next).Text;
-                if (run.Length == 1 && run[0] != '\r' && run[0] != '\n')
+                var stepText = new System.Windows.Documents.TextRange(pos, next).Text;
+                if (stepText.Length == 1 && stepText[0] != '\r' && stepText[0] != '\n')
                 {
                     // Single real character
                     positions.Add(pos);
-                    lineBuilder.Append(run[0]);
+                    textBuilder.Append(stepText[0]);
                 }
-                else if (run == "\r\n" || run == "\n" || run == "\r")
+                else if (stepText == "\r\n" || stepText == "\n" || stepText == "\r")
                 {
                     // Paragraph/line break — represent as a space for matching purposes
                     positions.Add(pos);
-                    lineBuilder.Append(' ');
+                    textBuilder.Append(' ');
                 }
                 // else: skip empty/other runs
                 pos = next;
             }
 
-            var fullText = lineBuilder.ToString();
-            var allText = fullText;
+            var fullText = textBuilder.ToString();
             var accent = ((System.Windows.Media.SolidColorBrush)Resources["AccentBrush"]).Color;
             int start = 0;
 
             _ignoreTextChange = true;
             try
             {
-                while (start < allText.Length)
+                while (start < fullText.Length)
                 {
-                    int idx = allText.IndexOf(query, start, System.StringComparison.OrdinalIgnoreCase);
+                    int idx = fullText.IndexOf(query, start, System.StringComparison.OrdinalIgnoreCase);
                     if (idx < 0) break;
 
                     int endIdx = idx + query.Length; // exclusive index into positions

@@ -317,14 +317,14 @@ namespace CysaTra
             // Base title row height stays 52px.
             if (maximized)
             {
-                int tbY_sf = GetSystemMetrics(SM_CYSIZEFRAME);
-                int tbY_ed = GetSystemMetrics(SM_CYEDGE);
-                int tbY = tbY_sf + tbY_ed;
+                int sizeFrame = GetSystemMetrics(SM_CYSIZEFRAME);
+                int edge = GetSystemMetrics(SM_CYEDGE);
+                int frameHeight = sizeFrame + edge;
                 PresentationSource src = PresentationSource.FromVisual(this);
                 double scaleFactor = src?.CompositionTarget?.TransformFromDevice.M22 ?? 1.0;
                 // Same device-to-DIP conversion as in AnimatedMaximize, so both maximize paths
                 // give the title bar the same top padding.
-                double metricsOffset = tbY * scaleFactor;
+                double metricsOffset = frameHeight * scaleFactor;
                 TitleBarBorder.Padding = new Thickness(0, metricsOffset, 0, 0);
                 TitleBarRow.Height = new GridLength(52 + metricsOffset);
             }
@@ -358,19 +358,19 @@ namespace CysaTra
             }
         
             PresentationSource src = PresentationSource.FromVisual(this);
-            double dpiX = src?.CompositionTarget?.TransformFromDevice.M11 ?? 1.0;
+            double dipScaleX = src?.CompositionTarget?.TransformFromDevice.M11 ?? 1.0;
             // M11 and M22 convert device pixels to DIPs per axis, with 1.0 used when there is no
             // presentation source.
-            double dpiY = src?.CompositionTarget?.TransformFromDevice.M22 ?? 1.0;
+            double dipScaleY = src?.CompositionTarget?.TransformFromDevice.M22 ?? 1.0;
         
             RECT rc = mi.rcWork;
             // rcWork is in device pixels and leaves out the taskbar. Example: at 150% a work area
             // from x = 1920 to 3840 becomes X = 1280 and Width = 1280 DIPs.
             return new Rect(
-                rc.Left   * dpiX,
-                rc.Top    * dpiY,
-                (rc.Right  - rc.Left) * dpiX,
-                (rc.Bottom - rc.Top)  * dpiY);
+                rc.Left   * dipScaleX,
+                rc.Top    * dipScaleY,
+                (rc.Right  - rc.Left) * dipScaleX,
+                (rc.Bottom - rc.Top)  * dipScaleY);
         }
 
         /// <summary>

@@ -63,8 +63,8 @@ public partial class MainWindow : Window
         string?   IconPath = null);   // optional custom/external icon
 
     /// <summary>
-    /// Tag record placed on a toolbar ToggleButton to identify what block
-    /// type it represents.
+    /// Tag record stored in Paragraph.Tag: the paragraph's block type and, for a checklist,
+    /// whether it is checked.
     /// </summary>
     private record BlockTag(BlockType Type, bool Checked = false);
 }

@@ -237,7 +237,7 @@ namespace CysaTra
         private void OpenSideView(Note note)
         {
             _sideNote = note;
-            SideViewTitleBox.Text = note.Title;
+            SideViewTitleText.Text = note.Title;
             SetRtf(SideViewContentBox, note.Content);
             SideViewPanel.Visibility = Visibility.Visible;
             SideViewDivider.Visibility = Visibility.Visible;

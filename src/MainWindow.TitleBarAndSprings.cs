@@ -136,18 +136,18 @@ namespace CysaTra
                 // One is a 4 by 2 and 2 by 4 pair pinned top-right, the other the same pair pinned
                 // bottom-left. The Grid places them by alignment alone, so they meet at the grid's
                 // corners.
-                var plusH = new Rectangle { Width = 9, Height = 2, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)) };
-                plusH.RenderTransformOrigin = new Point(0.5, 0.5);
-                plusH.RenderTransform = new RotateTransform(45);
-                var crossH1 = new Rectangle { Width = 4, Height = 2, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
-                var crossV1 = new Rectangle { Width = 2, Height = 4, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
-                var crossH2 = new Rectangle { Width = 4, Height = 2, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)), HorizontalAlignment = HorizontalAlignment.Left,  VerticalAlignment = VerticalAlignment.Bottom };
-                var crossV2 = new Rectangle { Width = 2, Height = 4, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)), HorizontalAlignment = HorizontalAlignment.Left,  VerticalAlignment = VerticalAlignment.Bottom };
-                MaximizeIconGrid.Children.Add(plusH);
-                MaximizeIconGrid.Children.Add(crossH1);
-                MaximizeIconGrid.Children.Add(crossV1);
-                MaximizeIconGrid.Children.Add(crossH2);
-                MaximizeIconGrid.Children.Add(crossV2);
+                var diagonalBar = new Rectangle { Width = 9, Height = 2, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)) };
+                diagonalBar.RenderTransformOrigin = new Point(0.5, 0.5);
+                diagonalBar.RenderTransform = new RotateTransform(45);
+                var bracketH1 = new Rectangle { Width = 4, Height = 2, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
+                var bracketV1 = new Rectangle { Width = 2, Height = 4, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
+                var bracketH2 = new Rectangle { Width = 4, Height = 2, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)), HorizontalAlignment = HorizontalAlignment.Left,  VerticalAlignment = VerticalAlignment.Bottom };
+                var bracketV2 = new Rectangle { Width = 2, Height = 4, RadiusX = 1, RadiusY = 1, Fill = new SolidColorBrush(Color.FromRgb(0, 101, 0)), HorizontalAlignment = HorizontalAlignment.Left,  VerticalAlignment = VerticalAlignment.Bottom };
+                MaximizeIconGrid.Children.Add(diagonalBar);
+                MaximizeIconGrid.Children.Add(bracketH1);
+                MaximizeIconGrid.Children.Add(bracketV1);
+                MaximizeIconGrid.Children.Add(bracketH2);
+                MaximizeIconGrid.Children.Add(bracketV2);
                 MaximizeIconGrid.Opacity = 0;
 
                 // Resetting all three brushes to StoplightRest means a rebuild never keeps a

@@ -197,7 +197,7 @@ public partial class MainWindow : Window
 
     internal Border SideViewDivider = new();
     internal Border SideViewPanel = new();
-    internal TextBlock SideViewTitleBox = new();
+    internal TextBlock SideViewTitleText = new();
     internal Border SideViewCloseBtn = new();
     internal RichTextBox SideViewContentBox = new();
     internal TextBlock SideViewLabel = new();
@@ -632,7 +632,7 @@ public partial class MainWindow : Window
         var sideViewHeader = new DockPanel();
         DockPanel.SetDock(SideViewCloseBtn, Dock.Right);
         sideViewHeader.Children.Add(SideViewCloseBtn);
-        sideViewHeader.Children.Add(SideViewTitleBox);
+        sideViewHeader.Children.Add(SideViewTitleText);
 
         var sideViewDock = new DockPanel();
         DockPanel.SetDock(sideViewHeader, Dock.Top);

@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         // (NoteContentBox, VersionLabel, the brushes) is created by it.
         InitializeComponent();
 
-        // Handle checklist checkbox clicks; date chip clicks; image selection
+        // Handle checklist checkbox clicks; date chip clicks
         NoteContentBox.PreviewMouseLeftButtonDown += NoteContentBox_ChecklistClick;
         NoteContentBox.PreviewMouseLeftButtonUp += NoteContentBox_DateChipClick;
 
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
         // Intermediate logo scale reached at the end of the hold phase. titleBarCenterY is
         // negative to move the logo upward; with ActualHeight 600 it is -(300 - 26 - 10) = -264.
         // ActualHeight is only valid after layout, which is why this runs from Loaded.
-        double splashLogoScale = 0.3269230769230769; // 0.327
+        double holdScale = 0.3269230769230769; // 0.327
 
         CubicEase easeInOut = new()
         {
@@ -385,8 +385,8 @@ public partial class MainWindow : Window
         }
 
         // All three animations share the same timing, so scale and slide move together.
-        animate(ScaleTransform.ScaleXProperty, SplashLogoScale, 1.0, splashLogoScale, 220.0, 480.0);
-        animate(ScaleTransform.ScaleYProperty, SplashLogoScale, 1.0, splashLogoScale, 220.0, 480.0);
+        animate(ScaleTransform.ScaleXProperty, SplashLogoScale, 1.0, holdScale, 220.0, 480.0);
+        animate(ScaleTransform.ScaleYProperty, SplashLogoScale, 1.0, holdScale, 220.0, 480.0);
         animate(TranslateTransform.YProperty, SplashLogoTranslate, 0.0, titleBarCenterY, 220.0, 480.0);
 
         // Fade overlay after 480ms + 80ms delay = 560ms

@@ -57,7 +57,7 @@ namespace DordeDor
             // When true, both apps use the same accent colour.
             [JsonPropertyName("syncTheme")]        public bool   SyncTheme        { get; set; } = false;
 
-            // Last app to write — prevents echo loops on the FileWatcher.
+            // Last app to write — prevents echo loops on the FileSystemWatcher.
             [JsonPropertyName("lastWrittenBy")]    public string LastWrittenBy    { get; set; } = "";
             /// <summary>
             /// Write sets both fields on every save, the time in round-trip ("o") UTC format, and
