@@ -107,10 +107,9 @@ namespace CysaTra
             // label, and no presets; the built-in presets appear only while _recentFonts is empty.
             foreach (var (fam, label) in fontEntries)
             {
-                var capturedFam = fam;
                 // Each entry's action applies the family string from its own iteration, for
                 // example "Georgia, Times New Roman" for Serif.
-                cmds.Add(new("Aa", label, "Font", () => ApplyFontFamily(capturedFam)));
+                cmds.Add(new("Aa", label, "Font", () => ApplyFontFamily(fam)));
             }
 
             // The Style commands run the toolbar's format wrappers; the Color commands differ only
@@ -533,7 +532,6 @@ namespace CysaTra
             // A paragraph with no BlockTag counts as Paragraph.
             var blockType = (para.Tag as BlockTag)?.Type ?? BlockType.Paragraph;
 
-            var paraText  = new TextRange(para.ContentStart, para.ContentEnd).Text.Trim();
             // Emptiness is judged after ExtractBlockText strips prefixes, so a bullet item holding
             // only "• " or a numbered item holding "2. " counts as empty.
             bool isEmpty  = string.IsNullOrWhiteSpace(ExtractBlockText(para));

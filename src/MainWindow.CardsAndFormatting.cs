@@ -227,18 +227,18 @@ namespace CysaTra
             outerGrid.Children.Add(card);
 
             // Flower badge — in the outer Grid with ClipToBounds=false on both levels.
-            var favBtn = BuildFlowerBadge(n);
+            var flowerBadge = BuildFlowerBadge(n);
             // The button is aligned top-left in the same outer cell as the card, so it overlaps
             // the card's corner instead of getting a column of its own.
-            favBtn.HorizontalAlignment = HorizontalAlignment.Left;
-            favBtn.VerticalAlignment   = System.Windows.VerticalAlignment.Top;
+            flowerBadge.HorizontalAlignment = HorizontalAlignment.Left;
+            flowerBadge.VerticalAlignment   = System.Windows.VerticalAlignment.Top;
             // The left margin is the indent plus 14 minus 13, which puts the button 13 units left
             // of the card's edge. For example, an unindented card gives 1 and an indented card
             // gives 9; a top margin of 1 against the card's 14 lifts the button over the card's
             // top edge.
-            favBtn.Margin              = new Thickness((indent ? 8 : 0) + 14 - 13, 1, 0, 0);
-            Panel.SetZIndex(favBtn, 5);
-            outerGrid.Children.Add(favBtn);
+            flowerBadge.Margin              = new Thickness((indent ? 8 : 0) + 14 - 13, 1, 0, 0);
+            Panel.SetZIndex(flowerBadge, 5);
+            outerGrid.Children.Add(flowerBadge);
 
             // Marking the right-click handled stops it from bubbling to containers that might open
             // their own menu. The menu opens on the release, as a context menu does: the popup
@@ -370,10 +370,10 @@ namespace CysaTra
                     card.BorderThickness = new Thickness(1.5);
 
                     // Ghost: actual content rendering as Image
-                    var info = PresentationSource.FromVisual(card)?.CompositionTarget?.TransformToDevice
+                    var toDevice = PresentationSource.FromVisual(card)?.CompositionTarget?.TransformToDevice
                                ?? new System.Windows.Media.Matrix(1, 0, 0, 1, 0, 0);
-                    int pw = (int)(card.ActualWidth  * info.M11);
-                    int ph = (int)(card.ActualHeight * info.M22);
+                    int pw = (int)(card.ActualWidth  * toDevice.M11);
+                    int ph = (int)(card.ActualHeight * toDevice.M22);
                     // Measure/Arrange card to its natural position for complete visual inheritance capture
                     card.Measure(new Size(card.ActualWidth, double.PositiveInfinity));
                     card.Arrange(new Rect(card.DesiredSize));
@@ -381,7 +381,7 @@ namespace CysaTra
                     // Each bitmap side is at least 1 pixel, because `RenderTargetBitmap` rejects a
                     // size of zero, which a card that has not been laid out would produce.
                     var rtb = new RenderTargetBitmap(Math.Max(pw, 1), Math.Max(ph, 1),
-                                                  info.M11 * 96.0, info.M22 * 96.0,
+                                                  toDevice.M11 * 96.0, toDevice.M22 * 96.0,
                                                   PixelFormats.Pbgra32);
                     rtb.Render(card);
                     // Freezing the bitmap makes it read-only, so the ghost window can use it
@@ -431,8 +431,8 @@ namespace CysaTra
                     // The offsets and the card width are kept in fields for `UpdateDragGhostPos`,
                     // which places the ghost from them on this first call and, through the shared
                     // fields, on later calls.
-                    _dragGhostOffsetX = pos.X - (zeroScreen.X / info.M11);
-                    _dragGhostOffsetY = pos.Y - (zeroScreen.Y / info.M22);
+                    _dragGhostOffsetX = pos.X - (zeroScreen.X / toDevice.M11);
+                    _dragGhostOffsetY = pos.Y - (zeroScreen.Y / toDevice.M22);
                     _dragGhost.Show();
                     // The ghost lets the pointer through, so the drop targets under it get the drag.
                     var ghostHwnd = new System.Windows.Interop.WindowInteropHelper(_dragGhost).Handle;
@@ -450,7 +450,6 @@ namespace CysaTra
                         if (_dragGhost != null) UpdateTrailGhosts(_dragGhost.Left - 12, _dragGhost.Top - 12);
                     };
                     card.GiveFeedback += ghostFeedback;
-                    DragDropEffects de = System.Windows.DragDropEffects.Move;
                     // `DoDragDrop` blocks until the drop or cancel finishes. It carries the Note
                     // itself, which the Drop handler reads back by type, and the note's Id in the
                     // "TelvatorNote" format (plus "TelvatorNoteMulti" when it is part of a
@@ -460,7 +459,7 @@ namespace CysaTra
                     data.SetData("TelvatorNote", _dragSourceNote.Id);
                     if (multi)
                         data.SetData("TelvatorNoteMulti", string.Join(";", _selectedNotes.Select(x => x.Id)));
-                    System.Windows.DragDrop.DoDragDrop(card, data, de);
+                    System.Windows.DragDrop.DoDragDrop(card, data, DragDropEffects.Move);
                     card.GiveFeedback -= ghostFeedback;
                     HideTrailGhosts();
                     // When no drop handler claimed the move and an insert index was set, the
@@ -491,8 +490,8 @@ namespace CysaTra
                     card.ClearValue(System.Windows.Controls.Border.BorderThicknessProperty);
                     // Every other card in `_sidebarCards` is set back to a plain white background.
                     foreach (var c in _sidebarCards)
-                        if (!ReferenceEquals(c.Item1, card))
-                            c.Item1.Background = new System.Windows.Media.SolidColorBrush(Colors.White);
+                        if (!ReferenceEquals(c.Card, card))
+                            c.Card.Background = new System.Windows.Media.SolidColorBrush(Colors.White);
                 }
             };
             // A drop is ignored when the data is not a Note, when a card is dropped onto itself,
@@ -602,13 +601,13 @@ namespace CysaTra
         void Format_Strikethrough(object s, RoutedEventArgs e)
         {
             NoteContentBox.Focus();
-            var selStr = NoteContentBox.Selection;
+            var selection = NoteContentBox.Selection;
             // A selection with mixed decorations returns `UnsetValue`, which is not a collection,
             // so `hasStrike` is false and the whole selection gets struck through.
-            bool hasStrike = selStr.GetPropertyValue(Inline.TextDecorationsProperty) is TextDecorationCollection col &&
+            bool hasStrike = selection.GetPropertyValue(Inline.TextDecorationsProperty) is TextDecorationCollection col &&
                              col.Any(d => d.Location == TextDecorationLocation.Strikethrough);
             // When removing: set collection to empty (not unset) so un-struck text stays clean
-            selStr.ApplyPropertyValue(Inline.TextDecorationsProperty,
+            selection.ApplyPropertyValue(Inline.TextDecorationsProperty,
                 hasStrike ? new TextDecorationCollection() : TextDecorations.Strikethrough);
         }
 
@@ -720,10 +719,7 @@ namespace CysaTra
                     });
                 }
 
-                // Each row keeps its own name and family for its click handler, and each row's
-                // text is drawn in its own font as a preview.
-                string fn  = name;
-                string fam = family;
+                // Each row's text is drawn in its own font as a preview.
                 // ScaleTransform is applied directly to the row border so it's guaranteed
                 // to animate (topmost visual layer = row border itself).
                 var rowSt = new System.Windows.Media.ScaleTransform(1.0, 1.0);
@@ -737,8 +733,8 @@ namespace CysaTra
                     RenderTransform = rowSt,
                     Child = new System.Windows.Controls.TextBlock
                     {
-                        Text       = fn,
-                        FontFamily = new System.Windows.Media.FontFamily(fam),
+                        Text       = name,
+                        FontFamily = new System.Windows.Media.FontFamily(family),
                         FontSize   = 14,
                         Foreground = primaryText
                     }
@@ -768,7 +764,7 @@ namespace CysaTra
                     // The popup field is set later in this method, but this closure only runs on a
                     // click, after it has been assigned.
                     _fontPickerPopup!.IsOpen = false;
-                    ApplyFontFamilyPicker(fam);
+                    ApplyFontFamilyPicker(family);
                 };
                 items.Children.Add(row);
             }

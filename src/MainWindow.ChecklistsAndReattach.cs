@@ -328,15 +328,15 @@ namespace CysaTra
         private void ReattachImageHandlers()
         {
             // Pre-pass: tag every image in document order and attach behaviors.
-            int topIdx = 0;
+            int imageIdx = 0;
             // Each image gets a tag holding its zero-based position, so the third image becomes
             // __telvator_idx_2. AttachImageBehaviors skips images that are already wired, so repeated
             // passes add no duplicate handlers.
             foreach (var img in EnumerateImages(NoteContentBox.Document))
             {
-                img.Tag = $"__telvator_idx_{topIdx}";
+                img.Tag = $"__telvator_idx_{imageIdx}";
                 AttachImageBehaviors(img);
-                topIdx++;
+                imageIdx++;
             }
 
             // Restore rounded corner radii. XAML can't persist these so we

@@ -284,10 +284,9 @@ namespace CysaTra
             _ignoreTextChange = true;
             try
             {
-                var doc = NoteContentBox.Document;
                 // ParaIndex counts top-level Paragraph blocks only, and entries outside that range
-                // are skipped at 236.
-                var paras = doc.Blocks.OfType<Paragraph>().ToList();
+                // are skipped below.
+                var paras = NoteContentBox.Document.Blocks.OfType<Paragraph>().ToList();
 
                 foreach (var chip in _currentNote.DateChips)
                 {
@@ -327,9 +326,8 @@ namespace CysaTra
 
                     // The chip was lost —
                     // re-insert it by scanning the paragraph text for the label
-                    var iso = chip.IsoDate;
                     // An empty or unparseable IsoDate produces a chip with no date.
-                    DateTime? d = DateTime.TryParse(iso, out var dt) ? dt : null;
+                    DateTime? d = DateTime.TryParse(chip.IsoDate, out var dt) ? dt : null;
                     var inlines = para.Inlines.ToList();
                     bool found = false;
                     foreach (var inline in inlines)

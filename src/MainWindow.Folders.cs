@@ -255,13 +255,13 @@ public partial class MainWindow : Window
         FolderContextList.Children.Add(new Border
         { Height = 1, Background = (SolidColorBrush)Resources["DividerColor"], Margin = new Thickness(6, 0, 6, 4) });
 
-        FolderContextList.Children.Add(MakeFCMItem("M16,3 L21,8 L8,21 L3,21 L3,16 Z M14,5 L19,10",
+        FolderContextList.Children.Add(MakeFolderMenuItem("M16,3 L21,8 L8,21 L3,21 L3,16 Z M14,5 L19,10",
             "Rename folder", () => { FolderContextPopup.IsOpen = false; RenameFolder(folder); }));
 
         FolderContextList.Children.Add(new Border
         { Height = 1, Background = (SolidColorBrush)Resources["DividerColor"], Margin = new Thickness(6, 4, 6, 4) });
 
-        FolderContextList.Children.Add(MakeFCMItem(
+        FolderContextList.Children.Add(MakeFolderMenuItem(
             "M3,6 L21,6 M8,6 L8,4 L16,4 L16,6 M19,6 L18,20 L6,20 L5,6 M10,11 L10,17 M14,11 L14,17",
             "Delete folder", () => { FolderContextPopup.IsOpen = false; DeleteFolderWithChoice(folder); }, danger: true));
 
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
 
         // A local function that closes over primary, hoverBg, dangerFg, dangerHover and ff. The
         // danger flag picks the red brushes for both the text and the hover background.
-        UIElement MakeFCMItem(string svgPath, string label, Action cb, bool danger = false)
+        UIElement MakeFolderMenuItem(string svgPath, string label, Action cb, bool danger = false)
         {
             var fg    = danger ? dangerFg : primary;
             var hover = danger ? dangerHover : hoverBg;

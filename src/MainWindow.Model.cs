@@ -40,16 +40,16 @@ namespace CysaTra
             {
                 // Ghost i reads ghost i-1's position after it was already updated in this same
                 // loop, so a movement passes down the chain within a single tick.
-                double targetX = i == 0 ? _ghostBaseLeft : _trailPos[i - 1].Item1;
-                double targetY = i == 0 ? _ghostBaseTop  : _trailPos[i - 1].Item2;
+                double targetX = i == 0 ? _ghostBaseLeft : _trailPos[i - 1].L;
+                double targetY = i == 0 ? _ghostBaseTop  : _trailPos[i - 1].T;
                 // The easing factor drops with depth: 0.32, 0.25, 0.18, 0.11, then from i=4 on
                 // 0.32-0.28=0.04 is raised to the 0.07 floor. Deeper ghosts therefore lag further
                 // behind.
                 double factor = Math.Max(0.07, 0.32 - i * 0.07);
                 // Moves a fixed fraction of the remaining gap, e.g. x=100, target 200, factor 0.32
                 // gives 132, and the next tick covers 32% of the remaining 68.
-                double nx = _trailPos[i].Item1 + (targetX - _trailPos[i].Item1) * factor;
-                double ny = _trailPos[i].Item2 + (targetY - _trailPos[i].Item2) * factor;
+                double nx = _trailPos[i].L + (targetX - _trailPos[i].L) * factor;
+                double ny = _trailPos[i].T + (targetY - _trailPos[i].T) * factor;
                 // The new position is stored before the window moves, because the next ghost in
                 // this loop uses it as its target.
                 _trailPos[i] = (nx, ny);
@@ -253,10 +253,10 @@ namespace CysaTra
         };
 
         /// <summary>
-        /// Any Button is a ContentControl, so the cast always succeeds; ?. returns null for a null
-        /// button, and the result is null whenever the content isn't a Path.
+        /// ?. returns null for a null button, and the result is null whenever the content isn't a
+        /// Path.
         /// </summary>
-        internal static System.Windows.Shapes.Path? GetButtonIconPath(Button btn) => ((ContentControl)btn)?.Content as System.Windows.Shapes.Path;
+        internal static System.Windows.Shapes.Path? GetButtonIconPath(Button btn) => btn?.Content as System.Windows.Shapes.Path;
 
         // ============================================================
         // TOOLBAR ONE-CLICK ACTIONS
@@ -278,10 +278,11 @@ namespace CysaTra
         /// </summary>
         private void Format_Strikethrough_Click() => Format_Strikethrough(null, null);
         /// <summary>
-        /// false opens the picker for the background colour, true for the foreground colour.
+        /// false opens the picker for the text (foreground) colour, true for the highlight
+        /// (background) colour.
         /// </summary>
-        private void Format_BackgroundColor_Click() => OpenSlashColorPicker(false);
-        private void Format_ForegroundColor_Click() => OpenSlashColorPicker(true);
+        private void Format_ForegroundColor_Click() => OpenSlashColorPicker(false);
+        private void Format_BackgroundColor_Click() => OpenSlashColorPicker(true);
         private void Format_Bullets_Click() => SetBlockType(BlockType.BulletList);
         private void Format_Numbered_Click() => SetBlockType(BlockType.NumberedList);
         private void Format_Checklist_Click() => SetBlockType(BlockType.Checklist);
@@ -311,7 +312,7 @@ namespace CysaTra
             private readonly Image _img;
             private readonly SolidColorBrush _accent;
 
-            public ImageResizeAdorner(Image adorned, SolidColorBrush accent, SolidColorBrush _pillBg) : base(adorned)
+            public ImageResizeAdorner(Image adorned, SolidColorBrush accent, SolidColorBrush pillBg) : base(adorned)
             {
                 _img = adorned;
                 _accent = accent;

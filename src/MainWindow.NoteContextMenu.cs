@@ -132,8 +132,8 @@ namespace CysaTra
                     Persist();
                     SortNotesInPlace();
                     RefreshSidebar(SearchBox.Text);
-                    // The popup is open while this row can be clicked, so this toggle closes it.
-                    ToggleNoteContextMenu();
+                    // The popup is open while this row can be clicked, so this closes it.
+                    CloseNoteContextMenu();
                 };
                 NoteContextList.Children.Add(pinRow);
             }
@@ -146,7 +146,7 @@ namespace CysaTra
                 {
                     // Each row action closes the popup before doing its work, so any dialog or
                     // editor focus change happens with the popup out of the way.
-                    ToggleNoteContextMenu();
+                    CloseNoteContextMenu();
                     RenameNote(note);
                     // Force persist — rename may not trigger editor save while the side view is open
                     if (_sideNote != null)
@@ -162,7 +162,7 @@ namespace CysaTra
                 "Duplicate note",
                 delegate
                 {
-                    ToggleNoteContextMenu();
+                    CloseNoteContextMenu();
                     // The menu closes first; DuplicateNote then receives the note the popup was
                     // opened for.
                     DuplicateNote(note);
@@ -174,7 +174,7 @@ namespace CysaTra
                 "Open in split view",
                 delegate
                 {
-                    ToggleNoteContextMenu();
+                    CloseNoteContextMenu();
                     // Shows the right-clicked note in the side view after the popup has closed; if
                     // it is already there, the side view closes.
                     ToggleSideView(note);
@@ -192,7 +192,7 @@ namespace CysaTra
                 "Save as template",
                 delegate
                 {
-                    ToggleNoteContextMenu();
+                    CloseNoteContextMenu();
                     // A template copy is added, so the note stays a normal note in the list. Because
                     // the template section is built from _notes each time the popup opens, the
                     // copy appears there on the next opening.
@@ -312,7 +312,7 @@ namespace CysaTra
                     // if it has been removed since the popup was built, nothing is created.
                     tRow.MouseLeftButtonDown += (_, _) =>
                     {
-                        ToggleNoteContextMenu();
+                        CloseNoteContextMenu();
                         var tpl = _notes.FirstOrDefault(n => n.Id == t.Id);
                         if (tpl is null) return;
                         // The new note takes the template's editor content and folder, and
@@ -355,25 +355,22 @@ namespace CysaTra
                     "Unfiled",
                     delegate
                     {
-                        ToggleNoteContextMenu();
+                        CloseNoteContextMenu();
                         note.FolderId = null;
                         Persist();
                         RefreshSidebar("");
                     }, false));
-                foreach (var f in _folders)
+                foreach (var folder in _folders)
                 {
                     // The note's current folder is skipped, since moving there would change
                     // nothing.
-                    if (f.Id == note.FolderId) continue;
-                    // The delegate below captures this local, so each row moves the note into its
-                    // own folder.
-                    var folder = f;
+                    if (folder.Id == note.FolderId) continue;
                     NoteContextList.Children.Add(BuildContextMenuRow(NoteContextPopup, palette,
                         "M2,6 L2,17 Q2,18 3,18 L21,18 Q22,18 22,17 L22,9 Q22,8 21,8 L12,8 L10,6 Q9.5,5 9,5 L3,5 Q2,5 2,6 Z",
                         folder.Name.Length > 22 ? folder.Name.Substring(0, 22) + "…" : folder.Name,
                         delegate
                         {
-                            ToggleNoteContextMenu();
+                            CloseNoteContextMenu();
                             note.FolderId = folder.Id;
                             Persist();
                             RefreshSidebar("");
@@ -394,7 +391,7 @@ namespace CysaTra
                 "Delete note",
                 delegate
                 {
-                    ToggleNoteContextMenu();
+                    CloseNoteContextMenu();
                     DeleteNoteWithConfirm(note);
                 }, true));
 
@@ -405,7 +402,7 @@ namespace CysaTra
         }
 
         /// <summary>Only closes the popup: every row runs while it is open.</summary>
-        private void ToggleNoteContextMenu() => NoteContextPopup.IsOpen = false;
+        private void CloseNoteContextMenu() => NoteContextPopup.IsOpen = false;
 
         /// <summary>Applies SortNotes (pinned first, then _sortOrder) to _notes itself.</summary>
         private void SortNotesInPlace()

@@ -110,8 +110,7 @@ public partial class MainWindow : Window
             _currentNote.Modified = DateTime.Now;
         }
 
-        // Capture snapshot in closure var, with the note it belongs to and its modified time
-        string undoSnapshot = snapshotRtf;
+        // The note the snapshot belongs to and its modified time
         var undoNote = _currentNote;
         var replacedAt = _currentNote?.Modified;
         KeyEventHandler? undoHandler = null;
@@ -138,8 +137,8 @@ public partial class MainWindow : Window
                 // The flag is raised around SetRtf so that reloading the snapshot is treated
                 // apart from user edits.
                 _ignoreTextChange = true;
-                SetRtf(NoteContentBox, undoSnapshot);
-                _currentNote.Content  = undoSnapshot;
+                SetRtf(NoteContentBox, snapshotRtf);
+                _currentNote.Content  = snapshotRtf;
                 _currentNote.Modified = DateTime.Now;
                 _ignoreTextChange = false;
                 ReattachAfterReload(_currentNote);

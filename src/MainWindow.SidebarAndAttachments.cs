@@ -491,7 +491,7 @@ namespace CysaTra
             var subtleText = (SolidColorBrush)Resources["SubtleText"];
             var pillBg = (SolidColorBrush)Resources["PillBackground"];
             // The accent colour is read once here, and each hover creates a new brush from it.
-            var swatchSelectedColor = ((SolidColorBrush)Resources["AccentBrush"]).Color;
+            var swatchHoverColor = ((SolidColorBrush)Resources["AccentBrush"]).Color;
 
             // Header
             FlowerEmojiPopupStack.Children.Add(new TextBlock
@@ -543,7 +543,7 @@ namespace CysaTra
                     // Each swatch has its own `ScaleTransform`, so animating one leaves the others
                     // unchanged.
                     AnimateScale(st, 1.08, TimeSpan.FromMilliseconds(160), 0, 0);
-                    swatch.BorderBrush = new SolidColorBrush(swatchSelectedColor);
+                    swatch.BorderBrush = new SolidColorBrush(swatchHoverColor);
                 };
 
                 swatch.MouseLeave += (_, _) =>

@@ -437,12 +437,12 @@ public partial class MainWindow
                 Cursor          = Cursors.Hand,
                 Tag             = idx
             };
-            // Copies for the lambdas, so each row's handlers keep their own note and index rather
-            // than the loop's last values.
-            var note = n; int ci = idx;
+            // A copy for the lambdas, so each row's handlers keep their own index rather than the
+            // loop's last value.
+            int ci = idx;
             row.Child = new TextBlock
             {
-                Text               = note.Title,
+                Text               = n.Title,
                 FontFamily         = new FontFamily("Segoe UI Variable Text, Segoe UI"),
                 FontSize           = 13,
                 Foreground         = (SolidColorBrush)Resources["PrimaryText"],
@@ -568,8 +568,6 @@ public partial class MainWindow
     {
         var winBg   = (SolidColorBrush)Resources["WindowBackground"];
         var pill    = (SolidColorBrush)Resources["PillBackground"];
-        var hover2  = (SolidColorBrush)Resources["PillButtonHover"];
-        var accent  = (SolidColorBrush)Resources["AccentBrush"];
         var primary = (SolidColorBrush)Resources["PrimaryText"];
         var subtle  = (SolidColorBrush)Resources["SubtleText"];
         var ff      = new FontFamily("Segoe UI Variable Text, Segoe UI");

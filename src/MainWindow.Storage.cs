@@ -28,9 +28,9 @@ namespace CysaTra
 {
     public partial class MainWindow : Window
     {
-        // ??????????????????????????????????????????????????????????????????
+        // ──────────────────────────────────────────────────────────────────
         // Word count
-        // ??????????????????????????????????????????????????????????????????
+        // ──────────────────────────────────────────────────────────────────
         private void UpdateWordCount()
         {
             // Bails out while the window is still being built and the labels or editor are not yet
@@ -62,9 +62,9 @@ namespace CysaTra
             WordCountLabel.Text = $"{wc} word{(wc == 1 ? "" : "s")}  ·  {cc:N0} char{(cc == 1 ? "" : "s")}  ·  {readTime}";
         }
 
-        // ??????????????????????????????????????????????????????????????????
+        // ──────────────────────────────────────────────────────────────────
         // Save status
-        // ??????????????????????????????????????????????????????????????????
+        // ──────────────────────────────────────────────────────────────────
         private void MarkUnsaved()
         {
             // Does nothing if the timer has not been created yet.
@@ -100,9 +100,9 @@ namespace CysaTra
             if (SaveStatusLabel != null) SaveStatusLabel.Text = s;
         }
 
-        // ??????????????????????????????????????????????????????????????????
+        // ──────────────────────────────────────────────────────────────────
         // Prompt dialog
-        // ??????????????????????????????????????????????????????????????????
+        // ──────────────────────────────────────────────────────────────────
         private string? PromptString(string title, string label, string defaultValue)
         {
             // Shows a modal prompt owned by this window and returns whatever the dialog put in
@@ -112,11 +112,11 @@ namespace CysaTra
             return dlg.Result;
         }
 
-        // ??????????????????????????????????????????????????????????????????
+        // ──────────────────────────────────────────────────────────────────
         // Persistence — single data.json at the user's chosen path.
         // Setting a custom path writes a tiny bootstrap stub at the default
         // location so the app always knows where to look on next launch.
-        // ??????????????????????????????????????????????????????????????????
+        // ──────────────────────────────────────────────────────────────────
         private void Load()
         {
             // 1. Check bootstrap stub to see if user has configured a custom path
@@ -186,8 +186,7 @@ namespace CysaTra
             }
 
             // 3. Migration from old per-file JSON store
-            string oldFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                                         "CysaTra", "notes.json");
+            string oldFile = Path.Combine(DefaultStorageDir, "notes.json");
             try
             {
                 if (File.Exists(oldFile))
@@ -244,7 +243,7 @@ namespace CysaTra
             });
         }
 
-        // ?? Shared FlowDocument defaults ?????????????????????????????????
+        // ── Shared FlowDocument defaults ─────────────────────────────────
         private static string SerializeFlowDoc(FlowDocument doc)
         {
             // Hosts the document in a throwaway rich text box so the shared GetRtf routine can
@@ -391,10 +390,9 @@ namespace CysaTra
                 if (!string.IsNullOrWhiteSpace(_customStoragePath))
                 {
                     // Write stub at default location pointing to the custom file
-                    var defaultDir  = DefaultStorageDir;
                     // The stub uses the same file name as the main data file, so its full path is
                     // compared against the storage path before writing.
-                    var stubPath    = Path.Combine(defaultDir, "data.json");
+                    var stubPath    = Path.Combine(DefaultStorageDir, "data.json");
                     // Only write the stub if the current path IS the custom path
                     // (avoids overwriting the full data with a tiny stub)
                     if (!string.Equals(Path.GetFullPath(stubPath), Path.GetFullPath(StoragePath),
@@ -403,7 +401,7 @@ namespace CysaTra
                         // Reached only when a custom path is set and the storage file resolves to
                         // a different full path than the default file, compared
                         // case-insensitively.
-                        Directory.CreateDirectory(defaultDir);
+                        Directory.CreateDirectory(DefaultStorageDir);
                         // The stub is an otherwise empty data object carrying just the custom
                         // path, which Load's first step reads.
                         File.WriteAllText(stubPath, JsonSerializer.Serialize(new AppData
@@ -417,7 +415,7 @@ namespace CysaTra
             catch { return false; }
         }
 
-        // ?? Suite sync protocol ———————————————————————————————————————————————
+        // ── Suite sync protocol ———————————————————————————————————————————————
 
         private void OnSuiteConfigChanged(DordeDor.DordeDorConfig.SuiteData data)
         {
@@ -430,8 +428,7 @@ namespace CysaTra
                 // ignored.
                 try
                 {
-                    var color = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#" + data.SharedAccentHex);
-                    _customThemeColor = color;
+                    _customThemeColor = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#" + data.SharedAccentHex);
                     // Switches to the custom theme using the shared color.
                     ApplyTheme("custom");
                 }
