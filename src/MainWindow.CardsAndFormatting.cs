@@ -33,8 +33,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Windows.Shell;
 using WpfMessageBox  = System.Windows.MessageBox;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfMessageBoxResult = System.Windows.MessageBoxResult;
 using WinColor       = System.Windows.Media.Color;
 using WinPoint       = System.Windows.Point;
 using WinForms       = System.Windows.Forms;

@@ -24,7 +24,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using WinForms = System.Windows.Forms;
 
 namespace CysaTra
 {

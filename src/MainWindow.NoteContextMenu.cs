@@ -21,7 +21,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Path   = System.IO.Path;
-using MWPoint = System.Windows.Point;   // disambiguate from System.Drawing.Point
 using Point  = System.Windows.Point;
 
 namespace CysaTra

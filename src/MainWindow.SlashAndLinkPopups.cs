@@ -23,27 +23,10 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text.Json;
 using Microsoft.Win32;
-using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfApplication = System.Windows.Application;
 using WpfVerticalAlignment = System.Windows.VerticalAlignment;
 using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpinKey = System.Windows.Input.Key;
-using WformsScreen = System.Windows.Forms.Screen;
-using WDocumentPaginatorSource = System.Windows.Documents.DocumentPaginator;
-using WMessageBox = System.Windows.MessageBox;
-using WMessageBoxButton = System.Windows.MessageBoxButton;
-using WMessageBoxImage = System.Windows.MessageBoxImage;
-using WMessageBoxResult = System.Windows.MessageBoxResult;
-using WDataObject = System.Windows.DataObject;
-using WTextDataFormat = System.Windows.TextDataFormat;
-using WpfPoint = System.Windows.Point;
-using WpfRect = System.Windows.Rect;
-using WpfSize = System.Windows.Size;
-using WpfBinding = System.Windows.Data.Binding;
 
 namespace CysaTra;
 

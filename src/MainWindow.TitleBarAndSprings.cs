@@ -19,7 +19,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Label         = System.Windows.Controls.Label;
 using KeyEventHandler   = System.Windows.Input.KeyEventHandler;
-using MouseEventHandler = System.Windows.Input.MouseEventHandler;
 
 namespace CysaTra
 {
