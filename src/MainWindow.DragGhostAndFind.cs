@@ -1,11 +1,4 @@
-#pragma warning disable 1591
-
 namespace CysaTra {
-    
-    
-    /// <summary>
-    /// MainWindow
-    /// </summary>
     public partial class MainWindow : System.Windows.Window {
         private void ShowDragGhost(MainWindow.Note note, System.Windows.Point grabOffset)
         {
@@ -586,5 +579,3 @@ namespace CysaTra {
         }
     }
 }
-
-#pragma warning restore 1591

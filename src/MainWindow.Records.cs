@@ -15,7 +15,7 @@ namespace CysaTra;
 
 public partial class MainWindow : Window
 {
-    //  Slash command item 
+    // ── Slash command item ──
 
     private record SlashCommand(
         string    Icon,
