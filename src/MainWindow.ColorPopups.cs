@@ -422,13 +422,13 @@ namespace CysaTra
             // Custom swatches are refreshed on every rebuild, and again after each save below.
             RefreshCustomSwatches();
 
-            var summaryScroll = new ScrollViewer
+            var paletteScroll = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 MaxHeight = 280,
                 Content = paletteStack,
             };
-            stack.Children.Add(summaryScroll);
+            stack.Children.Add(paletteScroll);
 
             // Divider
             stack.Children.Add(new Border
